@@ -1,0 +1,8 @@
+namespace ScreenViewer.Agent.Services
+{
+    public interface IAudioCaptureService
+    {
+        void Start();
+        void Stop();
+    }
+}

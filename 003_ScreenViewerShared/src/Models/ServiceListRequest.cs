@@ -1,0 +1,8 @@
+namespace ScreenViewer.Shared.Models;
+
+/// <summary>
+/// Carries no fields; the type alone selects the operation.
+/// </summary>
+public class ServiceListRequest : ManagementRequest
+{
+}
