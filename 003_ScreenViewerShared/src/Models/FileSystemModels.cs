@@ -10,6 +10,10 @@ public enum FileSystemOperation
     CreateFolder = 2,
     Compress = 3,
     Extract = 4,
+
+    // Names the file-system host uses for the first two operations.
+    List = ListDirectories,
+    Properties = ReadFolder,
 }
 
 public static class FileTransferProtocol

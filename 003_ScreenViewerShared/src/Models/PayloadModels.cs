@@ -405,6 +405,22 @@ public class MouseInputEvent : InputEvent
     public long SequenceId { get; set; }
 }
 
+/// <summary>
+/// A key press or release; Key is the browser key name (e.g. "a", "Enter"), KeyCode its virtual-key
+/// code when the viewer knows it.
+/// </summary>
+public class KeyboardInputEvent : InputEvent
+{
+    public string Action { get; set; } = string.Empty; // down, up
+    public string Key { get; set; } = string.Empty;
+    public string? Code { get; set; }
+    public int KeyCode { get; set; }
+    public bool Shift { get; set; }
+    public bool Ctrl { get; set; }
+    public bool Alt { get; set; }
+    public bool Meta { get; set; }
+}
+
 public class ShellStartRequest
 {
     public string ClientId { get; set; } = string.Empty;
