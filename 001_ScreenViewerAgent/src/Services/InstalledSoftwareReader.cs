@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Principal;
 using Microsoft.Win32;
 using ScreenViewer.Shared.Models;
+using RegistryKey = Microsoft.Win32.RegistryKey;
 
 namespace ScreenViewer.Agent.Services;
 

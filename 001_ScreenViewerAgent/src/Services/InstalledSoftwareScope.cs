@@ -10,6 +10,8 @@ namespace ScreenViewer.Agent.Services
         /// </summary>
         Machine,
         CurrentUser,
-        LoadedUsers
+        LoadedUsers,
+        // The name the inventory action uses for the calling user's own entries.
+        User = CurrentUser
     }
 }

@@ -1,0 +1,186 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
+using ScreenViewer.Shared.Models;
+using RegistryKey = Microsoft.Win32.RegistryKey;
+
+namespace ScreenViewer.Agent.Services;
+
+/// <summary>
+/// Decides whether an application is present from the file, registry and MSI clauses of a
+/// detection rule set. A clause it cannot evaluate counts as not detected.
+/// </summary>
+internal static class DetectionEvaluator
+{
+    private const int InstallStateDefault = 5;
+
+    [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+    private static extern int MsiQueryProductState(string product);
+
+    /// <summary>
+    /// executionContext is "user" or "system". In system context the current-user hive is the
+    /// service account's, so HKCU clauses are not detected there.
+    /// </summary>
+    public static Task<bool> EvaluateAsync(DetectionRuleSet rules, CancellationToken ct, string executionContext)
+    {
+        if (!ApplicationExecutionContext.IsValid(executionContext))
+            throw new ArgumentException("Execution context must be \"user\" or \"system\".", nameof(executionContext));
+        if (!rules.HasClauses) return Task.FromResult(false);
+
+        var any = string.Equals(rules.Logic, "or", StringComparison.OrdinalIgnoreCase);
+        foreach (var clause in rules.Clauses)
+        {
+            ct.ThrowIfCancellationRequested();
+            var detected = clause is not null && EvaluateClause(clause, executionContext);
+            if (any && detected) return Task.FromResult(true);
+            if (!any && !detected) return Task.FromResult(false);
+        }
+        return Task.FromResult(!any);
+    }
+
+    internal static bool EvaluateClause(DetectionClause clause, string executionContext)
+    {
+        var op = string.IsNullOrWhiteSpace(clause.Operator) ? null : clause.Operator.Trim();
+        switch (clause.Type?.Trim().ToLowerInvariant())
+        {
+            case DetectionClauseType.FileExists:
+            {
+                var path = ExpandPath(clause.Path);
+                var exists = path is not null && (File.Exists(path) || Directory.Exists(path));
+                return IsNegation(op) ? !exists : exists;
+            }
+            case DetectionClauseType.FileVersion:
+            case "exe-file":
+            {
+                var path = ExpandPath(clause.Path);
+                if (path is null || !File.Exists(path)) return IsNegation(op);
+                if (op is null || op == DetectionOperator.Exists) return true;
+                var info = FileVersionInfo.GetVersionInfo(path);
+                var version = info.ProductVersion ?? info.FileVersion;
+                return Compare(version, op, clause.Value);
+            }
+            case DetectionClauseType.RegistryKeyExists:
+            {
+                using var key = OpenRegistryKey(clause.RegistryKeyPath, executionContext);
+                return IsNegation(op) ? key is null : key is not null;
+            }
+            case DetectionClauseType.RegistryValue:
+            {
+                using var key = OpenRegistryKey(clause.RegistryKeyPath, executionContext);
+                var value = key?.GetValue(clause.RegistryValueName ?? string.Empty);
+                if (value is null) return IsNegation(op);
+                if (op == DetectionOperator.Exists) return true;
+                var text = value is string[] lines ? string.Join("\n", lines) : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                return Compare(text, op ?? DetectionOperator.Equals, clause.Value);
+            }
+            case DetectionClauseType.MsiProduct:
+            {
+                if (!Guid.TryParse(clause.MsiProductCode, out var productCode)) return false;
+                var installed = MsiQueryProductState(productCode.ToString("B").ToUpperInvariant()) == InstallStateDefault;
+                return IsNegation(op) ? !installed : installed;
+            }
+            default:
+                return false;
+        }
+    }
+
+    private static bool IsNegation(string? op) =>
+        op is not null && (op.Equals("notExists", StringComparison.OrdinalIgnoreCase) ||
+                           op.Equals("not-exists", StringComparison.OrdinalIgnoreCase));
+
+    private static string? ExpandPath(string? path) =>
+        string.IsNullOrWhiteSpace(path) ? null : Environment.ExpandEnvironmentVariables(path.Trim());
+
+    /// <summary>
+    /// Plain operators compare text without case; gt/ge/lt/le and the version-* operators compare
+    /// versions part by part, so 1.10 is above 1.9.
+    /// </summary>
+    internal static bool Compare(string? actual, string op, string? expected)
+    {
+        if (actual is null) return false;
+        actual = actual.Trim();
+        var wanted = expected?.Trim() ?? string.Empty;
+        switch (op)
+        {
+            case DetectionOperator.Exists: return true;
+            case DetectionOperator.Equals: return string.Equals(actual, wanted, StringComparison.OrdinalIgnoreCase);
+            case DetectionOperator.NotEquals: return !string.Equals(actual, wanted, StringComparison.OrdinalIgnoreCase);
+            case DetectionOperator.Contains: return actual.Contains(wanted, StringComparison.OrdinalIgnoreCase);
+        }
+        var order = CompareVersions(actual, wanted);
+        if (order is null) return false;
+        return op switch
+        {
+            DetectionOperator.VersionEquals => order == 0,
+            DetectionOperator.GreaterThan or DetectionOperator.VersionGreaterThan => order > 0,
+            DetectionOperator.GreaterThanOrEqual or DetectionOperator.VersionGreaterThanOrEqual or "greater-or-equal" => order >= 0,
+            DetectionOperator.LessThan or DetectionOperator.VersionLessThan => order < 0,
+            DetectionOperator.LessThanOrEqual or DetectionOperator.VersionLessThanOrEqual => order <= 0,
+            _ => false
+        };
+    }
+
+    private static int? CompareVersions(string left, string right)
+    {
+        var leftParts = NumericParts(left);
+        var rightParts = NumericParts(right);
+        if (leftParts is null || rightParts is null) return null;
+        for (var i = 0; i < Math.Max(leftParts.Length, rightParts.Length); i++)
+        {
+            var a = i < leftParts.Length ? leftParts[i] : 0;
+            var b = i < rightParts.Length ? rightParts[i] : 0;
+            if (a != b) return a.CompareTo(b);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// "1.2.3-beta" and "v1.2.3" read as 1,2,3: leading non-digits are skipped and each part keeps
+    /// its leading digits.
+    /// </summary>
+    private static long[]? NumericParts(string version)
+    {
+        var trimmed = version.TrimStart('v', 'V');
+        var parts = trimmed.Split('.');
+        var numbers = new long[parts.Length];
+        for (var i = 0; i < parts.Length; i++)
+        {
+            var digits = new string(parts[i].TakeWhile(char.IsDigit).ToArray());
+            if (digits.Length == 0 || !long.TryParse(digits, out numbers[i])) return null;
+        }
+        return numbers;
+    }
+
+    /// <summary>
+    /// Accepts HKLM/HKEY_LOCAL_MACHINE and HKCU/HKEY_CURRENT_USER paths. Machine keys are looked up in
+    /// the 64-bit view first and then the 32-bit view.
+    /// </summary>
+    private static RegistryKey? OpenRegistryKey(string? fullPath, string executionContext)
+    {
+        if (string.IsNullOrWhiteSpace(fullPath)) return null;
+        var path = fullPath.Trim().Replace('/', '\\');
+        var split = path.IndexOf('\\');
+        var hiveName = (split < 0 ? path : path[..split]).TrimEnd(':').ToUpperInvariant();
+        var subKey = split < 0 ? string.Empty : path[(split + 1)..].Trim('\\');
+        RegistryHive hive;
+        switch (hiveName)
+        {
+            case "HKLM" or "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
+            case "HKCU" or "HKEY_CURRENT_USER":
+                if (executionContext != "user") return null;
+                hive = RegistryHive.CurrentUser;
+                break;
+            default: return null;
+        }
+        var views = hive == RegistryHive.LocalMachine && Environment.Is64BitOperatingSystem
+            ? new[] { RegistryView.Registry64, RegistryView.Registry32 }
+            : new[] { RegistryView.Default };
+        foreach (var view in views)
+        {
+            using var root = RegistryKey.OpenBaseKey(hive, view);
+            var key = subKey.Length == 0 ? root.OpenSubKey(string.Empty) : root.OpenSubKey(subKey);
+            if (key is not null) return key;
+        }
+        return null;
+    }
+}
