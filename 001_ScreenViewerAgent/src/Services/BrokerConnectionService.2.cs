@@ -13,8 +13,6 @@ using System.Windows.Forms;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using ScreenViewer.Agent.Streaming;
-using ScreenViewer.Shared.Audio;
 using ScreenViewer.Shared.Models;
 
 namespace ScreenViewer.Agent.Services;

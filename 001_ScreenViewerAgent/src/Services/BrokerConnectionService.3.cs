@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using ScreenViewer.Shared.Constants;
 using ScreenViewer.Shared.Models;
 
 namespace ScreenViewer.Agent.Services;

@@ -22,12 +22,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.VisualBasic.Devices;
 using Microsoft.Win32;
 using NAudio.Wave;
-using ScreenViewer.Agent.Metrics;
-using ScreenViewer.Agent.Native;
-using ScreenViewer.Agent.ScreenBroadcaster;
-using ScreenViewer.Agent.Updates;
 using ScreenViewer.Shared.Models;
-using ScreenViewer.Shared.Serialization;
 
 namespace ScreenViewer.Agent.Services;
 

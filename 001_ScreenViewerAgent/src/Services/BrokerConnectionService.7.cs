@@ -6,12 +6,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ScreenViewer.Agent.Infrastructure;
-using ScreenViewer.Agent.Management;
 using ScreenViewer.Agent.Services;
-using ScreenViewer.Agent.Models;
 using ScreenViewer.Shared.Models;
-using ScreenViewer.Shared.Services;
-using RegistryModel = ScreenViewer.Shared.Models.RegistryAction;
 
 namespace ScreenViewer.Agent.Services;
 
