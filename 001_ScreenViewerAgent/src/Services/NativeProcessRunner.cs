@@ -47,8 +47,6 @@ internal static class NativeProcessRunner
         start.RedirectStandardError = true;
         start.RedirectStandardInput = false;
         start.CreateNoWindow = true;
-        start.StandardOutputEncoding ??= Encoding.UTF8;
-        start.StandardErrorEncoding ??= Encoding.UTF8;
 
         using var process = new Process { StartInfo = start };
         try

@@ -79,6 +79,10 @@ internal sealed class WindowsUpdateScheduleStorage
     {
         if (Directory.Exists(_root) && !ExistsWithoutReparsePoint(_root))
             throw new UnauthorizedAccessException("The Windows Update schedule directory is a reparse point.");
+        // ProgramData lets standard users create folders, so a root someone else made first is
+        // not trusted.
+        if (OperatingSystem.IsWindows() && Directory.Exists(_root) && !IsOwnedByAdministrators(_root))
+            throw new UnauthorizedAccessException("The Windows Update schedule directory is not owned by SYSTEM or Administrators.");
         for (var current = Path.GetDirectoryName(full); current is not null && current.Length > _root.Length; current = Path.GetDirectoryName(current))
         {
             if (Directory.Exists(current) && !ExistsWithoutReparsePoint(current))
@@ -98,10 +102,19 @@ internal sealed class WindowsUpdateScheduleStorage
     }
 
     [SupportedOSPlatform("windows")]
+    private static bool IsOwnedByAdministrators(string directory)
+    {
+        var owner = new DirectoryInfo(directory).GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+        return owner is not null &&
+               (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) || owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+    }
+
+    [SupportedOSPlatform("windows")]
     private static void Protect(string directory)
     {
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        security.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
         foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
         {
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
