@@ -319,7 +319,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         }
     }
 
-    public async Task PerformPeriodicThirdPartyPatchScanAsync(string provider)
+    public async Task PerformPeriodicThirdPartyPatchScanAsync(string? provider)
     {
         try
         {
