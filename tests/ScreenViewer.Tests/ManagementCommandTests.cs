@@ -1,9 +1,12 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ScreenViewer.Agent.Infrastructure;
@@ -55,26 +58,37 @@ public sealed class ManagementCommandTests : IDisposable
     private static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
     [Fact]
-    public async Task A_repeated_management_command_id_runs_its_work_once()
+    public async Task Management_commands_from_the_hub_are_acknowledged_and_answered_once_per_command_id()
     {
-        var runs = new List<string>();
-        var finished = new CountdownEvent(2);
-        Task Work(string id)
-        {
-            lock (runs) runs.Add(id);
-            finished.Signal();
-            return Task.CompletedTask;
-        }
+        await using var stub = await BrokerStub.BrokerStub.StartAsync();
+        using var http = new HttpClient();
+        var issued = await (await http.PostAsJsonAsync(stub.BaseUrl + "/api/v1/agents/token",
+            new { provisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, deviceInfo = new { clientId = "mgmt-agent" } }))
+            .Content.ReadFromJsonAsync<JsonElement>();
+        var token = issued.GetProperty("accessToken").GetString();
+        await using var connection = new HubConnectionBuilder()
+            .WithUrl(stub.BaseUrl + "/hubs/agent", o => o.AccessTokenProvider = () => Task.FromResult(token))
+            .Build();
+        typeof(BrokerConnectionService).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_service, connection);
+        Call(_service, "RegisterManagementHandlers", connection);
+        await connection.StartAsync();
+        await stub.WaitForAgentAsync("mgmt-agent", TimeSpan.FromSeconds(10));
 
-        foreach (var id in new[] { "cmd-1", "CMD-1", "cmd-2" })
-        {
-            var request = new PrinterDiscoveryRequest { ClientId = "c1", CommandId = id };
-            await _service.AcceptManagementCommandAsync(request, "PrinterDiscoveryRequest", ManagementExecutionLane.ReadOnly, () => Work(id));
-        }
+        var discovery = new PrinterDiscoveryRequest { ClientId = "mgmt-agent", CommandId = "disc-1" };
+        await stub.SendToAgentAsync("mgmt-agent", "PrinterDiscoveryRequest", discovery);
+        await stub.SendToAgentAsync("mgmt-agent", "PrinterDiscoveryRequest", discovery);
+        await stub.SendToAgentAsync("mgmt-agent", "SystemInfoRequest", new SystemInfoRequest { ClientId = "mgmt-agent", CommandId = "info-1" });
+        await stub.SendToAgentAsync("mgmt-agent", "ThirdPartyPatchRequest",
+            new ThirdPartyPatchRequest { ClientId = "mgmt-agent", CommandId = "patch-1", Provider = "none" });
+        await stub.SendToAgentAsync("mgmt-agent", "GetWindowsUpdates", new WindowsUpdateListRequest { ClientId = "mgmt-agent", CommandId = "wu-1" });
 
-        Assert.True(finished.Wait(TimeSpan.FromSeconds(10)));
-        await Task.Delay(200);
-        Assert.Equal(["cmd-1", "cmd-2"], runs.Order());
+        foreach (var result in new[] { "PrinterDiscoveryResult", "SystemInfoResult", "ThirdPartyPatchResult", "WindowsUpdateListResult" })
+            await stub.WaitForHubCallAsync(result, TimeSpan.FromSeconds(30));
+        await Task.Delay(300);
+        var calls = stub.HubCalls;
+        Assert.Equal(5, calls.Count(c => c.Method == "ManagementCommandReceived"));
+        Assert.Single(calls, c => c.Method == "PrinterDiscoveryResult");
+        Assert.Contains("Unsupported provider", calls.Single(c => c.Method == "ThirdPartyPatchResult").ArgsJson);
     }
 
     [Theory]
