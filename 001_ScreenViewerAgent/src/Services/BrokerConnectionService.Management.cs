@@ -72,7 +72,7 @@ public partial class BrokerConnectionService
     /// The receipt goes out before the duplicate check, so a broker that resends a command whose
     /// receipt was lost still gets one; the work itself runs only once per command id.
     /// </summary>
-    internal async Task AcceptManagementCommandAsync(ManagementRequest? request, string commandName,
+    private async Task AcceptManagementCommandAsync(ManagementRequest? request, string commandName,
         ManagementExecutionLane lane, Func<Task> work)
     {
         if (request is null)
