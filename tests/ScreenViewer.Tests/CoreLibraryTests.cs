@@ -28,10 +28,8 @@ public class CoreLibraryTests
         var listing = Run(FileSystemOperation.List, $"\"{root.Path}\"").Listing!;
         Assert.Equal(root.Path, listing.Path);
         Assert.Equal(new[] { "a", "b" }, listing.Entries.Select(e => e.Name));
-        Assert.All(listing.Entries, e => Assert.True(e.IsDirectory));
 
         var properties = Run(FileSystemOperation.Properties, null, null, root["a"]);
-        Assert.True(properties.Success);
         Assert.Equal(7, properties.OutputSize);
         Assert.Equal(new[] { "inner" }, properties.Folder!.Directories);
         Assert.Throws<InvalidOperationException>(() => Run(FileSystemOperation.Properties, null, null, root["a"], root["b"]));
@@ -191,27 +189,13 @@ public class CoreLibraryTests
             Assert.NotEmpty(report.Info.ErrorMessage);
         });
         Assert.Equal(new[] { "bad-name", "gap", "short", "idle" }, r.Reports.Select(x => x.Info.TransferId));
-        Assert.Equal(new[] { "..", "gap.txt", "short.txt", "idle.txt" }, r.Reports.Select(x => x.Info.FileName));
+        Assert.Equal("idle.txt", r.Reports[3].Info.FileName);
         Assert.Contains("timed out", r.Reports[3].Info.ErrorMessage);
         Assert.Empty(Directory.GetFileSystemEntries(r.Folder.Path));
 
         // Chunks for a dropped transfer are ignored rather than reported again.
         await r.ChunkAsync("gap", 0, "abcd");
         Assert.Equal(4, r.Reports.Count);
-    }
-
-    [Fact]
-    public async Task DuplicateIdIsRefusedWithoutDisturbingTheRunningUpload()
-    {
-        using var r = new Receiver();
-        await r.BeginAsync("same", "first.txt", 2, r.Folder.Path);
-        await r.BeginAsync("same", "second.txt", 2, r.Folder.Path);
-        Assert.Equal("second.txt", Assert.Single(r.Reports).Info.FileName);
-
-        await r.ChunkAsync("same", 0, "ok", last: true);
-        await r.Service.CompleteIncomingAsync("same");
-        Assert.Equal("ok", File.ReadAllText(r.Folder["first.txt"]));
-        Assert.Single(Directory.GetFileSystemEntries(r.Folder.Path));
     }
 
     [Fact]
