@@ -19,7 +19,7 @@ public class CoreLibraryTests
     [Fact]
     public void ListShowsSubfoldersSortedAndPropertiesSumsTheTree()
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         Directory.CreateDirectory(root["b"]);
         Directory.CreateDirectory(root["a/inner"]);
         File.WriteAllBytes(root["a/inner/x.bin"], new byte[7]);
@@ -38,7 +38,7 @@ public class CoreLibraryTests
     [Fact]
     public void CreateFolderBuildsSubfoldersBesideAnExistingName()
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         Directory.CreateDirectory(root["New"]);
         var result = Run(FileSystemOperation.CreateFolder, root.Path, "New", "x/y", "z");
         Assert.Equal(root["New (1)"], result.OutputPath);
@@ -52,7 +52,7 @@ public class CoreLibraryTests
     [Fact]
     public void CompressedFolderAndFileExtractBackToTheSameTree()
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         Directory.CreateDirectory(root["src/sub"]);
         File.WriteAllText(root["src/sub/a.txt"], "alpha");
         File.WriteAllText(root["b.txt"], "beta");
@@ -78,7 +78,7 @@ public class CoreLibraryTests
     [Fact]
     public void TarAndTarGzExtractIntoNewFolders()
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         var tar = root["data.tar"];
         using (var writer = new TarWriter(File.Create(tar)))
         {
@@ -106,7 +106,7 @@ public class CoreLibraryTests
     [InlineData("link", 0xA1FF)]
     public void UnsafeZipEntryIsRefusedAndLeavesNothingBehind(string names, int mode)
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         var archive = root["bad.zip"];
         using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
             foreach (var name in names.Split('|'))
@@ -126,8 +126,8 @@ public class CoreLibraryTests
 
     private sealed class Receiver : IDisposable
     {
-        public TempFolder Folder { get; } = new();
-        public ManualClock Clock { get; } = new();
+        public LibTempFolder Folder { get; } = new();
+        public LibManualClock Clock { get; } = new();
         public List<(string Method, FileTransferFailureInfo Info)> Reports { get; } = new();
         public FileUploadReceiver Service { get; }
 

@@ -11,7 +11,7 @@ using ScreenViewer.Shared.Utils;
 namespace ScreenViewer.Tests;
 
 /// <summary>A clock that moves only when told and then fires every timer it created.</summary>
-internal sealed class ManualClock : TimeProvider
+internal sealed class LibManualClock : TimeProvider
 {
     private readonly List<(TimerCallback Callback, object? State)> _timers = new();
     private long _now;
@@ -39,7 +39,7 @@ internal sealed class ManualClock : TimeProvider
     }
 }
 
-internal sealed class TempFolder : IDisposable
+internal sealed class LibTempFolder : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("sv-test-").FullName;
     public string this[string relative] => System.IO.Path.Combine(Path, relative);
@@ -147,14 +147,14 @@ public class SharedLibraryTests
     [InlineData("a/./b")]
     public void WithinRefusesPathsThatEscapeTheRoot(string relative)
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         Assert.Throws<InvalidDataException>(() => FolderTransferPaths.Within(root.Path, relative));
     }
 
     [Fact]
     public void FolderIsReadAsManifestAndCreatedBesideExistingNames()
     {
-        using var root = new TempFolder();
+        using var root = new LibTempFolder();
         var source = Directory.CreateDirectory(root["src"]).FullName;
         Directory.CreateDirectory(Path.Combine(source, "sub"));
         File.WriteAllBytes(Path.Combine(source, "sub", "a.bin"), new byte[10]);
@@ -189,7 +189,7 @@ public class SharedLibraryTests
     [Fact]
     public void IncomingTransferWritesChunksAndCompletesBesideAnExistingFile()
     {
-        using var folder = new TempFolder();
+        using var folder = new LibTempFolder();
         File.WriteAllText(folder["report.txt"], "old");
         using var transfer = IncomingFileTransfer.InFolder(folder.Path, "report.txt", 11);
         Assert.True(transfer.Append(Chunk(0, "hello ")));
@@ -206,7 +206,7 @@ public class SharedLibraryTests
     [Fact]
     public void IncomingTransferRefusesOutOfOrderOrOversizedChunksAndCleansUp()
     {
-        using var folder = new TempFolder();
+        using var folder = new LibTempFolder();
         var transfer = IncomingFileTransfer.InFolder(folder.Path, "f.txt", 4);
         Assert.Throws<InvalidDataException>(() => transfer.Append(Chunk(1, "ab")));
         transfer.Append(Chunk(0, "ab"));
@@ -224,15 +224,15 @@ public class SharedLibraryTests
     [InlineData("com1")]
     public void TransferFileNamesThatArePathsOrDevicesAreRefused(string name)
     {
-        using var folder = new TempFolder();
+        using var folder = new LibTempFolder();
         Assert.Throws<InvalidDataException>(() => IncomingFileTransfer.InFolder(folder.Path, name, 1));
     }
 
     [Fact]
     public void IdleTimeoutCountsFromTheLastChunkAndDiscardsTheStagedFile()
     {
-        using var folder = new TempFolder();
-        var clock = new ManualClock();
+        using var folder = new LibTempFolder();
+        var clock = new LibManualClock();
         using var transfer = IncomingFileTransfer.InFolder(folder.Path, "f.txt", 4);
         Exception? timedOut = null;
         transfer.StartIdleTimeout(ex => timedOut = ex, clock, TimeSpan.FromMinutes(2));
@@ -290,7 +290,7 @@ public class SharedLibraryTests
         </dict></plist>
         """;
 
-    private static string MacZip(TempFolder folder, params (string Path, string Content, int Mode)[] extra)
+    private static string MacZip(LibTempFolder folder, params (string Path, string Content, int Mode)[] extra)
     {
         var path = folder[$"update-{Guid.NewGuid():N}.zip"];
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -313,7 +313,7 @@ public class SharedLibraryTests
     [Fact]
     public async Task MacUpdateArchiveIsInspectedAndExtracted()
     {
-        using var folder = new TempFolder();
+        using var folder = new LibTempFolder();
         var zip = MacZip(folder, ("Agent.app/Contents/Current", "MacOS", 0xA1FF));
         Assert.Equal(new MacUpdateArchive.Layout("Agent.app", "4.2.0"), MacUpdateArchive.Inspect(zip));
 
@@ -335,7 +335,7 @@ public class SharedLibraryTests
     [InlineData("Agent.app/Contents/Resources/embedded-config.json", "{}", 0x81A4)]
     public async Task UnsafeMacUpdateArchiveIsRefusedBeforeExtraction(string path, string content, int mode)
     {
-        using var folder = new TempFolder();
+        using var folder = new LibTempFolder();
         var zip = MacZip(folder, (path, content, mode));
         Assert.Throws<InvalidDataException>(() => MacUpdateArchive.Inspect(zip));
         await Assert.ThrowsAsync<InvalidDataException>(() => MacUpdateArchive.ExtractAsync(zip, folder["out"], CancellationToken.None));
