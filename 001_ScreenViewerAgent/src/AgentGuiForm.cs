@@ -11,6 +11,7 @@ using ScreenViewer.Shared.Utils;
 using ScreenViewer.Agent.Configuration;
 using ScreenViewer.Agent.Services;
 using ScreenViewer.Agent.Infrastructure;
+using AgentStatusEventArgs = ScreenViewer.Agent.Core.Models.AgentStatusEventArgs;
 
 namespace ScreenViewer.Agent;
 
@@ -377,7 +378,7 @@ public class AgentGuiForm : Form
             builder.Logging.SetMinimumLevel(LogLevel.Information);
             
             // GUI mode: load from AppData and persist any changes
-            builder.Services.AddScreenViewerAgentServices(_config, enableFileConfigProvider: true, isServiceMode: false);
+            builder.Services.AddScreenViewerAgentServices(_config, interactive: true, enableAutoUpdate: false);
             
             _agentHost = builder.Build();
             

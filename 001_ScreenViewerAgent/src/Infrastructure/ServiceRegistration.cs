@@ -1,6 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using ScreenViewer.Agent.Configuration;
-using ScreenViewer.Agent.Core.Interfaces;
+using IAgentCoreServicesMarker = ScreenViewer.Agent.Core.Interfaces.IAgentCoreServicesMarker;
+using IFileTransferService = ScreenViewer.Agent.Core.Interfaces.IFileTransferService;
 using ScreenViewer.Agent.Infrastructure;
 using ScreenViewer.Agent.Services;
 using ScreenViewer.Shared.Models;

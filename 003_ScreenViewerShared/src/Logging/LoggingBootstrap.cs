@@ -50,6 +50,11 @@ public static class LoggingBootstrap
                 flushToDiskInterval: TimeSpan.FromSeconds(2),
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
 
+        if (enableConsole)
+        {
+            loggerConfig.WriteTo.Console(outputTemplate: "{Timestamp:HH:mm:ss.fff} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
+        }
+
         // Runs after the defaults, so callers can add sinks or enrichers on top.
         configure?.Invoke(loggerConfig);
 
