@@ -1,3 +1,6 @@
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using ScreenViewer.Agent.Configuration;
@@ -142,6 +145,35 @@ public sealed class StartupTests : IDisposable
         var config = service.GetConfiguration();
         Assert.Equal("https://enterprise.test", config.ServerUrl);
         Assert.Null(config.GroupPath);
+    }
+
+    [Theory]
+    [InlineData("https", "self", false, SslPolicyErrors.RemoteCertificateChainErrors, true)]  // matching pin trusts a self-signed broker
+    [InlineData("https", "other", false, SslPolicyErrors.None, false)]                       // pin mismatch without auto-replace
+    [InlineData("https", "other", true, SslPolicyErrors.RemoteCertificateChainErrors, false)] // replacing a pin needs a trusted chain
+    [InlineData("https", "", false, SslPolicyErrors.None, true)]                             // no pin: platform trust decides
+    [InlineData("https", "", false, SslPolicyErrors.RemoteCertificateNameMismatch, false)]
+    [InlineData("http", "other", false, SslPolicyErrors.RemoteCertificateChainErrors, true)]  // no TLS, nothing to check
+    public async Task BrokerCertificateFollowsThePinRules(string scheme, string pin, bool autoReplace, SslPolicyErrors errors, bool expected)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=broker.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName("broker.test");
+        request.CertificateExtensions.Add(san.Build());
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var service = NewConfigService(new EnterpriseConfiguration
+        {
+            CertificatePinning = false,
+            TrustedCertificateThumbprint = pin == "self" ? cert.Thumbprint.ToLowerInvariant() : pin == "other" ? new string('A', 40) : "",
+            AutoReplacePinnedOnMismatch = autoReplace,
+            AutoInstallBrokerCertificate = false
+        });
+        await service.LoadConfigurationAsync();
+
+        var accepted = AgentTlsValidation.Validate(new Uri($"{scheme}://broker.test/hubs/agent"), cert, errors, service, NullLogger.Instance);
+
+        Assert.Equal(expected, accepted);
     }
 
     [Fact]
