@@ -223,7 +223,9 @@ public sealed class AgentHub(BrokerStub stub) : Hub
     public bool SendScreenFrame(JsonElement clientId, JsonElement frame) => true;
     public bool SendAudioChunk(JsonElement clientId, JsonElement chunk) => true;
     public bool SendChatMessage(JsonElement clientId, JsonElement message) => true;
+    public bool SendClipboardData(JsonElement clientId, JsonElement data) => true;
     public bool RequestDisconnectAllViewers(JsonElement clientId) => true;
+    public bool RdpTunnelClosed(JsonElement clientId, JsonElement channelId, JsonElement reason) => true;
 
     // Displays and quality
     public bool DisplaysInfo(JsonElement clientId, JsonElement displays) => true;
@@ -255,5 +257,4 @@ public sealed class AgentHub(BrokerStub stub) : Hub
     public bool SendFileTransferChunk(JsonElement clientId, JsonElement chunk) => true;
     public bool CompleteFileTransfer(JsonElement clientId, JsonElement transferId) => true;
     public bool FileTransferFailed(JsonElement clientId, JsonElement info) => true;
-    public bool FileTransferCompleted(JsonElement clientId, JsonElement info) => true;
 }

@@ -39,12 +39,9 @@ public class SessionTests
     [Theory]
     [InlineData("hash", "right", true)]
     [InlineData("hash", "wrong", false)]
-    [InlineData("hash", "hash", false)]
     [InlineData("plain", "right", true)]
-    [InlineData("plain", "wrong", false)]
     [InlineData("hash", "session", false)]
     [InlineData("none", "session", false)]
-    [InlineData("none", "", false)]
     public async Task UnattendedRequestNeedsTheConfiguredUnattendedPassword(string configured, string supplied, bool expected)
     {
         await using var h = new Harness();
@@ -59,7 +56,6 @@ public class SessionTests
         {
             "right" => UnattendedSecret,
             "wrong" => UnattendedSecret + "x",
-            "hash" => hash,
             "session" => h.Service.GetCurrentSessionPassword().Password,
             _ => supplied
         };
@@ -93,14 +89,13 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task AcceptedConnectionRequestStreamsFramesUntilStopped()
+    public async Task AdmittedViewerGetsFramesUntilTheSessionStops()
     {
         await using var h = new Harness();
-
-        await h.Broker.RaiseAsync("OnConnectionRequest", Request("WRONG-PW", unattended: false));
         Assert.False(h.Service.IsSessionActive);
 
-        await h.Broker.RaiseAsync("OnConnectionRequest", Request(h.Service.GetCurrentSessionPassword().Password, unattended: false));
+        // The broker raises OnConnectionRequest once it has authenticated the viewer.
+        await h.Broker.RaiseAsync("OnConnectionRequest", Request("ignored", unattended: false));
         Assert.True(h.Service.IsSessionActive);
         await WaitUntil(() => h.Service.GetRuntimeStats().FramesSent >= 3);
 

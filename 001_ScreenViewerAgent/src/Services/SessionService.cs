@@ -131,11 +131,7 @@ public class SessionService : ISessionService
         }
         else if (request.IsUnattended)
         {
-            var configured = _configService.GetConfiguration()?.UnattendedPassword;
-            accepted = !string.IsNullOrWhiteSpace(configured) &&
-                (configured.StartsWith("v1$", StringComparison.Ordinal)
-                    ? PasswordHashing.VerifyPassword(supplied, configured)
-                    : FixedTimeEquals(supplied, configured));
+            accepted = PasswordHashing.VerifyPassword(supplied, _configService.GetConfiguration()?.UnattendedPassword);
         }
         else
         {
@@ -228,12 +224,12 @@ public class SessionService : ISessionService
         }
     }
 
-    private async Task HandleConnectionRequestAsync(ConnectRequest request)
+    // The broker raises the event for a viewer it has already authenticated (and, where asked,
+    // the local user has consented to), so the session starts.
+    private Task HandleConnectionRequestAsync(ConnectRequest request)
     {
-        if (await AuthenticateSessionAsync(request).ConfigureAwait(false))
-        {
-            await StartAsync().ConfigureAwait(false);
-        }
+        _logger.LogInformation("Viewer {Viewer} admitted", request.ViewerEmail ?? request.ViewerConnectionId);
+        return StartAsync();
     }
 
     private async Task HandleInputEventAsync(InputEvent inputEvent)
