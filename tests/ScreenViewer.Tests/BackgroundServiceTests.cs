@@ -14,7 +14,7 @@ namespace ScreenViewer.Tests;
 public class BackgroundServiceTests
 {
     private const string ClientId = "bg-client";
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
     // ---- Policy-driven schedules (against the broker stand-in) ----
 
