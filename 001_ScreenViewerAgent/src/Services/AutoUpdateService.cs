@@ -191,8 +191,9 @@ public sealed class AutoUpdateService : BackgroundService
         var packagePath = Path.Combine(directory, $"ScreenViewerAgent-{version}.msi");
 
         _logger.LogInformation("Downloading agent update {Version}", version);
-        using (var request = new HttpRequestMessage(HttpMethod.Get, download))
+        try
         {
+            using var request = new HttpRequestMessage(HttpMethod.Get, download);
             await AuthorizeForBrokerAsync(request, _configService.GetConfiguration().ServerUrl, ct);
             using var response = await _httpClientFactory.CreateClient("AutoUpdate").SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.StatusCode == HttpStatusCode.Unauthorized) _tokenProvider.Invalidate();
@@ -200,6 +201,12 @@ public sealed class AutoUpdateService : BackgroundService
             await using var source = await response.Content.ReadAsStreamAsync(ct);
             await using var target = new FileStream(packagePath, FileMode.Create, FileAccess.Write, FileShare.None);
             await CopyLimitedAsync(source, target, manifest.SizeBytes, ct);
+        }
+        catch
+        {
+            // A partial download is never left where a later run could mistake it for a package.
+            TryDelete(packagePath);
+            throw;
         }
 
         if (!VerifyPackage(packagePath, manifest, out var error))
