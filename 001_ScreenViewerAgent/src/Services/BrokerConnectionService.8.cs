@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows.Forms;
 using ScreenViewer.Agent;
+using ScreenViewer.Agent.Core.Models;
 using ScreenViewer.Agent.Core.Services;
 using ScreenViewer.Agent.Services;
 using ScreenViewer.Shared.Models;

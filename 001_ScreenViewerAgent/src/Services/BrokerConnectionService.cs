@@ -3,13 +3,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ScreenViewer.Agent;
+using Microsoft.AspNetCore.Http.Connections.Client;
 using ScreenViewer.Agent.Configuration;
+using ScreenViewer.Agent.Core.Models;
 using ScreenViewer.Agent.Core.Services;
-using ScreenViewer.Agent.Integration;
 using ScreenViewer.Agent.Services;
-using ScreenViewer.MachineMaintenance;
 using ScreenViewer.Shared.Models;
-using ScreenViewer.Shared.Services; // for IAgentConfigurationService
 using System;
 using System.Diagnostics;
 using System.Collections.Concurrent;
