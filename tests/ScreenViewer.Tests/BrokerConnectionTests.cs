@@ -175,6 +175,30 @@ public class BrokerConnectionTests
     }
 
     [Fact]
+    public async Task RepeatedConsentRequestJoinsTheOpenPromptAndIsReportedOnceButNotAfterClear()
+    {
+        var pending = new ScreenViewer.Agent.Core.Services.PendingConsentRequests();
+        var shown = 0;
+        var answer = new TaskCompletionSource<bool>();
+        Task<bool> Show() { shown++; return answer.Task; }
+
+        var first = pending.GetOrStart("req-1", Show);
+        var repeated = pending.GetOrStart("req-1", Show);
+        answer.SetResult(true);
+
+        Assert.Same(first, repeated);
+        Assert.Equal(1, shown);
+        Assert.True(await first);
+        Assert.True(pending.TryComplete("req-1", first));
+        Assert.False(pending.TryComplete("req-1", repeated));
+
+        var dropped = pending.GetOrStart("req-2", () => Task.FromResult(true));
+        pending.Clear();
+        Assert.False(pending.TryComplete("req-2", dropped));
+        Assert.NotSame(dropped, pending.GetOrStart("req-2", () => Task.FromResult(false)));
+    }
+
+    [Fact]
     public async Task BrokerThatIsDownMakesConnectFailWithItsMessage()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -127,6 +127,9 @@ public partial class BrokerConnectionService
             _serviceProvider.GetService<IFileTransferService>()?.HandleIncomingChunkAsync(chunk) ?? Task.CompletedTask);
         connection.On<string>("OnFileTransferComplete", transferId =>
             _serviceProvider.GetService<IFileTransferService>()?.CompleteIncomingAsync(transferId) ?? Task.CompletedTask);
+        // The file download sender listens to the same cancel for downloads.
+        connection.On<string, string>("OnCancelFileTransfer", (_, transferId) =>
+            _serviceProvider.GetService<IFileTransferService>()?.CancelIncomingAsync(transferId) ?? Task.CompletedTask);
         _inputHandlersRegistered = true;
 
         // File browsing, downloads and the upload lifetime belong to this connection.
