@@ -210,6 +210,29 @@ public class CaptureInputTests
         Assert.Null(InputInjectionService.SpecialKeySteps("f13"));
     }
 
+    [Theory]
+    [InlineData("Ctrl+Alt+Del", "Secure attention sequence request failed")]  // off Windows no service answers
+    [InlineData("control-alt-delete", "Secure attention sequence request failed")]
+    [InlineData("ctrl+alt+bogus", "Unknown special key ctrl+alt+bogus")]
+    public async Task InjectSpecialKey_SendsCtrlAltDelThroughSecureAttention(string name, string expectedLog)
+    {
+        var logger = new ListLogger<InputInjectionService>();
+        var service = new InputInjectionService(logger, null!);
+
+        await service.InjectSpecialKeyAsync(name);
+
+        Assert.Contains(expectedLog, logger.Messages);
+    }
+
+    private sealed class ListLogger<T> : Microsoft.Extensions.Logging.ILogger<T>
+    {
+        public List<string> Messages { get; } = [];
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel) => true;
+        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, Microsoft.Extensions.Logging.EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Messages.Add(formatter(state, exception));
+    }
+
     // ---- Clipboard monitor (sequence number and clipboard reader injected) ----
 
     public enum ClipboardSkip { AckedEcho, OversizeText, OversizeImage, Empty }
