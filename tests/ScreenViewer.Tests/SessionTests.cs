@@ -144,6 +144,9 @@ public class SessionTests
         await using var h = new Harness();
         var mouse = new MouseInputEvent { Type = "mouse", Action = "move", X = 10, Y = 20 };
         var key = new KeyboardInputEvent { Type = "keyboard", Action = "down", Key = "a" };
+        var special = System.Text.Json.JsonSerializer.Deserialize<InputEvent>(
+            "{\"type\":\"special\",\"data\":{\"key\":\"ctrl+alt+del\"}}",
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
         var clip = new ClipboardData { Text = "hello" };
         var transfer = new FileTransferRequest { TransferId = "t1", FileName = "a.txt" };
 
@@ -151,6 +154,7 @@ public class SessionTests
         {
             await h.Broker.RaiseAsync<InputEvent>("OnInputEvent", mouse);
             await h.Broker.RaiseAsync<InputEvent>("OnInputEvent", key);
+            await h.Broker.RaiseAsync("OnInputEvent", special);
             await h.Broker.RaiseAsync("OnClipboardSync", clip);
             await h.Broker.RaiseAsync("OnFileTransferRequest", transfer);
         }
@@ -165,6 +169,7 @@ public class SessionTests
 
         Assert.Same(mouse, h.Input.Single("InjectMouseEventAsync")[0]);
         Assert.Same(key, h.Input.Single("InjectKeyboardEventAsync")[0]);
+        Assert.Equal("ctrl+alt+del", h.Input.Single("InjectSpecialKeyAsync")[0]);
         Assert.Same(clip, h.Clipboard.Single("SetClipboardDataAsync")[0]);
         Assert.Same(clip, h.Clipboard.Single("AckApplied")[0]);
         Assert.Same(transfer, h.Files.Single("BeginIncomingAsync")[0]);

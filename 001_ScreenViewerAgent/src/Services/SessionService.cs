@@ -249,6 +249,11 @@ public class SessionService : ISessionService
                 case KeyboardInputEvent keyboard:
                     await _inputInjection.InjectKeyboardEventAsync(keyboard).ConfigureAwait(false);
                     break;
+                // A special key (e.g. "ctrl+alt+del") arrives as {"type":"special","data":{"key":…}}.
+                case { Type: var type } when string.Equals(type, "special", StringComparison.OrdinalIgnoreCase) &&
+                                             inputEvent.Data.TryGetValue("key", out var key):
+                    await _inputInjection.InjectSpecialKeyAsync(key?.ToString() ?? string.Empty).ConfigureAwait(false);
+                    break;
                 default:
                     _logger.LogDebug("Ignoring input event of type {Type}", inputEvent.Type);
                     break;
