@@ -137,7 +137,7 @@ public partial class BrokerConnectionService
         _fileDownloads = FileDownloadSender.Register(connection, _logger);
         _fileUploads = new FileUploadConnectionLifetime(connection, _serviceProvider.GetService<IFileTransferService>());
 
-        var overlay = _serviceProvider.GetService<IViewerOverlayService>();
+        var overlay = _overlay = _serviceProvider.GetService<IViewerOverlayService>();
         if (overlay != null)
         {
             // Removed first so a rebuilt connection does not subscribe twice.
@@ -379,10 +379,12 @@ public partial class BrokerConnectionService
     public Task SendDisplaysInfoAsync(string clientId, List<DisplayInfo> displays) =>
         InvokeAsync("DisplaysInfo", clientId, displays);
 
+    private IViewerOverlayService? _overlay;
+
     public void Dispose()
     {
-        var overlay = _serviceProvider.GetService<IViewerOverlayService>();
-        if (overlay != null) overlay.DisconnectRequested -= OnOverlayDisconnectRequested;
+        // The subscribed overlay is kept: the service provider may already be disposing.
+        if (_overlay != null) _overlay.DisconnectRequested -= OnOverlayDisconnectRequested;
         // Bounded, so a hanging broker cannot hold up the host's shutdown.
         Task.Run(SafeDisposeConnectionAsync).Wait(TimeSpan.FromSeconds(5));
     }
