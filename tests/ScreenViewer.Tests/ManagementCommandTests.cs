@@ -1,12 +1,9 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ScreenViewer.Agent.Infrastructure;
@@ -35,12 +32,12 @@ public sealed class ManagementCommandTests : IDisposable
         }
     }
 
-    private sealed class Config : IAgentConfigurationService
+    private sealed class Config(AgentConfiguration? cfg = null) : IAgentConfigurationService
     {
-        private readonly AgentConfiguration _cfg = new() { ServerUrl = "", ClientId = "c1" };
+        private AgentConfiguration _cfg = cfg ?? new() { ServerUrl = "", ClientId = "c1" };
         public Task LoadConfigurationAsync() => Task.CompletedTask;
         public AgentConfiguration GetConfiguration() => _cfg;
-        public Task SaveConfigurationAsync(AgentConfiguration config) => Task.CompletedTask;
+        public Task SaveConfigurationAsync(AgentConfiguration config) { _cfg = config; return Task.CompletedTask; }
         public Task<string> GetMachineGuidAsync() => Task.FromResult("machine");
         public Task<string> GetTpmUniqueIdAsync() => Task.FromResult("tpm");
     }
@@ -61,26 +58,24 @@ public sealed class ManagementCommandTests : IDisposable
     public async Task Management_commands_from_the_hub_are_acknowledged_and_answered_once_per_command_id()
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
-        using var http = new HttpClient();
-        var issued = await (await http.PostAsJsonAsync(stub.BaseUrl + "/api/v1/agents/token",
-            new { provisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, deviceInfo = new { clientId = "mgmt-agent" } }))
-            .Content.ReadFromJsonAsync<JsonElement>();
-        var token = issued.GetProperty("accessToken").GetString();
-        await using var connection = new HubConnectionBuilder()
-            .WithUrl(stub.BaseUrl + "/hubs/agent", o => o.AccessTokenProvider = () => Task.FromResult(token))
-            .Build();
-        typeof(BrokerConnectionService).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(_service, connection);
-        Call(_service, "RegisterManagementHandlers", connection);
-        await connection.StartAsync();
-        await stub.WaitForAgentAsync("mgmt-agent", TimeSpan.FromSeconds(10));
+        const string clientId = "mgmt-agent";
+        var config = new Config(new AgentConfiguration
+        {
+            ServerUrl = stub.BaseUrl, TenantId = "tenant-1", ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, ClientId = clientId
+        });
+        using var tokens = new AgentTokenProvider(config, NullLogger<AgentTokenProvider>.Instance);
+        using var broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, config,
+            new ServiceCollection().BuildServiceProvider(), tokens, new AgentRuntimeContext(AgentSessionRole.Unknown));
+        await broker.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        await stub.WaitForAgentAsync(clientId, TimeSpan.FromSeconds(10));
 
-        var discovery = new PrinterDiscoveryRequest { ClientId = "mgmt-agent", CommandId = "disc-1" };
-        await stub.SendToAgentAsync("mgmt-agent", "PrinterDiscoveryRequest", discovery);
-        await stub.SendToAgentAsync("mgmt-agent", "PrinterDiscoveryRequest", discovery);
-        await stub.SendToAgentAsync("mgmt-agent", "SystemInfoRequest", new SystemInfoRequest { ClientId = "mgmt-agent", CommandId = "info-1" });
-        await stub.SendToAgentAsync("mgmt-agent", "ThirdPartyPatchRequest",
-            new ThirdPartyPatchRequest { ClientId = "mgmt-agent", CommandId = "patch-1", Provider = "none" });
-        await stub.SendToAgentAsync("mgmt-agent", "GetWindowsUpdates", new WindowsUpdateListRequest { ClientId = "mgmt-agent", CommandId = "wu-1" });
+        var discovery = new PrinterDiscoveryRequest { ClientId = clientId, CommandId = "disc-1" };
+        await stub.SendToAgentAsync(clientId, "PrinterDiscoveryRequest", discovery);
+        await stub.SendToAgentAsync(clientId, "PrinterDiscoveryRequest", discovery);
+        await stub.SendToAgentAsync(clientId, "SystemInfoRequest", new SystemInfoRequest { ClientId = clientId, CommandId = "info-1" });
+        await stub.SendToAgentAsync(clientId, "ThirdPartyPatchRequest",
+            new ThirdPartyPatchRequest { ClientId = clientId, CommandId = "patch-1", Provider = "none" });
+        await stub.SendToAgentAsync(clientId, "GetWindowsUpdates", new WindowsUpdateListRequest { ClientId = clientId, CommandId = "wu-1" });
 
         foreach (var result in new[] { "PrinterDiscoveryResult", "SystemInfoResult", "ThirdPartyPatchResult", "WindowsUpdateListResult" })
             await stub.WaitForHubCallAsync(result, TimeSpan.FromSeconds(30));
@@ -89,6 +84,7 @@ public sealed class ManagementCommandTests : IDisposable
         Assert.Equal(5, calls.Count(c => c.Method == "ManagementCommandReceived"));
         Assert.Single(calls, c => c.Method == "PrinterDiscoveryResult");
         Assert.Contains("Unsupported provider", calls.Single(c => c.Method == "ThirdPartyPatchResult").ArgsJson);
+        await broker.DisconnectAsync();
     }
 
     [Theory]
