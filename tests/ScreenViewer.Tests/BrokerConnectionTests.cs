@@ -96,6 +96,17 @@ public class BrokerConnectionTests
         Assert.False(h.Enterprise.AutoFps);
     }
 
+    [Fact]
+    public async Task ResourceViewingLeaseFromTheBrokerSwitchesResourceReportsToTheActiveCadence()
+    {
+        await using var h = await Harness.StartConnectedAsync();
+        Assert.True(h.Schedule.DelayAfter(DateTimeOffset.UtcNow) > ResourceReportingCadence.ActiveInterval);
+
+        await h.Stub.SendToAgentAsync(h.ClientId, "OnResourceViewingLease", DateTime.UtcNow.AddMinutes(1));
+
+        await WaitUntilAsync(() => h.Schedule.DelayAfter(DateTimeOffset.UtcNow) <= ResourceReportingCadence.ActiveInterval);
+    }
+
     [Theory]
     [InlineData("session-pw", true)]
     [InlineData("wrong-pw", false)]
@@ -304,6 +315,7 @@ public class BrokerConnectionTests
         public MemoryConfig Config { get; private set; } = null!;
         public BrokerConnectionService Broker { get; private set; } = null!;
         public EnterpriseConfiguration Enterprise { get; } = new();
+        public ResourceReportingSchedule Schedule { get; } = new();
         public FixedPasswordSession Session { get; } = new();
         public string ClientId => Config.Current.ClientId;
 
@@ -321,6 +333,7 @@ public class BrokerConnectionTests
             h._services = new ServiceCollection()
                 .AddSingleton<ISessionService>(h.Session)
                 .AddSingleton(h.Enterprise)
+                .AddSingleton(h.Schedule)
                 .BuildServiceProvider();
             h.Broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, h.Config, h._services,
                 h._tokens, new AgentRuntimeContext(AgentSessionRole.Unknown));

@@ -114,6 +114,9 @@ public partial class BrokerConnectionService
         connection.On<string, int>(nameof(OnVideoCodecChanged), OnVideoCodecChanged);
         connection.On<ChatMessage>(nameof(OnChatFromViewer), OnChatFromViewer);
         connection.On<string, bool>(nameof(OnCursorVisibilityChanged), OnCursorVisibilityChanged);
+        // A viewer opening or refreshing the device's resource view holds the fast resource cadence.
+        connection.On<DateTime>("OnResourceViewingLease", expiresAtUtc =>
+            _serviceProvider.GetService<ResourceReportingSchedule>()?.WatchUntil(expiresAtUtc));
 
         // Viewer requests, raised as the interface events.
         // Run apart from the receive loop: the consent prompt may wait for the user, and the hub's
