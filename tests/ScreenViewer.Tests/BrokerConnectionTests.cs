@@ -107,6 +107,41 @@ public class BrokerConnectionTests
         await WaitUntilAsync(() => h.Schedule.DelayAfter(DateTimeOffset.UtcNow) <= ResourceReportingCadence.ActiveInterval);
     }
 
+    [Fact]
+    public async Task ConnectionReachedThroughTheSchemeFallbackStillReportsItsLoss()
+    {
+        // The stand-in's http URL is tried as https first, so the live connection is the fallback's.
+        await using var h = await Harness.StartConnectedAsync();
+        var lost = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler<AgentStatusEventArgs> onStatus = (_, e) =>
+        {
+            if (!e.IsConnected && e.ClientId == h.ClientId && e.Status == "Disconnected - Reconnecting...") lost.TrySetResult();
+        };
+        AgentWorker.StatusChanged += onStatus;
+        try
+        {
+            await h.Stub.DisposeAsync();
+            await lost.Task.WaitAsync(Wait);
+        }
+        finally
+        {
+            AgentWorker.StatusChanged -= onStatus;
+        }
+    }
+
+    [Fact]
+    public async Task ViewerSetWithoutViewersFromTheBrokerStopsTheSession()
+    {
+        await using var h = await Harness.StartConnectedAsync();
+
+        await h.Stub.SendToAgentAsync(h.ClientId, "OnViewerSessionUpdate", new ViewerSessionUpdate { ViewerCount = 2 });
+        await h.Stub.SendToAgentAsync(h.ClientId, "OnViewerSessionUpdate", new ViewerSessionUpdate { ViewerCount = 0 });
+
+        await WaitUntilAsync(() => h.Session.Stops == 1);
+        await Task.Delay(300);
+        Assert.Equal(1, h.Session.Stops);
+    }
+
     [Theory]
     [InlineData("session-pw", true)]
     [InlineData("wrong-pw", false)]
@@ -298,7 +333,9 @@ public class BrokerConnectionTests
         public bool IsSessionActive => false;
         public event EventHandler<SessionPassword> SessionPasswordChanged { add { } remove { } }
         public Task StartAsync() => Task.CompletedTask;
-        public Task StopAsync() => Task.CompletedTask;
+        private int _stops;
+        public int Stops => Volatile.Read(ref _stops);
+        public Task StopAsync() { Interlocked.Increment(ref _stops); return Task.CompletedTask; }
         public Task<bool> AuthenticateSessionAsync(ConnectRequest request) => Task.FromResult(request.Password == _password.Password);
         public SessionPassword GetCurrentSessionPassword() => _password;
         public void RegenerateSessionPassword() { }

@@ -213,6 +213,17 @@ public sealed class StartupTests : IDisposable
     }
 
     [Fact]
+    public void BootstrapLogLeavesOutTheUnattendedHashPassword()
+    {
+        var logDir = Path.Combine(_dir, "bootstrap-hash");
+        Assert.True(BootstrapLogger.Initialize(new[] { "--Make-Unattended-Hash", "Plain-Pw-42" }, logDir));
+
+        var text = File.ReadAllText(Path.Combine(logDir, "agent-bootstrap.log"));
+        Assert.Contains("--Make-Unattended-Hash", text);
+        Assert.DoesNotContain("Plain-Pw-42", text);
+    }
+
+    [Fact]
     public void SessionMutexNamesSeparateSessionsAndRoles()
     {
         var names = new[]

@@ -41,7 +41,9 @@ public static class BootstrapLogger
         {
             var path = Path.Combine(directory, FileName);
             using var process = Process.GetCurrentProcess();
-            LogFileLimiter.AppendLine(path, FormatLine("START", $"session={process.SessionId} args={string.Join(' ', args)}"), MaxBytes, TrimTo);
+            // The password given to --make-unattended-hash is not written to the shared log.
+            var logged = args.Select((a, i) => i > 0 && string.Equals(args[i - 1], "--make-unattended-hash", StringComparison.OrdinalIgnoreCase) ? "***" : a);
+            LogFileLimiter.AppendLine(path, FormatLine("START", $"session={process.SessionId} args={string.Join(' ', logged)}"), MaxBytes, TrimTo);
             _logPath = path;
             return true;
         }

@@ -117,11 +117,11 @@ public class AgentWorker : BackgroundService
 
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
-        await base.StopAsync(cancellationToken);
+        await base.StopAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await _sessionService.StopAsync();
-            await _broker.DisconnectAsync();
+            await _sessionService.StopAsync().ConfigureAwait(false);
+            await _broker.DisconnectAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {

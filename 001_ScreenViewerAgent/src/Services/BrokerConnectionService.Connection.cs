@@ -148,6 +148,18 @@ public partial class BrokerConnectionService
             overlay.DisconnectRequested += OnOverlayDisconnectRequested;
         }
 
+        // The broker's viewer set: the overlay shows it, and once the last viewer has left the session
+        // and the clipboard monitoring stop.
+        connection.On<ViewerSessionUpdate>("OnViewerSessionUpdate", async update =>
+        {
+            overlay?.UpdateViewers(update);
+            if (update.ViewerCount > 0) return;
+            var sessionService = _serviceProvider.GetService<ISessionService>();
+            if (sessionService != null) await sessionService.StopAsync();
+            _serviceProvider.GetService<IClipboardService>()?.StopMonitoring();
+            lock (_clipLock) _clipboardMonitorRunning = false;
+        });
+
         RegisterManagementHandlers(connection);
     }
 
@@ -167,10 +179,15 @@ public partial class BrokerConnectionService
                 : request.ClientId;
             var sessionService = _serviceProvider.GetService<ISessionService>();
             var authenticated = sessionService != null && await sessionService.AuthenticateSessionAsync(request);
-            await AuthenticationResultReporter.AuthenticationAsync(connection, clientId, request.AuthenticationRequestId, authenticated);
+            var acknowledged = await AuthenticationResultReporter.AuthenticationAsync(connection, clientId, request.AuthenticationRequestId, authenticated);
             if (!authenticated)
             {
                 _logger.LogWarning("Connection request from viewer {Viewer} refused: authentication failed", request.ViewerEmail ?? request.ViewerConnectionId);
+                return;
+            }
+            if (!acknowledged)
+            {
+                _logger.LogWarning("Broker declined connection request {RequestId} (expired or withdrawn)", request.AuthenticationRequestId);
                 return;
             }
 
@@ -190,10 +207,15 @@ public partial class BrokerConnectionService
                 // A prompt answered after the connection was lost or replaced, or already reported
                 // for a repeated request, is not reported again.
                 if (!_pendingConsentRequests.TryComplete(requestId, pending) || _connection != connection) return;
-                await AuthenticationResultReporter.ConsentAsync(connection, clientId, request.AuthenticationRequestId, approved);
+                var consentAcknowledged = await AuthenticationResultReporter.ConsentAsync(connection, clientId, request.AuthenticationRequestId, approved);
                 if (!approved)
                 {
                     _logger.LogInformation("Local user denied the connection request from {Viewer}", request.ViewerEmail ?? request.ViewerConnectionId);
+                    return;
+                }
+                if (!consentAcknowledged)
+                {
+                    _logger.LogWarning("Broker declined the consented connection request {RequestId} (expired or withdrawn)", request.AuthenticationRequestId);
                     return;
                 }
             }
@@ -306,7 +328,7 @@ public partial class BrokerConnectionService
 
             if (connection?.State == HubConnectionState.Connected)
             {
-                try { await connection.InvokeAsync("RdpTunnelClosed", clientId, channelId, reason); }
+                try { await connection.InvokeAsync("RdpTunnelClosed", clientId, channelId, reason).ConfigureAwait(false); }
                 catch (Exception ex) { _logger.LogDebug(ex, "Could not report closed RDP tunnel {ChannelId}", channelId); }
             }
 

@@ -266,13 +266,14 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 _logger.LogInformation("Connecting to hub URL: {HubUrl}", hubUrl);
 
                 // Create new connection
+                await SafeDisposeConnectionAsync(); // a connection left from an earlier call goes first, with its file hosts
                 _connection = BuildConnection(hubUrl);
 
                 // Set up event handlers for SignalR
                 RegisterEventHandlers();
 
                 // Handle connection closed event to trigger reconnection
-                _connection.Reconnecting += (ex) =>
+                Func<Exception?, Task> onReconnecting = (ex) =>
                 {
                     _pendingConsentRequests.Clear();
                     try
@@ -294,8 +295,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                     }
                     return Task.CompletedTask;
                 };
+                _connection.Reconnecting += onReconnecting;
 
-                _connection.Reconnected += async (connectionId) =>
+                Func<string?, Task> onReconnected = async (connectionId) =>
                 {
                     try
                     {
@@ -334,8 +336,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                         _logger.LogError(ex, "Failed to re-register agent after reconnection");
                     }
                 };
+                _connection.Reconnected += onReconnected;
 
-                _connection.Closed += async (ex) =>
+                Func<Exception?, Task> onClosed = async (ex) =>
                 {
                     _pendingConsentRequests.Clear();
                     try
@@ -364,6 +367,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                         _logger.LogError(exStop, "Error stopping session after broker connection closed");
                     }
                 };
+                _connection.Closed += onClosed;
 
                 // Prefer HTTPS: an http:// hub URL is upgraded before the first attempt
                 var primaryUrl = hubUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
@@ -375,6 +379,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                     _tokenProvider.Invalidate();
                     _connection = BuildConnection(primaryUrl);
                     RegisterEventHandlers();
+                    _connection.Reconnecting += onReconnecting; _connection.Reconnected += onReconnected; _connection.Closed += onClosed;
                 }
 
                 bool connected = await TryStartAsync(primaryUrl);
@@ -394,6 +399,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 _tokenProvider.Invalidate();
                 _connection = BuildConnection(secondaryUrl);
                 RegisterEventHandlers();
+                _connection.Reconnecting += onReconnecting; _connection.Reconnected += onReconnected; _connection.Closed += onClosed;
                 if (await TryStartAsync(secondaryUrl))
                 {
                     _logger.LogInformation("Connected via secondary scheme fallback {SecondaryUrl}", secondaryUrl);
@@ -422,7 +428,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
     {
         if (_connection != null)
         {
-            await SafeDisposeConnectionAsync();
+            await SafeDisposeConnectionAsync().ConfigureAwait(false);
             _logger.LogInformation("Disconnected from broker (InstanceId={InstanceId})", _currentConnectionInstanceId);
         }
     }
@@ -438,7 +444,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             _fileUploads = null;
             if (_fileDownloads is not null)
             {
-                await _fileDownloads.DisposeAsync();
+                await _fileDownloads.DisposeAsync().ConfigureAwait(false);
                 _fileDownloads = null;
             }
 
@@ -446,10 +452,10 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             {
                 var id = _currentConnectionInstanceId;
                 _logger.LogInformation("[ConnDispose] Disposing HubConnection InstanceId={InstanceId}", id);
-                await CloseAllRdpTunnelChannelsAsync("Agent connection disposing", notifyBrokerOnly: true);
+                await CloseAllRdpTunnelChannelsAsync("Agent connection disposing", notifyBrokerOnly: true).ConfigureAwait(false);
                 // StopAsync may throw if already closed; guard
-                try { await _connection.StopAsync(); } catch (Exception ex) { _logger.LogDebug(ex, "StopAsync during dispose"); }
-                try { await _connection.DisposeAsync(); } catch (Exception ex) { _logger.LogDebug(ex, "DisposeAsync error"); }
+                try { await _connection.StopAsync().ConfigureAwait(false); } catch (Exception ex) { _logger.LogDebug(ex, "StopAsync during dispose"); }
+                try { await _connection.DisposeAsync().ConfigureAwait(false); } catch (Exception ex) { _logger.LogDebug(ex, "DisposeAsync error"); }
                 _connection = null;
                 _inputHandlersRegistered = false;
                 _currentConnectionInstanceId = Guid.Empty;
