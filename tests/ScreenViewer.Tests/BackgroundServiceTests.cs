@@ -243,7 +243,8 @@ public class BackgroundServiceTests
                 SizeBytes = kind == "size" ? content.Length + 1 : content.Length
             };
 
-            Assert.Equal(valid, AutoUpdateService.VerifyPackage(path, manifest, out _));
+            using var stream = File.OpenRead(path);
+            Assert.Equal(valid, AutoUpdateService.VerifyPackage(stream, manifest, out _));
         }
         finally
         {

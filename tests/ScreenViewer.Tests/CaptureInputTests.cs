@@ -50,32 +50,6 @@ public class CaptureInputTests
         Assert.Equal(expected, DxgiScreenCaptureService.ClampQuality(quality));
     }
 
-    [Fact]
-    public void ChangedAreaRatio_CountsWholeTilesWithAnyChangedPixel()
-    {
-        var previous = new int[64 * 64];
-        var current = (int[])previous.Clone();
-        Assert.Equal(0, DxgiScreenCaptureService.ChangedAreaRatio(previous, current, 64, 64, 32));
-
-        current[40 * 64 + 10] = 0x00FF00;  // one pixel in the lower-left tile
-        Assert.Equal(0.25, DxgiScreenCaptureService.ChangedAreaRatio(previous, current, 64, 64, 32), 6);
-
-        current[0] = 1;
-        current[63 * 64 + 63] = 1;
-        Assert.Equal(0.75, DxgiScreenCaptureService.ChangedAreaRatio(previous, current, 64, 64, 32), 6);
-    }
-
-    [Fact]
-    public void ChangedAreaRatio_EdgeTilesCountOnlyTheirOwnArea()
-    {
-        // 40x32 frame with 32-pixel tiles: the right-hand tile is 8x32.
-        var previous = new int[40 * 32];
-        var current = (int[])previous.Clone();
-        current[20 * 40 + 35] = 7;
-
-        Assert.Equal(8.0 * 32 / (40 * 32), DxgiScreenCaptureService.ChangedAreaRatio(previous, current, 40, 32, 32), 6);
-    }
-
     [Theory]
     [InlineData(0, 2, 1920, 1080, true)]
     [InlineData(1, 2, 1280, 720, true)]
@@ -139,6 +113,18 @@ public class CaptureInputTests
         Assert.Equal(InputInjectionService.KEYEVENTF_EXTENDEDKEY, down[0].flags);
         Assert.Equal(InputInjectionService.KEYEVENTF_EXTENDEDKEY | InputInjectionService.KEYEVENTF_KEYUP, Assert.Single(up).flags);
         Assert.Equal(0u, Assert.Single(plain).flags);
+    }
+
+    [Theory]
+    [InlineData(17, "ControlRight", true)]   // KeyCode is the generic VK; only the code tells the right-hand key
+    [InlineData(18, "AltRight", true)]
+    [InlineData(17, "ControlLeft", false)]
+    [InlineData(111, "NumpadDivide", true)]
+    public void TranslateKey_MarksRightHandModifiersExtended_WhenKeyCodeIsGeneric(int keyCode, string code, bool extended)
+    {
+        var step = Assert.Single(InputInjectionService.TranslateKey(new KeyboardInputEvent { Action = "down", KeyCode = keyCode, Code = code }));
+
+        Assert.Equal(extended ? InputInjectionService.KEYEVENTF_EXTENDEDKEY : 0u, step.flags);
     }
 
     [Fact]

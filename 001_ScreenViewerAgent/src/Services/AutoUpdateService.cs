@@ -185,10 +185,17 @@ public sealed class AutoUpdateService : BackgroundService
 
     private async Task DownloadAndInstallAsync(UpdateManifest manifest, Uri download, CancellationToken ct)
     {
-        var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ScreenViewer", "Updates");
-        Directory.CreateDirectory(directory);
+        // Standard users may create folders in ProgramData, so the package is written, verified and
+        // handed to msiexec only inside a root that SYSTEM and Administrators own, with links refused.
+        var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ScreenViewer-Updates");
+        var storage = new WindowsUpdateScheduleStorage(directory);
         var version = VersionComparison.NormalizeForDisplay(manifest.Version);
         var packagePath = Path.Combine(directory, $"ScreenViewerAgent-{version}.msi");
+        if (storage.OpenRead(packagePath) is { } stale)
+        {
+            stale.Dispose();
+            File.Delete(packagePath);
+        }
 
         _logger.LogInformation("Downloading agent update {Version}", version);
         try
@@ -199,7 +206,7 @@ public sealed class AutoUpdateService : BackgroundService
             if (response.StatusCode == HttpStatusCode.Unauthorized) _tokenProvider.Invalidate();
             response.EnsureSuccessStatusCode();
             await using var source = await response.Content.ReadAsStreamAsync(ct);
-            await using var target = new FileStream(packagePath, FileMode.Create, FileAccess.Write, FileShare.None);
+            await using var target = storage.OpenWrite(packagePath, FileMode.CreateNew);
             await CopyLimitedAsync(source, target, manifest.SizeBytes, ct);
         }
         catch
@@ -209,8 +216,11 @@ public sealed class AutoUpdateService : BackgroundService
             throw;
         }
 
-        if (!VerifyPackage(packagePath, manifest, out var error))
+        // The verified handle stays open (no writers share it) until msiexec has been started.
+        using var package = storage.OpenRead(packagePath) ?? throw new FileNotFoundException("The downloaded update is gone.", packagePath);
+        if (!VerifyPackage(package, manifest, out var error))
         {
+            package.Dispose();
             TryDelete(packagePath);
             _logger.LogWarning("Agent update {Version} refused after download: {Error}", version, error);
             return;
@@ -233,9 +243,8 @@ public sealed class AutoUpdateService : BackgroundService
     /// <summary>
     /// The downloaded package must match the signed size and SHA-256 hash and be an MSI package.
     /// </summary>
-    internal static bool VerifyPackage(string packagePath, UpdateManifest manifest, out string? error)
+    internal static bool VerifyPackage(Stream stream, UpdateManifest manifest, out string? error)
     {
-        using var stream = File.OpenRead(packagePath);
         if (manifest.SizeBytes > 0 && stream.Length != manifest.SizeBytes)
         {
             error = $"size {stream.Length} differs from the manifest's {manifest.SizeBytes}";

@@ -11,14 +11,11 @@ namespace ScreenViewer.Agent.Services;
 
 /// <summary>
 /// Copies the selected display with GDI, scales it to the capture resolution and encodes every frame
-/// as a full JPEG. A frame is flagged as a key frame after a request or a change of display or size,
-/// and when most of the screen changed since the previous frame (a promoted delta frame).
+/// as a full JPEG. A frame is flagged as a key frame after a request or a change of display or size.
 /// </summary>
 public class DxgiScreenCaptureService : IScreenCaptureService
 {
     internal const int DefaultQuality = 70;
-    internal const int ChangeTileSize = 32;
-    internal const double PromoteDeltaRatio = 0.6;
 
     private const int ENUM_CURRENT_SETTINGS = -1;
     private const int DM_BITSPERPEL = 0x40000;
@@ -38,8 +35,6 @@ public class DxgiScreenCaptureService : IScreenCaptureService
     private int _targetHeight;
     private bool _drawCursor = true;
     private bool _keyFramePending = true;
-    private int[]? _previousPixels;
-    private int[]? _sparePixels;
     private int _previousWidth;
     private int _previousHeight;
     private ImageCodecInfo? _jpegCodec;
@@ -48,10 +43,6 @@ public class DxgiScreenCaptureService : IScreenCaptureService
     private long _deltaFrames;
     private long _keyframeBytes;
     private long _deltaBytes;
-    private long _promotedDeltaFrames;
-    private long _ratioSamples;
-    private double _deltaRatioSum;
-    private double _lastDeltaRatio;
     private long _encodedFrames;
     private double _encodeMillisecondsSum;
 
@@ -215,16 +206,14 @@ public class DxgiScreenCaptureService : IScreenCaptureService
     {
         lock (_lock)
         {
-            // Every frame carries the full image, so no bytes are saved against a key frame.
+            // Every frame carries the full image, so no change ratio is measured and no bytes are
+            // saved against a key frame.
             return new CaptureMetricsSnapshot(
                 _keyFrames,
                 _deltaFrames,
                 _keyframeBytes,
                 _deltaBytes,
-                _ratioSamples == 0 ? 0 : _deltaRatioSum / _ratioSamples,
-                _lastDeltaRatio,
-                _promotedDeltaFrames,
-                0)
+                0, 0, 0, 0)
             {
                 AverageEncodeMilliseconds = _encodedFrames == 0 ? 0 : _encodeMillisecondsSum / _encodedFrames
             };
@@ -280,8 +269,9 @@ public class DxgiScreenCaptureService : IScreenCaptureService
             if (drawCursor) DrawCursor(graphics, display.X, display.Y);
         }
 
-        var ratio = MeasureChange(screen, ref keyFrame);
-        var promoted = !keyFrame && ratio >= PromoteDeltaRatio;
+        // A frame of another size than the previous one becomes a key frame.
+        if (_previousWidth != screen.Width || _previousHeight != screen.Height) keyFrame = true;
+        (_previousWidth, _previousHeight) = (screen.Width, screen.Height);
 
         var encodeTimer = Stopwatch.StartNew();
         var (width, height) = ComputeCaptureSize(display.Width, display.Height, targetWidth, targetHeight);
@@ -304,22 +294,15 @@ public class DxgiScreenCaptureService : IScreenCaptureService
 
         lock (_lock)
         {
-            if (keyFrame || promoted)
+            if (keyFrame)
             {
                 _keyFrames++;
                 _keyframeBytes += data.Length;
-                if (promoted) _promotedDeltaFrames++;
             }
             else
             {
                 _deltaFrames++;
                 _deltaBytes += data.Length;
-            }
-            if (!keyFrame)
-            {
-                _ratioSamples++;
-                _deltaRatioSum += ratio;
-                _lastDeltaRatio = ratio;
             }
             _encodedFrames++;
             _encodeMillisecondsSum += encodeTimer.Elapsed.TotalMilliseconds;
@@ -331,42 +314,9 @@ public class DxgiScreenCaptureService : IScreenCaptureService
             Width = width,
             Height = height,
             DisplayIndex = display.Index,
-            IsKeyFrame = keyFrame || promoted,
+            IsKeyFrame = keyFrame,
             Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
         };
-    }
-
-    /// <summary>
-    /// Keeps the captured pixels for the next frame and returns the share of the screen that changed.
-    /// A frame of another size than the previous one becomes a key frame.
-    /// </summary>
-    private double MeasureChange(Bitmap screen, ref bool keyFrame)
-    {
-        int width = screen.Width, height = screen.Height;
-        var pixels = _sparePixels?.Length == width * height ? _sparePixels : new int[width * height];
-        var bits = screen.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
-        try
-        {
-            for (var y = 0; y < height; y++)
-                Marshal.Copy(bits.Scan0 + y * bits.Stride, pixels, y * width, width);
-        }
-        finally
-        {
-            screen.UnlockBits(bits);
-        }
-
-        var previous = _previousPixels;
-        if (previous == null || _previousWidth != width || _previousHeight != height)
-        {
-            keyFrame = true;
-            previous = null;
-        }
-        var ratio = previous == null ? 1.0 : ChangedAreaRatio(previous, pixels, width, height, ChangeTileSize);
-        _sparePixels = previous;
-        _previousPixels = pixels;
-        _previousWidth = width;
-        _previousHeight = height;
-        return ratio;
     }
 
     private byte[] EncodeJpeg(Bitmap bitmap, int quality)
@@ -438,31 +388,6 @@ public class DxgiScreenCaptureService : IScreenCaptureService
     }
 
     internal static int ClampQuality(int quality) => Math.Clamp(quality, 1, 100);
-
-    /// <summary>Share of the frame area lying in tiles where any pixel differs.</summary>
-    internal static double ChangedAreaRatio(ReadOnlySpan<int> previous, ReadOnlySpan<int> current, int width, int height, int tileSize)
-    {
-        if (width <= 0 || height <= 0) return 0;
-        long changedArea = 0;
-        for (var tileY = 0; tileY < height; tileY += tileSize)
-        {
-            var tileHeight = Math.Min(tileSize, height - tileY);
-            for (var tileX = 0; tileX < width; tileX += tileSize)
-            {
-                var tileWidth = Math.Min(tileSize, width - tileX);
-                for (var y = tileY; y < tileY + tileHeight; y++)
-                {
-                    var offset = y * width + tileX;
-                    if (!previous.Slice(offset, tileWidth).SequenceEqual(current.Slice(offset, tileWidth)))
-                    {
-                        changedArea += (long)tileWidth * tileHeight;
-                        break;
-                    }
-                }
-            }
-        }
-        return (double)changedArea / ((long)width * height);
-    }
 
     /// <summary>Null when the request can be tried; otherwise the reason it is refused.</summary>
     internal static string? ValidateResolutionRequest(int displayIndex, int displayCount, int width, int height)

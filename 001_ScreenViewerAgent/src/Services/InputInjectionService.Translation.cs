@@ -191,7 +191,9 @@ public partial class InputInjectionService
             ? (ushort)(0x70 + n - 1)
             : (ushort)0;
 
-    internal static bool IsExtendedKey(ushort vk, string? code) => ExtendedKeys.Contains(vk) || code == "NumpadEnter";
+    /// <summary>A KeyCode gives the generic Ctrl/Alt key; the physical code tells the right-hand one.</summary>
+    internal static bool IsExtendedKey(ushort vk, string? code) =>
+        ExtendedKeys.Contains(vk) || code is "NumpadEnter" or "ControlRight" or "AltRight" or "MetaRight";
 
     /// <summary>Lower case, no spaces, '-' as '+', and the usual spellings of the modifier names unified.</summary>
     internal static string NormalizeSpecialKey(string? specialKey)

@@ -141,7 +141,7 @@ public sealed class SecureAttentionBrokerService : BackgroundService
     {
         try
         {
-            EnsureServicesMayGenerateSas();
+            if (!EnsureServicesMayGenerateSas()) return false;
             SendSAS(false);
             _logger.LogInformation("Secure attention sequence sent for a session helper");
             return true;
@@ -154,16 +154,23 @@ public sealed class SecureAttentionBrokerService : BackgroundService
     }
 
     /// <summary>
-    /// SendSAS is ignored unless the SoftwareSASGeneration policy allows services (bit 1).
+    /// SendSAS is ignored unless the SoftwareSASGeneration policy allows services (bit 1). The
+    /// value is written only when absent; a policy an administrator set without the bit stands.
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private void EnsureServicesMayGenerateSas()
+    private bool EnsureServicesMayGenerateSas()
     {
         using var key = Registry.LocalMachine.CreateSubKey(SystemPolicyKey, writable: true);
-        var current = key.GetValue("SoftwareSASGeneration") is int value ? value : 0;
-        if ((current & 1) != 0) return;
-        key.SetValue("SoftwareSASGeneration", current | 1, RegistryValueKind.DWord);
-        _logger.LogInformation("Allowed services to generate the secure attention sequence (SoftwareSASGeneration={Value})", current | 1);
+        var current = key.GetValue("SoftwareSASGeneration");
+        if (current is int value && (value & 1) != 0) return true;
+        if (current is not null)
+        {
+            _logger.LogWarning("Secure attention request refused: the SoftwareSASGeneration policy ({Value}) does not allow services", current);
+            return false;
+        }
+        key.SetValue("SoftwareSASGeneration", 1, RegistryValueKind.DWord);
+        _logger.LogInformation("Allowed services to generate the secure attention sequence (SoftwareSASGeneration=1)");
+        return true;
     }
 
     [DllImport("sas.dll")]

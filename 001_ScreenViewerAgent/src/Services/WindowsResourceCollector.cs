@@ -29,6 +29,9 @@ public sealed class WindowsResourceCollector : IDeviceResourceCollector
             LastBootAtUtc = DateTime.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64)
         };
 
+        // Formatted GPU counters need two samples: the first query after the provider unloaded
+        // reads 0, so it only primes the one taken after the CPU window.
+        ReadGpuUsage();
         report.CpuUsagePercent = await ReadCpuUsageAsync(ct);
 
         var memory = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
