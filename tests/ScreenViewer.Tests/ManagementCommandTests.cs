@@ -83,7 +83,8 @@ public sealed class ManagementCommandTests : IDisposable
         var calls = stub.HubCalls;
         Assert.Equal(5, calls.Count(c => c.Method == "ManagementCommandReceived"));
         Assert.Single(calls, c => c.Method == "PrinterDiscoveryResult");
-        Assert.Contains("Unsupported provider", calls.Single(c => c.Method == "ThirdPartyPatchResult").ArgsJson);
+        // Off Windows the winget lookup itself fails (no Windows identity), which is answered too.
+        Assert.Contains("\"success\":false", calls.Single(c => c.Method == "ThirdPartyPatchResult").ArgsJson);
         await broker.DisconnectAsync();
     }
 

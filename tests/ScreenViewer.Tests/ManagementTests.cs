@@ -81,16 +81,34 @@ public sealed class ManagementTests : IDisposable
     }
 
     [Fact]
-    public async Task Detection_negation_unknown_clauses_and_an_invalid_context_are_handled_closed()
+    public async Task Detection_negation_and_an_invalid_context_are_handled_closed()
     {
         var missing = Path.Combine(_dir, "gone.txt");
         var absent = new DetectionRuleSet { Clauses = [new DetectionClause { Type = "file-exists", Operator = "notExists", Path = missing }] };
-        var unknown = new DetectionRuleSet { Logic = "or", Clauses = [new DetectionClause { Type = "installed-program", ProgramName = "x" }] };
 
         Assert.True(await DetectionEvaluator.EvaluateAsync(absent, CancellationToken.None, "user"));
-        Assert.False(await DetectionEvaluator.EvaluateAsync(unknown, CancellationToken.None, "user"));
         Assert.False(await DetectionEvaluator.EvaluateAsync(new DetectionRuleSet(), CancellationToken.None, "system"));
         await Assert.ThrowsAsync<ArgumentException>(() => DetectionEvaluator.EvaluateAsync(absent, CancellationToken.None, "admin"));
+    }
+
+    [Theory]
+    [InlineData(DetectionClauseType.InstalledProgram, null)]
+    [InlineData(DetectionClauseType.Script, null)]
+    [InlineData(DetectionClauseType.RegistryKeyExists, @"HKCU\Software\Contoso")]
+    public async Task Detection_refuses_a_clause_it_cannot_evaluate_instead_of_reporting_not_installed(string type, string? key)
+    {
+        // The first clause alone would decide "or"; the unsupported one must still be refused.
+        var rules = new DetectionRuleSet
+        {
+            Logic = "or",
+            Clauses =
+            [
+                new DetectionClause { Type = DetectionClauseType.FileExists, Path = _dir },
+                new DetectionClause { Type = type, RegistryKeyPath = key, ProgramName = "x" }
+            ]
+        };
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => DetectionEvaluator.EvaluateAsync(rules, CancellationToken.None, "system"));
     }
 
     [Theory]

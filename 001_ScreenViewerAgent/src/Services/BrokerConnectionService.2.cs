@@ -118,7 +118,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         };
     }
 
-    private static async Task<LimitedTextResult> ReadLimitedTextAsync(StreamReader reader, int maxBytes)
+    internal static async Task<LimitedTextResult> ReadLimitedTextAsync(StreamReader reader, int maxBytes)
     {
         var buffer = new char[4096];
         var builder = new StringBuilder();
@@ -128,7 +128,10 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
         while (true)
         {
-            var read = await reader.ReadAsync(buffer, 0, buffer.Length);
+            int read;
+            try { read = await reader.ReadAsync(buffer, 0, buffer.Length); }
+            // A pipe closed at NativeProcessRunner's drain deadline keeps what was read so far.
+            catch (Exception ex) when (ex is ObjectDisposedException or IOException) { break; }
             if (read <= 0)
                 break;
 
@@ -310,7 +313,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             : text + Environment.NewLine + line + Environment.NewLine;
     }
 
-    private static void TryKillProcessTree(Process process)
+    internal static void TryKillProcessTree(Process process)
     {
         try
         {

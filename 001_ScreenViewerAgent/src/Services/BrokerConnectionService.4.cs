@@ -32,7 +32,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         if (request.InstallAll || packageIds.Count == 0)
         {
             var arguments = "upgrade --all --accept-source-agreements --accept-package-agreements --silent --disable-interactivity";
-            var result = await RunCommandAsync("winget", arguments, timeoutSeconds);
+            var result = await RunCommandAsync(WingetPath, arguments, timeoutSeconds);
             AppendCommandOutput(output, "winget", result);
             exitCode = result.ExitCode;
             // 3010 is the Windows "success, restart required" code. It is kept out of the errors
@@ -61,7 +61,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 // The id is quoted here, and IsSafePackageId has already ruled out quote and space
                 // characters, so it cannot break out of the quotes.
                 var arguments = $"upgrade --id \"{id}\" --accept-source-agreements --accept-package-agreements --silent --disable-interactivity";
-                var result = await RunCommandAsync("winget", arguments, timeoutSeconds);
+                var result = await RunCommandAsync(WingetPath, arguments, timeoutSeconds);
                 AppendCommandOutput(output, id, result);
                 // Overwritten on each pass, so ExitCode reports only the last package run, even
                 // when an earlier one failed.

@@ -43,23 +43,24 @@ public partial class BrokerConnectionService
             AcceptManagementCommandAsync(request, "SystemInfoRequest", ManagementExecutionLane.ReadOnly,
                 () => HandleSystemInfoRequestAsync(request)));
         connection.On<AiShellUploadStartRequest>("AiShellUploadStartRequest", request =>
-            AcceptManagementCommandAsync(request, "AiShellUploadStartRequest", ManagementExecutionLane.Mutating,
+            AcceptManagementCommandAsync(request, "AiShellUploadStartRequest", null,
                 () => HandleAiShellUploadStartRequestAsync(request)));
         connection.On<AiShellUploadChunkRequest>("AiShellUploadChunkRequest", request =>
-            AcceptManagementCommandAsync(request, "AiShellUploadChunkRequest", ManagementExecutionLane.Mutating,
+            AcceptManagementCommandAsync(request, "AiShellUploadChunkRequest", null,
                 () => HandleAiShellUploadChunkRequestAsync(request)));
         connection.On<AiShellUploadFinishRequest>("AiShellUploadFinishRequest", request =>
-            AcceptManagementCommandAsync(request, "AiShellUploadFinishRequest", ManagementExecutionLane.Mutating,
+            AcceptManagementCommandAsync(request, "AiShellUploadFinishRequest", null,
                 () => HandleAiShellUploadFinishRequestAsync(request)));
         connection.On<WindowsUpdateListRequest>("GetWindowsUpdates", request =>
-            AcceptManagementCommandAsync(request, "GetWindowsUpdates", ManagementExecutionLane.ReadOnly,
+            AcceptManagementCommandAsync(request, "GetWindowsUpdates",
+                request?.SearchOnline == true ? ManagementExecutionLane.Mutating : ManagementExecutionLane.ReadOnly,
                 () => SendManagementResultAsync("WindowsUpdateListResult", request.ClientId,
                     () => GetWindowsUpdates(request),
                     ex => new WindowsUpdateListResponse { Success = false, ErrorMessage = ex.Message })));
         connection.On<WindowsUpdateInstallRequest>("InstallWindowsUpdates", request =>
             AcceptManagementCommandAsync(request, "InstallWindowsUpdates", ManagementExecutionLane.Installer,
                 () => SendManagementResultAsync("WindowsUpdateInstallResult", request.ClientId,
-                    () => InstallWindowsUpdates(request),
+                    () => _updateInstallCoordinator.InstallNow(() => InstallWindowsUpdates(request)),
                     ex => new WindowsUpdateInstallResponse { Success = false, ResultCode = "Failed", ErrorMessage = ex.Message })));
         connection.On<WindowsUpdateScheduleRequest>("ScheduleWindowsUpdates", request =>
             AcceptManagementCommandAsync(request, "ScheduleWindowsUpdates", ManagementExecutionLane.Mutating,
@@ -70,10 +71,12 @@ public partial class BrokerConnectionService
 
     /// <summary>
     /// The receipt goes out before the duplicate check, so a broker that resends a command whose
-    /// receipt was lost still gets one; the work itself runs only once per command id.
+    /// receipt was lost still gets one; the work itself runs only once per command id. Without a
+    /// lane the work runs inline: the hub runs a connection's handlers one at a time, so upload
+    /// steps keep the order the broker sent them in.
     /// </summary>
     private async Task AcceptManagementCommandAsync(ManagementRequest? request, string commandName,
-        ManagementExecutionLane lane, Func<Task> work)
+        ManagementExecutionLane? lane, Func<Task> work)
     {
         if (request is null)
         {
@@ -85,7 +88,10 @@ public partial class BrokerConnectionService
         if (!TryBeginManagementCommand(request.CommandId, commandName))
             return;
 
-        QueueManagementWork(lane, commandName, request.CommandId, work);
+        if (lane is { } queued)
+            QueueManagementWork(queued, commandName, request.CommandId, work);
+        else
+            await work();
     }
 
     private async Task SendManagementResultAsync<T>(string resultName, string clientId, Func<T> run, Func<Exception, T> failed)
@@ -131,8 +137,16 @@ public partial class BrokerConnectionService
 
         var rules = request.Detection is { HasClauses: true } ? request.Detection : null;
         var wantInstalled = intent != "uninstall";
-        if (rules is not null && intent != "repair" &&
-            await DetectionEvaluator.EvaluateAsync(rules, CancellationToken.None, detectionContext) == wantInstalled)
+        bool detected;
+        try
+        {
+            detected = rules is not null && await DetectionEvaluator.EvaluateAsync(rules, CancellationToken.None, detectionContext);
+        }
+        catch (NotSupportedException ex)
+        {
+            return DeployFailed(ex.Message);
+        }
+        if (rules is not null && intent != "repair" && detected == wantInstalled)
         {
             return new ApplicationDeployResponse
             {
@@ -152,7 +166,7 @@ public partial class BrokerConnectionService
             if (id.Length == 0 || !IsSafePackageId(id)) return DeployFailed("Invalid winget package id");
             var verb = intent == "uninstall" ? "uninstall" : "install";
             var force = intent == "repair" ? " --force" : string.Empty;
-            run = await RunCommandAsync("winget",
+            run = await RunCommandAsync(WingetPath,
                 $"{verb} --id \"{id}\" --exact --silent --accept-source-agreements --accept-package-agreements --disable-interactivity{force}",
                 timeoutSeconds);
         }
@@ -260,6 +274,8 @@ public partial class BrokerConnectionService
             : Path.Combine(cacheRoot, Guid.NewGuid().ToString("N"));
         var target = Path.Combine(folder, fileName);
 
+        // HttpClient.Timeout ends once the headers are read; this bounds the body download as well.
+        using var timeout = new CancellationTokenSource();
         try
         {
             if (useCache && File.Exists(target))
@@ -276,7 +292,11 @@ public partial class BrokerConnectionService
             }
 
             Directory.CreateDirectory(folder);
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)) };
+            using var http = new HttpClient(new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
+                    AgentTlsValidation.Validate(msg, cert, chain, errors, _configService, _logger)
+            }) { Timeout = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)) };
             using var message = new HttpRequestMessage(HttpMethod.Get, uri);
             if (IsBrokerOrigin(uri))
             {
@@ -285,7 +305,8 @@ public partial class BrokerConnectionService
                     message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
 
-            using var response = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead);
+            timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)));
+            using var response = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             if (!response.IsSuccessStatusCode)
                 return new PackageDownloadResult(false, null, $"Download failed with status {(int)response.StatusCode} {response.StatusCode}");
 
@@ -294,7 +315,7 @@ public partial class BrokerConnectionService
             {
                 await using (var file = new FileStream(partial, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    await response.Content.CopyToAsync(file);
+                    await response.Content.CopyToAsync(file, timeout.Token);
                 }
                 File.Move(partial, target, overwrite: true);
             }
@@ -305,12 +326,18 @@ public partial class BrokerConnectionService
 
             return new PackageDownloadResult(true, target, null);
         }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or OperationCanceledException)
         {
             _logger.LogWarning(ex, "Package download failed from {Url}", uri.GetLeftPart(UriPartial.Path));
-            return new PackageDownloadResult(false, null, ex.Message);
+            return new PackageDownloadResult(false, null, timeout.IsCancellationRequested ? "Download timed out" : ex.Message);
         }
     }
+
+    /// <summary>
+    /// winget is not on the service account's PATH; the bare name is the fallback when no App
+    /// Installer package is found.
+    /// </summary>
+    private static string WingetPath => SoftwareInventoryActionService.ResolveWinget() ?? "winget";
 
     private bool IsBrokerOrigin(Uri uri)
     {
@@ -333,11 +360,7 @@ public partial class BrokerConnectionService
         return file.Length == 0 ? null : file.Length > 128 ? file[^128..] : file;
     }
 
-    private static string ComputeSha256(string filePath)
-    {
-        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-    }
+    private static string ComputeSha256(string filePath) => ComputeSha256FileAsync(filePath).GetAwaiter().GetResult();
 
     /// <summary>
     /// Accepts the forms operators paste: surrounding or inner whitespace, a "sha256:" prefix and
@@ -412,7 +435,7 @@ public partial class BrokerConnectionService
         var requested = string.IsNullOrWhiteSpace(request.Provider) ? "auto" : request.Provider.Trim().ToLowerInvariant();
         if (requested is "chocolatey") requested = "choco";
 
-        var wingetAvailable = (await RunCommandAsync("winget", "--version", 30)).Success;
+        var wingetAvailable = (await RunCommandAsync(WingetPath, "--version", 30)).Success;
         var chocoAvailable = (await RunCommandAsync("choco", "--version", 30)).Success;
 
         var provider = requested switch
@@ -451,9 +474,9 @@ public partial class BrokerConnectionService
     private async Task<ThirdPartyPatchResponse> RunWingetScanAsync(int timeoutSeconds)
     {
         const string list = "upgrade --include-unknown --accept-source-agreements --disable-interactivity";
-        var result = await RunCommandAsync("winget", list + " --output json", timeoutSeconds);
+        var result = await RunCommandAsync(WingetPath, list + " --output json", timeoutSeconds);
         if (!result.Success && IsWingetOutputFlagUnsupported(result))
-            result = await RunCommandAsync("winget", list, timeoutSeconds);
+            result = await RunCommandAsync(WingetPath, list, timeoutSeconds);
 
         if (!result.Success)
         {
@@ -481,11 +504,9 @@ public partial class BrokerConnectionService
 
     #region System info and inventory
 
-    private async Task SendSystemInfoResultAsync(string clientId)
-    {
-        var info = GatherSystemInfo();
-        await _connection!.InvokeAsync("SystemInfoResult", clientId, info);
-    }
+    private Task SendSystemInfoResultAsync(string clientId) =>
+        SendManagementResultAsync("SystemInfoResult", clientId, GatherSystemInfo,
+            ex => new SystemInfoResponse { Success = false, ErrorMessage = ex.Message });
 
     /// <summary>
     /// Each WMI section is read on its own; a section that fails leaves its fields unset and is
@@ -798,7 +819,7 @@ public partial class BrokerConnectionService
                 return response;
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or InvalidDataException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
         {
             var failed = AiShellUploadFailed(request, ex.Message);
             failed.Path = state.Path;

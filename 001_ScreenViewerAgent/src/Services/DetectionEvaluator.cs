@@ -8,7 +8,8 @@ namespace ScreenViewer.Agent.Services;
 
 /// <summary>
 /// Decides whether an application is present from the file, registry and MSI clauses of a
-/// detection rule set. A clause it cannot evaluate counts as not detected.
+/// detection rule set. A clause it cannot evaluate throws NotSupportedException rather than
+/// passing as "not installed".
 /// </summary>
 internal static class DetectionEvaluator
 {
@@ -19,7 +20,8 @@ internal static class DetectionEvaluator
 
     /// <summary>
     /// executionContext is "user" or "system". In system context the current-user hive is the
-    /// service account's, so HKCU clauses are not detected there.
+    /// service account's, so HKCU clauses cannot be evaluated there. Every clause is evaluated, so
+    /// an unsupported one is refused wherever it stands in the list.
     /// </summary>
     public static Task<bool> EvaluateAsync(DetectionRuleSet rules, CancellationToken ct, string executionContext)
     {
@@ -28,14 +30,12 @@ internal static class DetectionEvaluator
         if (!rules.HasClauses) return Task.FromResult(false);
 
         var any = string.Equals(rules.Logic, "or", StringComparison.OrdinalIgnoreCase);
-        foreach (var clause in rules.Clauses)
+        var detected = rules.Clauses.Select(clause =>
         {
             ct.ThrowIfCancellationRequested();
-            var detected = clause is not null && EvaluateClause(clause, executionContext);
-            if (any && detected) return Task.FromResult(true);
-            if (!any && !detected) return Task.FromResult(false);
-        }
-        return Task.FromResult(!any);
+            return clause is not null && EvaluateClause(clause, executionContext);
+        }).ToList();
+        return Task.FromResult(any ? detected.Contains(true) : !detected.Contains(false));
     }
 
     internal static bool EvaluateClause(DetectionClause clause, string executionContext)
@@ -80,7 +80,7 @@ internal static class DetectionEvaluator
                 return IsNegation(op) ? !installed : installed;
             }
             default:
-                return false;
+                throw new NotSupportedException($"Detection clause type \"{clause.Type}\" is not supported by this agent.");
         }
     }
 
@@ -167,10 +167,11 @@ internal static class DetectionEvaluator
         {
             case "HKLM" or "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
             case "HKCU" or "HKEY_CURRENT_USER":
-                if (executionContext != "user") return null;
+                if (executionContext != "user")
+                    throw new NotSupportedException("HKCU detection clauses need the user execution context.");
                 hive = RegistryHive.CurrentUser;
                 break;
-            default: return null;
+            default: throw new NotSupportedException($"Registry hive {hiveName} is not supported for detection.");
         }
         var views = hive == RegistryHive.LocalMachine && Environment.Is64BitOperatingSystem
             ? new[] { RegistryView.Registry64, RegistryView.Registry32 }

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Text;
 
 namespace ScreenViewer.Agent.Services;
 
@@ -60,8 +59,8 @@ internal static class NativeProcessRunner
         }
 
         var cap = Math.Max(0, maxOutputBytes);
-        var stdout = ReadCappedAsync(process.StandardOutput, cap);
-        var stderr = ReadCappedAsync(process.StandardError, cap);
+        var stdout = BrokerConnectionService.ReadLimitedTextAsync(process.StandardOutput, cap);
+        var stderr = BrokerConnectionService.ReadLimitedTextAsync(process.StandardError, cap);
 
         var timedOut = false;
         using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -73,7 +72,7 @@ internal static class NativeProcessRunner
             }
             catch (OperationCanceledException)
             {
-                KillTree(process);
+                BrokerConnectionService.TryKillProcessTree(process);
                 if (ct.IsCancellationRequested)
                     throw;
                 timedOut = true;
@@ -111,54 +110,5 @@ internal static class NativeProcessRunner
             timedOut,
             output.Truncated || error.Truncated,
             incomplete);
-    }
-
-    /// <summary>
-    /// Keeps at most maxBytes UTF-8 bytes but reads to the end, so a chatty process never blocks on
-    /// a full pipe.
-    /// </summary>
-    private static async Task<LimitedTextResult> ReadCappedAsync(StreamReader reader, int maxBytes)
-    {
-        var buffer = new char[4096];
-        var builder = new StringBuilder();
-        long total = 0;
-        var kept = 0;
-        var truncated = false;
-        try
-        {
-            int read;
-            while ((read = await reader.ReadAsync(buffer, 0, buffer.Length)) > 0)
-            {
-                var bytes = Encoding.UTF8.GetBytes(buffer, 0, read);
-                total += bytes.Length;
-                if (kept >= maxBytes)
-                {
-                    truncated = true;
-                    continue;
-                }
-                var take = Math.Min(bytes.Length, maxBytes - kept);
-                if (take < bytes.Length) truncated = true;
-                builder.Append(Encoding.UTF8.GetString(bytes, 0, take));
-                kept += take;
-            }
-        }
-        catch (Exception ex) when (ex is ObjectDisposedException or IOException)
-        {
-            // The pipe was closed at the drain deadline; what was read so far is kept.
-        }
-        return new LimitedTextResult(builder.ToString(), total, truncated);
-    }
-
-    private static void KillTree(Process process)
-    {
-        try
-        {
-            if (!process.HasExited)
-                process.Kill(entireProcessTree: true);
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or NotSupportedException)
-        {
-            // The process exited between the check and the kill.
-        }
     }
 }

@@ -194,7 +194,7 @@ internal static class SoftwareInventoryActionService
         foreach (var argument in args.Skip(1)) start.ArgumentList.Add(argument);
         return start;
     }
-    private static string? ResolveWinget()
+    internal static string? ResolveWinget()
     {
         // Prefer the machine's App Installer package for the current architecture. The App Execution
         // Alias is used only as a user-context fallback when no such package is present.
