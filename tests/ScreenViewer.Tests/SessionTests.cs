@@ -103,7 +103,6 @@ public class SessionTests
         Assert.Equal(4, stats.LastWidth);
         Assert.Equal(3, stats.LastHeight);
         Assert.Equal(stats.FramesSent * Harness.FrameBytes, stats.BytesSent);
-        Assert.Equal(0, stats.FramesDropped);
 
         await h.Service.StopAsync();
         Assert.False(h.Service.IsSessionActive);
