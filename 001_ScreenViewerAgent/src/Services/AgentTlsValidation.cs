@@ -14,6 +14,14 @@ namespace ScreenViewer.Agent.Services
     /// </summary>
     internal static class AgentTlsValidation
     {
+        /// <summary>An HttpClient for broker calls whose server certificate goes through Validate.</summary>
+        internal static HttpClient CreateBrokerClient(IAgentConfigurationService configService, ILogger logger, TimeSpan timeout) =>
+            new(new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
+                    Validate(msg, cert, chain, errors, configService, logger)
+            }) { Timeout = timeout };
+
         /// <summary>
         /// Overload for an HttpClient server-certificate callback; the request URI wins over
         /// fallbackUri when both are present.

@@ -31,12 +31,7 @@ public sealed class AgentTokenProvider : IAgentTokenProvider, IDisposable
     {
         _configService = configService;
         _logger = logger;
-        var handler = new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
-                AgentTlsValidation.Validate(msg, cert, chain, errors, _configService, _logger)
-        };
-        _httpClient = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+        _httpClient = AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(15));
     }
 
     public async Task<string?> GetAccessTokenAsync(CancellationToken ct = default)

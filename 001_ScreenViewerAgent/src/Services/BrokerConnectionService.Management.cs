@@ -292,11 +292,7 @@ public partial class BrokerConnectionService
             }
 
             Directory.CreateDirectory(folder);
-            using var http = new HttpClient(new HttpClientHandler
-            {
-                ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
-                    AgentTlsValidation.Validate(msg, cert, chain, errors, _configService, _logger)
-            }) { Timeout = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)) };
+            using var http = AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)));
             using var message = new HttpRequestMessage(HttpMethod.Get, uri);
             if (IsBrokerOrigin(uri))
             {

@@ -56,12 +56,7 @@ public sealed class PowerStatusReportingService : BackgroundService
         _brokerConnection = brokerConnection;
         _logger = logger;
         _runtime = runtime;
-        var handler = new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
-                AgentTlsValidation.Validate(msg, cert, chain, errors, _configService, _logger)
-        };
-        _httpClient = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(15) };
+        _httpClient = AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(15));
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
