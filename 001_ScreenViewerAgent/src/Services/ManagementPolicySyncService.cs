@@ -66,10 +66,38 @@ public sealed class ManagementPolicySyncService : BackgroundService
         }
     }
 
-    private sealed class PolicyWrapper
+    internal sealed class PolicyWrapper
     {
         public string? PolicyId { get; set; }
         public string? PolicyJson { get; set; }
+    }
+
+    /// <summary>
+    /// GETs the agent's management policy (of the given type, or the agent's own without one) and
+    /// unwraps it; null when the agent is not configured, has no token or the broker refuses.
+    /// </summary>
+    internal static async Task<PolicyWrapper?> FetchPolicyAsync(HttpClient http, IAgentConfigurationService configService,
+        IAgentTokenProvider tokenProvider, ILogger logger, string? type, CancellationToken ct)
+    {
+        var cfg = configService.GetConfiguration();
+        if (string.IsNullOrWhiteSpace(cfg.ServerUrl) || string.IsNullOrWhiteSpace(cfg.ClientId)) return null;
+
+        var token = await tokenProvider.GetAccessTokenAsync(ct);
+        if (string.IsNullOrWhiteSpace(token)) return null;
+
+        var url = cfg.ServerUrl.TrimEnd('/') + $"/api/v1/agents/{Uri.EscapeDataString(cfg.ClientId)}/management-policy" +
+                  (type == null ? "" : "?type=" + type);
+        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        using var response = await http.SendAsync(request, ct);
+        if (response.StatusCode == HttpStatusCode.Unauthorized) tokenProvider.Invalidate();
+        if (!response.IsSuccessStatusCode)
+        {
+            logger.LogDebug("Management policy {Type} fetch failed: {Status}", type ?? "(agent)", response.StatusCode);
+            return null;
+        }
+
+        return JsonSerializer.Deserialize<PolicyWrapper>(await response.Content.ReadAsStringAsync(ct), JsonOptions);
     }
 
     private sealed class ManagementPolicy
@@ -81,25 +109,9 @@ public sealed class ManagementPolicySyncService : BackgroundService
 
     internal async Task SyncAsync(CancellationToken ct)
     {
-        var cfg = _configService.GetConfiguration();
-        if (string.IsNullOrWhiteSpace(cfg.ServerUrl) || string.IsNullOrWhiteSpace(cfg.ClientId)) return;
-
-        var token = await _tokenProvider.GetAccessTokenAsync(ct);
-        if (string.IsNullOrWhiteSpace(token)) return;
-
-        var url = cfg.ServerUrl.TrimEnd('/') + $"/api/v1/agents/{Uri.EscapeDataString(cfg.ClientId)}/management-policy";
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        using var response = await _httpClient.SendAsync(request, ct);
-        if (response.StatusCode == HttpStatusCode.Unauthorized) _tokenProvider.Invalidate();
-        if (!response.IsSuccessStatusCode)
-        {
-            _logger.LogDebug("Management policy fetch failed: {Status}", response.StatusCode);
-            return;
-        }
-
-        var wrapper = JsonSerializer.Deserialize<PolicyWrapper>(await response.Content.ReadAsStringAsync(ct), JsonOptions);
+        var wrapper = await FetchPolicyAsync(_httpClient, _configService, _tokenProvider, _logger, null, ct);
         if (string.IsNullOrWhiteSpace(wrapper?.PolicyJson)) return;
+        var cfg = _configService.GetConfiguration();
 
         ManagementPolicy? policy;
         try

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -74,30 +73,9 @@ public sealed class PowerPolicySyncService : BackgroundService
         }
     }
 
-    private sealed class PolicyWrapper
-    {
-        public string? PolicyJson { get; set; }
-    }
-
     private async Task<string?> FetchPolicyJsonAsync(CancellationToken ct)
     {
-        var cfg = _configService.GetConfiguration();
-        if (string.IsNullOrWhiteSpace(cfg.ServerUrl) || string.IsNullOrWhiteSpace(cfg.ClientId)) return null;
-        var token = await _tokenProvider.GetAccessTokenAsync(ct);
-        if (string.IsNullOrWhiteSpace(token)) return null;
-
-        var url = cfg.ServerUrl.TrimEnd('/') + $"/api/v1/agents/{Uri.EscapeDataString(cfg.ClientId)}/management-policy?type=power";
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        using var response = await _httpClient.SendAsync(request, ct);
-        if (response.StatusCode == HttpStatusCode.Unauthorized) _tokenProvider.Invalidate();
-        if (!response.IsSuccessStatusCode)
-        {
-            _logger.LogDebug("Power policy fetch failed: {Status}", response.StatusCode);
-            return null;
-        }
-
-        var wrapper = JsonSerializer.Deserialize<PolicyWrapper>(await response.Content.ReadAsStringAsync(ct), JsonOptions);
+        var wrapper = await ManagementPolicySyncService.FetchPolicyAsync(_httpClient, _configService, _tokenProvider, _logger, "power", ct);
         return string.IsNullOrWhiteSpace(wrapper?.PolicyJson) ? null : wrapper.PolicyJson;
     }
 
