@@ -127,13 +127,13 @@ public partial class BrokerConnectionService
         var config = request.Config ?? new ApplicationInstallConfig();
         var detectionContext = config.ExecutionContext == "user" ? "user" : "system";
         if (!ApplicationExecutionContext.CanExecute(detectionContext))
-            return DeployFailed(detectionContext == "user"
+            return SoftwareInventoryActionService.Failed(detectionContext == "user"
                 ? "This deployment must run in the signed-in user's session."
                 : "This deployment requires the elevated agent service.");
 
         var intent = string.IsNullOrWhiteSpace(request.Intent) ? "install" : request.Intent.Trim().ToLowerInvariant();
         if (intent is not ("install" or "uninstall" or "repair"))
-            return DeployFailed($"Unsupported intent: {request.Intent}");
+            return SoftwareInventoryActionService.Failed($"Unsupported intent: {request.Intent}");
 
         var rules = request.Detection is { HasClauses: true } ? request.Detection : null;
         var wantInstalled = intent != "uninstall";
@@ -144,7 +144,7 @@ public partial class BrokerConnectionService
         }
         catch (NotSupportedException ex)
         {
-            return DeployFailed(ex.Message);
+            return SoftwareInventoryActionService.Failed(ex.Message);
         }
         if (rules is not null && intent != "repair" && detected == wantInstalled)
         {
@@ -163,7 +163,7 @@ public partial class BrokerConnectionService
             string.Equals(request.SourceType, "wingetId", StringComparison.OrdinalIgnoreCase))
         {
             var id = config.WingetId?.Trim() ?? string.Empty;
-            if (id.Length == 0 || !IsSafePackageId(id)) return DeployFailed("Invalid winget package id");
+            if (id.Length == 0 || !IsSafePackageId(id)) return SoftwareInventoryActionService.Failed("Invalid winget package id");
             var verb = intent == "uninstall" ? "uninstall" : "install";
             var force = intent == "repair" ? " --force" : string.Empty;
             run = await RunCommandAsync(WingetPath,
@@ -174,7 +174,7 @@ public partial class BrokerConnectionService
                  string.Equals(request.SourceType, "chocoId", StringComparison.OrdinalIgnoreCase))
         {
             var id = config.ChocoId?.Trim() ?? string.Empty;
-            if (id.Length == 0 || !IsSafePackageId(id)) return DeployFailed("Invalid Chocolatey package id");
+            if (id.Length == 0 || !IsSafePackageId(id)) return SoftwareInventoryActionService.Failed("Invalid Chocolatey package id");
             var verb = intent == "uninstall" ? "uninstall" : "install";
             var force = intent == "repair" ? " --force" : string.Empty;
             run = await RunCommandAsync("choco", $"{verb} {id} -y --no-progress{force}", timeoutSeconds);
@@ -183,9 +183,9 @@ public partial class BrokerConnectionService
         {
             var packageUrl = string.IsNullOrWhiteSpace(request.PackageUrl) ? config.PackageUrl : request.PackageUrl;
             if (string.IsNullOrWhiteSpace(packageUrl))
-                return DeployFailed("The deployment has no package URL, winget id or Chocolatey id.");
+                return SoftwareInventoryActionService.Failed("The deployment has no package URL, winget id or Chocolatey id.");
             if (intent == "uninstall")
-                return DeployFailed("Uninstalling from a package URL is not supported; use a winget or Chocolatey id or an inventory action.");
+                return SoftwareInventoryActionService.Failed("Uninstalling from a package URL is not supported; use a winget or Chocolatey id or an inventory action.");
 
             var package = await HandlePackageInstallAsync(new PackageInstallRequest
             {
@@ -212,7 +212,7 @@ public partial class BrokerConnectionService
 
         var rebootPending = run.ExitCode == 3010;
         if (!run.Success && !rebootPending)
-            return DeployFailed(string.IsNullOrWhiteSpace(run.Error) ? $"Installer exited with code {run.ExitCode}" : run.Error,
+            return SoftwareInventoryActionService.Failed(string.IsNullOrWhiteSpace(run.Error) ? $"Installer exited with code {run.ExitCode}" : run.Error,
                 run.ExitCode, run.Output);
 
         var response = new ApplicationDeployResponse
@@ -241,16 +241,6 @@ public partial class BrokerConnectionService
         }
         return response;
     }
-
-    private static ApplicationDeployResponse DeployFailed(string message, int? exitCode = null, string? output = null) =>
-        new()
-        {
-            Success = false,
-            ErrorMessage = message,
-            ExitCode = exitCode,
-            Output = output,
-            ResultState = "failed"
-        };
 
     /// <summary>
     /// Downloads into the agent's package cache under the temp folder. With AllowCache and a cache

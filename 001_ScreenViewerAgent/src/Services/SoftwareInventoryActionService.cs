@@ -254,7 +254,7 @@ internal static class SoftwareInventoryActionService
         result.ExitCode == 3010 ? "[Reboot required; no reboot was started]" : null,
         result.OutputIncomplete ? "[A child process retained output handles; capture stopped after the drain deadline]" : null
     }.Where(value => !string.IsNullOrWhiteSpace(value)));
-    private static ApplicationDeployResponse Failed(string message, int? exitCode = null, string? output = null) =>
+    internal static ApplicationDeployResponse Failed(string message, int? exitCode = null, string? output = null) =>
         new()
         {
             Success = false,
