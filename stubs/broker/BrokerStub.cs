@@ -37,6 +37,9 @@ public sealed class BrokerStub : IAsyncDisposable
     private readonly ConcurrentDictionary<string, byte> _connected = new();
     private readonly ConcurrentQueue<HubCall> _hubCalls = new();
     private readonly ConcurrentQueue<RestCall> _posts = new();
+    // Connection request ids sent to an agent that still await its authentication / consent answer.
+    private readonly ConcurrentDictionary<string, byte> _awaitingAuthentication = new();
+    private readonly ConcurrentDictionary<string, byte> _awaitingConsent = new();
     private WebApplication? _app;
 
     private BrokerStub() { }
@@ -57,9 +60,27 @@ public sealed class BrokerStub : IAsyncDisposable
     /// </summary>
     public void SetGetResponse(string endpoint, string json) => _getResponses[endpoint.TrimStart('/')] = json;
 
-    /// <summary>Sends a hub message (broker to agent) to every connection of the given client.</summary>
-    public Task SendToAgentAsync(string clientId, string method, params object?[] args) =>
-        _app!.Services.GetRequiredService<IHubContext<AgentHub>>().Clients.Group(clientId).SendCoreAsync(method, args);
+    /// <summary>
+    /// Sends a hub message (broker to agent) to every connection of the given client; the request id of
+    /// an <c>OnConnectionRequest</c> is remembered until the agent answers it.
+    /// </summary>
+    public Task SendToAgentAsync(string clientId, string method, params object?[] args)
+    {
+        if (method == "OnConnectionRequest" && args.Length > 0 &&
+            Prop(JsonSerializer.SerializeToElement(args[0]), "authenticationRequestId")?.GetString() is { Length: > 0 } requestId)
+        {
+            _awaitingAuthentication[requestId] = 0;
+            _awaitingConsent[requestId] = 0;
+        }
+        return _app!.Services.GetRequiredService<IHubContext<AgentHub>>().Clients.Group(clientId).SendCoreAsync(method, args);
+    }
+
+    /// <summary>True once for a request id sent in an <c>OnConnectionRequest</c>, false otherwise.</summary>
+    internal bool TakeAuthenticationAnswer(JsonElement requestId) =>
+        requestId.ValueKind == JsonValueKind.String && _awaitingAuthentication.TryRemove(requestId.GetString()!, out _);
+
+    internal bool TakeConsentAnswer(JsonElement requestId) =>
+        requestId.ValueKind == JsonValueKind.String && _awaitingConsent.TryRemove(requestId.GetString()!, out _);
 
     public async Task<HubCall> WaitForHubCallAsync(string method, TimeSpan timeout) =>
         await WaitAsync(() => _hubCalls.FirstOrDefault(c => c.Method == method), timeout)
@@ -81,7 +102,12 @@ public sealed class BrokerStub : IAsyncDisposable
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.AddSingleton(stub);
-        builder.Services.AddSignalR(o => o.AddFilter(new RecordingFilter(stub)));
+        // Room for the agent's largest message, a 256 KiB download chunk in JSON.
+        builder.Services.AddSignalR(o =>
+        {
+            o.AddFilter(new RecordingFilter(stub));
+            o.MaximumReceiveMessageSize = 1024 * 1024;
+        });
         var app = builder.Build();
         app.Urls.Clear();
         app.Urls.Add(url);
@@ -199,7 +225,8 @@ public sealed class BrokerStub : IAsyncDisposable
 
 /// <summary>
 /// The agent hub. SignalR binds by name and argument count, so each agent-to-broker method the agent
-/// invokes is declared; every one answers <c>true</c> (a neutral success).
+/// invokes is declared; every one answers <c>true</c> (a neutral success), but for the per-request
+/// authentication and consent answers, which are <c>true</c> only for a pending request id.
 /// </summary>
 public sealed class AgentHub(BrokerStub stub) : Hub
 {
@@ -235,9 +262,9 @@ public sealed class AgentHub(BrokerStub stub) : Hub
 
     // Authentication and consent
     public bool AuthenticationResult(JsonElement clientId, JsonElement approved) => true;
-    public bool AuthenticationResultForRequest(JsonElement clientId, JsonElement requestId, JsonElement approved) => true;
+    public bool AuthenticationResultForRequest(JsonElement clientId, JsonElement requestId, JsonElement approved) => stub.TakeAuthenticationAnswer(requestId);
     public bool ConsentResult(JsonElement clientId, JsonElement approved) => true;
-    public bool ConsentResultForRequest(JsonElement clientId, JsonElement requestId, JsonElement approved) => true;
+    public bool ConsentResultForRequest(JsonElement clientId, JsonElement requestId, JsonElement approved) => stub.TakeConsentAnswer(requestId);
 
     // Management results (clientId, result)
     public bool ManagementCommandReceived(JsonElement receipt) => true;

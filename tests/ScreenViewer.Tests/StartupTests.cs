@@ -193,6 +193,11 @@ public sealed class StartupTests : IDisposable
         Assert.Equal("line 199", lines[^1]);
         Assert.All(lines, l => Assert.Matches(@"^line \d{3}$", l));
         Assert.InRange(lines.Length, 1, 199);
+
+        // A newest line longer than the cap is kept whole.
+        var longLine = new string('x', 1500);
+        LogFileLimiter.AppendLine(path, longLine, maxBytes: 1000, trimTo: 400);
+        Assert.Equal(new[] { longLine }, File.ReadAllLines(path));
     }
 
     [Fact]

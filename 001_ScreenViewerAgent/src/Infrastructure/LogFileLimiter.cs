@@ -4,7 +4,8 @@ namespace ScreenViewer.Agent.Infrastructure;
 
 /// <summary>
 /// Appends lines to a plain log file and keeps it under a size cap: once the file grows past
-/// maxBytes, only its newest trimTo bytes (cut at a line start) are kept.
+/// maxBytes, only its newest trimTo bytes (cut at a line start, and never less than the newest line)
+/// are kept.
 /// </summary>
 public static class LogFileLimiter
 {
@@ -30,19 +31,20 @@ public static class LogFileLimiter
 
             if (stream.Length > maxBytes)
             {
-                Trim(stream, Math.Clamp(trimTo, 0, maxBytes));
+                Trim(stream, Math.Max(Math.Clamp(trimTo, 0, maxBytes), bytes.Length), bytes.Length);
             }
         }
     }
 
-    private static void Trim(FileStream stream, long keepBytes)
+    private static void Trim(FileStream stream, long keepBytes, int newestBytes)
     {
         var tail = new byte[keepBytes];
         stream.Seek(-keepBytes, SeekOrigin.End);
         stream.ReadExactly(tail, 0, tail.Length);
 
-        // The kept part starts after the first line break so no torn line is left at the top.
-        var start = Array.IndexOf(tail, (byte)'\n') + 1;
+        // The kept part starts after the first line break before the newest line, so no torn line is
+        // left at the top and the newest line is always kept, even when it is longer than the cap.
+        var start = Array.IndexOf(tail, (byte)'\n', 0, tail.Length - newestBytes) + 1;
 
         stream.SetLength(0);
         stream.Write(tail, start, tail.Length - start);

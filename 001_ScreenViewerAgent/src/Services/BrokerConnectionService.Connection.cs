@@ -137,7 +137,7 @@ public partial class BrokerConnectionService
 
         // File browsing, downloads and the upload lifetime belong to this connection.
         _fileOperations = new FileSystemOperationHost(connection, clientId, _logger);
-        _fileDownloads = FileDownloadSender.Register(connection, _logger);
+        _fileDownloads = FileDownloadSender.Register(connection, _logger, RemoteFileSystemOperations.Resolve);
         _fileUploads = new FileUploadConnectionLifetime(connection, _serviceProvider.GetService<IFileTransferService>());
 
         var overlay = _overlay = _serviceProvider.GetService<IViewerOverlayService>();
@@ -149,15 +149,13 @@ public partial class BrokerConnectionService
         }
 
         // The broker's viewer set: the overlay shows it, and once the last viewer has left the session
-        // and the clipboard monitoring stop.
+        // stops (with the clipboard monitoring it started).
         connection.On<ViewerSessionUpdate>("OnViewerSessionUpdate", async update =>
         {
             overlay?.UpdateViewers(update);
             if (update.ViewerCount > 0) return;
             var sessionService = _serviceProvider.GetService<ISessionService>();
             if (sessionService != null) await sessionService.StopAsync();
-            _serviceProvider.GetService<IClipboardService>()?.StopMonitoring();
-            lock (_clipLock) _clipboardMonitorRunning = false;
         });
 
         RegisterManagementHandlers(connection);
@@ -286,23 +284,20 @@ public partial class BrokerConnectionService
     }
 
     /// <summary>
-    /// Sends local clipboard changes to the viewer once a viewer is connected; the Reconnected
-    /// handler stops it again.
+    /// Sends local clipboard changes to the viewer once a viewer is connected, and only while the
+    /// session is active; the session's stop ends the monitoring (a running monitor is not started
+    /// twice).
     /// </summary>
     private void StartClipboardMonitoring(string clientId)
     {
         var clipboard = _serviceProvider.GetService<IClipboardService>();
         if (clipboard == null) return;
-        lock (_clipLock)
-        {
-            if (_clipboardMonitorRunning) return;
-            _clipboardMonitorRunning = true;
-        }
 
         clipboard.StartMonitoring(async data =>
         {
             var connection = _connection;
             if (connection?.State != HubConnectionState.Connected) return;
+            if (_serviceProvider.GetService<ISessionService>()?.IsSessionActive != true) return;
             try { await connection.InvokeAsync("SendClipboardData", clientId, data); }
             catch (Exception ex) { _logger.LogDebug(ex, "Sending clipboard to viewer failed"); }
         });

@@ -282,9 +282,14 @@ public partial class BrokerConnectionService
             }
 
             Directory.CreateDirectory(folder);
-            using var http = AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)));
+            // Only the broker's own origin goes through the broker's certificate validation (and gets
+            // the token); any other host is fetched with a plain client.
+            var fromBroker = IsBrokerOrigin(uri);
+            using var http = fromBroker
+                ? AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)))
+                : new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)) };
             using var message = new HttpRequestMessage(HttpMethod.Get, uri);
-            if (IsBrokerOrigin(uri))
+            if (fromBroker)
             {
                 var token = await _tokenProvider.GetAccessTokenAsync();
                 if (!string.IsNullOrEmpty(token))

@@ -31,6 +31,7 @@ public class SessionService : ISessionService
     private readonly IFileTransferService _fileTransfer;
     private readonly AgentRuntimeContext _runtimeContext;
     private readonly EnterpriseConfiguration? _enterpriseConfig;
+    private readonly IAudioCaptureService? _audioCapture;
     private readonly uint _windowsSessionId = (uint)Process.GetCurrentProcess().SessionId;
 
     private readonly object _passwordLock = new();
@@ -54,7 +55,8 @@ public class SessionService : ISessionService
         IClipboardService clipboard,
         IFileTransferService fileTransfer,
         AgentRuntimeContext runtimeContext,
-        EnterpriseConfiguration? enterpriseConfig = null)
+        EnterpriseConfiguration? enterpriseConfig = null,
+        IAudioCaptureService? audioCapture = null)
     {
         _logger = logger;
         _configService = configService;
@@ -65,6 +67,7 @@ public class SessionService : ISessionService
         _fileTransfer = fileTransfer;
         _runtimeContext = runtimeContext;
         _enterpriseConfig = enterpriseConfig;
+        _audioCapture = audioCapture;
 
         _broker.OnConnectionRequest += HandleConnectionRequestAsync;
         _broker.OnInputEvent += HandleInputEventAsync;
@@ -92,9 +95,10 @@ public class SessionService : ISessionService
             {
                 return Copy(_currentPassword);
             }
-        }
 
-        return GenerateNewPassword();
+            // Created under the same lock, so callers racing for the first password share one.
+            return GenerateNewPassword();
+        }
     }
 
     public void RegenerateSessionPassword() => GenerateNewPassword();
@@ -180,6 +184,9 @@ public class SessionService : ISessionService
             _sessionTask = null;
         }
 
+        // The clipboard monitoring and the sound that the session started end with it.
+        _clipboard.StopMonitoring();
+        _audioCapture?.Stop();
         if (cts == null)
         {
             return;
