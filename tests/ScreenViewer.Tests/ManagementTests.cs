@@ -92,10 +92,10 @@ public sealed class ManagementTests : IDisposable
     }
 
     [Theory]
-    [InlineData(DetectionClauseType.InstalledProgram, null)]
-    [InlineData(DetectionClauseType.Script, null)]
-    [InlineData(DetectionClauseType.RegistryKeyExists, @"HKCU\Software\Contoso")]
-    public async Task Detection_refuses_a_clause_it_cannot_evaluate_instead_of_reporting_not_installed(string type, string? key)
+    [InlineData("wmi-query", null, null)]
+    [InlineData(DetectionClauseType.Script, null, "bash")]
+    [InlineData(DetectionClauseType.RegistryKeyExists, @"HKCU\Software\Contoso", null)]
+    public async Task Detection_refuses_a_clause_it_cannot_evaluate_instead_of_reporting_not_installed(string type, string? key, string? scriptType)
     {
         // The first clause alone would decide "or"; the unsupported one must still be refused.
         var rules = new DetectionRuleSet
@@ -104,7 +104,7 @@ public sealed class ManagementTests : IDisposable
             Clauses =
             [
                 new DetectionClause { Type = DetectionClauseType.FileExists, Path = _dir },
-                new DetectionClause { Type = type, RegistryKeyPath = key, ProgramName = "x" }
+                new DetectionClause { Type = type, RegistryKeyPath = key, ScriptType = scriptType }
             ]
         };
 

@@ -7,9 +7,9 @@ using RegistryKey = Microsoft.Win32.RegistryKey;
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Decides whether an application is present from the file, registry and MSI clauses of a
-/// detection rule set. A clause it cannot evaluate throws NotSupportedException rather than
-/// passing as "not installed".
+/// Decides whether an application is present from the file, registry, MSI, installed-program and
+/// script clauses of a detection rule set. A clause it cannot evaluate throws NotSupportedException
+/// rather than passing as "not installed".
 /// </summary>
 internal static class DetectionEvaluator
 {
@@ -23,22 +23,23 @@ internal static class DetectionEvaluator
     /// service account's, so HKCU clauses cannot be evaluated there. Every clause is evaluated, so
     /// an unsupported one is refused wherever it stands in the list.
     /// </summary>
-    public static Task<bool> EvaluateAsync(DetectionRuleSet rules, CancellationToken ct, string executionContext)
+    public static async Task<bool> EvaluateAsync(DetectionRuleSet rules, CancellationToken ct, string executionContext)
     {
         if (!ApplicationExecutionContext.IsValid(executionContext))
             throw new ArgumentException("Execution context must be \"user\" or \"system\".", nameof(executionContext));
-        if (!rules.HasClauses) return Task.FromResult(false);
+        if (!rules.HasClauses) return false;
 
         var any = string.Equals(rules.Logic, "or", StringComparison.OrdinalIgnoreCase);
-        var detected = rules.Clauses.Select(clause =>
+        var detected = new List<bool>();
+        foreach (var clause in rules.Clauses)
         {
             ct.ThrowIfCancellationRequested();
-            return clause is not null && EvaluateClause(clause, executionContext);
-        }).ToList();
-        return Task.FromResult(any ? detected.Contains(true) : !detected.Contains(false));
+            detected.Add(clause is not null && await EvaluateClauseAsync(clause, executionContext, ct));
+        }
+        return any ? detected.Contains(true) : !detected.Contains(false);
     }
 
-    internal static bool EvaluateClause(DetectionClause clause, string executionContext)
+    internal static async Task<bool> EvaluateClauseAsync(DetectionClause clause, string executionContext, CancellationToken ct)
     {
         var op = string.IsNullOrWhiteSpace(clause.Operator) ? null : clause.Operator.Trim();
         switch (clause.Type?.Trim().ToLowerInvariant())
@@ -79,8 +80,60 @@ internal static class DetectionEvaluator
                 var installed = MsiQueryProductState(productCode.ToString("B").ToUpperInvariant()) == InstallStateDefault;
                 return IsNegation(op) ? !installed : installed;
             }
+            case DetectionClauseType.InstalledProgram:
+            case "program-installed":
+            {
+                // As with HKCU clauses, the signed-in user's own entries count only in the user
+                // context; the system context sees the machine entries.
+                var scopes = executionContext == "user"
+                    ? new[] { InstalledSoftwareScope.Machine, InstalledSoftwareScope.CurrentUser }
+                    : new[] { InstalledSoftwareScope.Machine };
+                var versions = scopes.SelectMany(InstalledSoftwareReader.Read)
+                    .Where(program => Compare(program.Name, DetectionOperator.Equals, clause.ProgramName))
+                    .Select(program => program.Version).ToList();
+                if (versions.Count == 0) return IsNegation(op);
+                if (op is null || op == DetectionOperator.Exists) return true;
+                return versions.Any(version => Compare(version, op, clause.Value));
+            }
+            case DetectionClauseType.Script:
+                return await EvaluateScriptAsync(clause, ct);
             default:
                 throw new NotSupportedException($"Detection clause type \"{clause.Type}\" is not supported by this agent.");
+        }
+    }
+
+    /// <summary>
+    /// By default exit code 0 detects; with ScriptExitCodeZeroMeansDetected off a non-zero exit
+    /// detects, and then only when stdout holds ScriptStdoutContains (without case). A script killed
+    /// at its timeout has given no answer, so it throws rather than passing as "not installed".
+    /// </summary>
+    private static async Task<bool> EvaluateScriptAsync(DetectionClause clause, CancellationToken ct)
+    {
+        var type = clause.ScriptType?.Trim().ToLowerInvariant();
+        if (type is not ("powershell" or "cmd"))
+            throw new NotSupportedException($"Detection script type \"{clause.ScriptType}\" is not supported by this agent.");
+        var scriptPath = Path.Combine(Path.GetTempPath(), $"detect-{Guid.NewGuid():N}.{(type == "cmd" ? "cmd" : "ps1")}");
+        // PowerShell reads a file without a byte-order mark in the ANSI code page; cmd would take
+        // the mark as part of the first command.
+        await File.WriteAllTextAsync(scriptPath, clause.Script ?? string.Empty,
+            type == "cmd" ? new System.Text.UTF8Encoding(false) : System.Text.Encoding.UTF8, ct);
+        try
+        {
+            var system = Environment.SystemDirectory;
+            var start = type == "cmd"
+                ? new ProcessStartInfo(Path.Combine(system, "cmd.exe"), $"/d /c \"\"{scriptPath}\"\"")
+                : new ProcessStartInfo(Path.Combine(system, "WindowsPowerShell", "v1.0", "powershell.exe"),
+                    $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{scriptPath}\"");
+            var result = await NativeProcessRunner.RunAsync(start, clause.ScriptTimeoutSeconds, ct, 4194304);
+            if (result.TimedOut)
+                throw new TimeoutException($"Detection script timed out after {clause.ScriptTimeoutSeconds} seconds.");
+            return clause.ScriptExitCodeZeroMeansDetected
+                ? result.ExitCode == 0
+                : result.ExitCode != 0 && result.Output.Contains(clause.ScriptStdoutContains ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            File.Delete(scriptPath);
         }
     }
 
