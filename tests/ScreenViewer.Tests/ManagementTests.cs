@@ -122,4 +122,30 @@ public sealed class ManagementTests : IDisposable
     {
         Assert.Equal(result, DetectionEvaluator.Compare(actual, op, expected));
     }
+
+    [Fact]
+    public void Detection_of_an_installed_program_matches_its_name_and_then_its_version()
+    {
+        InstalledProgram[] programs = [new() { Name = "Other", Version = "9.0" }, new() { Name = "Contoso App", Version = "2.5.1" }];
+        DetectionClause Clause(string? value = null) => new() { Type = "program-installed", ProgramName = " contoso app ", Value = value };
+
+        Assert.True(DetectionEvaluator.IsProgramDetected(programs, Clause(), null));
+        Assert.True(DetectionEvaluator.IsProgramDetected(programs, Clause("2.5"), DetectionOperator.VersionGreaterThanOrEqual));
+        Assert.False(DetectionEvaluator.IsProgramDetected(programs, Clause("3.0"), DetectionOperator.VersionGreaterThanOrEqual));
+        Assert.False(DetectionEvaluator.IsProgramDetected(programs, Clause(), "notExists"));
+        Assert.True(DetectionEvaluator.IsProgramDetected(programs[..1], Clause(), "notExists"));
+    }
+
+    [Fact]
+    public void Detection_script_detects_on_exit_zero_or_on_a_nonzero_exit_with_its_sentinel()
+    {
+        var zero = new DetectionClause { Type = DetectionClauseType.Script };
+        var sentinel = new DetectionClause { Type = DetectionClauseType.Script, ScriptExitCodeZeroMeansDetected = false, ScriptStdoutContains = "ALREADY" };
+
+        Assert.True(DetectionEvaluator.IsScriptDetected(zero, 0, ""));
+        Assert.False(DetectionEvaluator.IsScriptDetected(zero, 234, "already"));
+        Assert.True(DetectionEvaluator.IsScriptDetected(sentinel, 234, "product already installed"));
+        Assert.False(DetectionEvaluator.IsScriptDetected(sentinel, 234, "other"));
+        Assert.False(DetectionEvaluator.IsScriptDetected(sentinel, 0, "already"));
+    }
 }

@@ -88,12 +88,7 @@ internal static class DetectionEvaluator
                 var scopes = executionContext == "user"
                     ? new[] { InstalledSoftwareScope.Machine, InstalledSoftwareScope.CurrentUser }
                     : new[] { InstalledSoftwareScope.Machine };
-                var versions = scopes.SelectMany(InstalledSoftwareReader.Read)
-                    .Where(program => Compare(program.Name, DetectionOperator.Equals, clause.ProgramName))
-                    .Select(program => program.Version).ToList();
-                if (versions.Count == 0) return IsNegation(op);
-                if (op is null || op == DetectionOperator.Exists) return true;
-                return versions.Any(version => Compare(version, op, clause.Value));
+                return IsProgramDetected(scopes.SelectMany(InstalledSoftwareReader.Read), clause, op);
             }
             case DetectionClauseType.Script:
                 return await EvaluateScriptAsync(clause, ct);
@@ -127,14 +122,31 @@ internal static class DetectionEvaluator
             var result = await NativeProcessRunner.RunAsync(start, clause.ScriptTimeoutSeconds, ct, 4194304);
             if (result.TimedOut)
                 throw new TimeoutException($"Detection script timed out after {clause.ScriptTimeoutSeconds} seconds.");
-            return clause.ScriptExitCodeZeroMeansDetected
-                ? result.ExitCode == 0
-                : result.ExitCode != 0 && result.Output.Contains(clause.ScriptStdoutContains ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+            return IsScriptDetected(clause, result.ExitCode, result.Output);
         }
         finally
         {
             File.Delete(scriptPath);
         }
+    }
+
+    internal static bool IsScriptDetected(DetectionClause clause, int exitCode, string output) =>
+        clause.ScriptExitCodeZeroMeansDetected
+            ? exitCode == 0
+            : exitCode != 0 && output.Contains(clause.ScriptStdoutContains ?? string.Empty, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The programs named ProgramName (without case); with a version operator, one of their versions
+    /// has to match Value.
+    /// </summary>
+    internal static bool IsProgramDetected(IEnumerable<InstalledProgram> programs, DetectionClause clause, string? op)
+    {
+        var versions = programs
+            .Where(program => Compare(program.Name, DetectionOperator.Equals, clause.ProgramName))
+            .Select(program => program.Version).ToList();
+        if (versions.Count == 0) return IsNegation(op);
+        if (op is null || op == DetectionOperator.Exists) return true;
+        return versions.Any(version => Compare(version, op, clause.Value));
     }
 
     private static bool IsNegation(string? op) =>
