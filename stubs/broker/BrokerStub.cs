@@ -37,9 +37,9 @@ public sealed class BrokerStub : IAsyncDisposable
     private readonly ConcurrentDictionary<string, byte> _connected = new();
     private readonly ConcurrentQueue<HubCall> _hubCalls = new();
     private readonly ConcurrentQueue<RestCall> _posts = new();
-    // Connection request ids sent to an agent that still await its authentication / consent answer.
-    private readonly ConcurrentDictionary<string, byte> _awaitingAuthentication = new();
-    private readonly ConcurrentDictionary<string, byte> _awaitingConsent = new();
+    // Connection request ids sent to an agent, and whether its authentication / consent answer came.
+    private readonly ConcurrentDictionary<string, bool> _authenticationAnswered = new();
+    private readonly ConcurrentDictionary<string, bool> _consentAnswered = new();
     private WebApplication? _app;
 
     private BrokerStub() { }
@@ -62,25 +62,26 @@ public sealed class BrokerStub : IAsyncDisposable
 
     /// <summary>
     /// Sends a hub message (broker to agent) to every connection of the given client; the request id of
-    /// an <c>OnConnectionRequest</c> is remembered until the agent answers it.
+    /// an <c>OnConnectionRequest</c> awaits one answer of each kind (sending it again does not renew it).
     /// </summary>
     public Task SendToAgentAsync(string clientId, string method, params object?[] args)
     {
         if (method == "OnConnectionRequest" && args.Length > 0 &&
             Prop(JsonSerializer.SerializeToElement(args[0]), "authenticationRequestId")?.GetString() is { Length: > 0 } requestId)
         {
-            _awaitingAuthentication[requestId] = 0;
-            _awaitingConsent[requestId] = 0;
+            _authenticationAnswered.TryAdd(requestId, false);
+            _consentAnswered.TryAdd(requestId, false);
         }
         return _app!.Services.GetRequiredService<IHubContext<AgentHub>>().Clients.Group(clientId).SendCoreAsync(method, args);
     }
 
-    /// <summary>True once for a request id sent in an <c>OnConnectionRequest</c>, false otherwise.</summary>
-    internal bool TakeAuthenticationAnswer(JsonElement requestId) =>
-        requestId.ValueKind == JsonValueKind.String && _awaitingAuthentication.TryRemove(requestId.GetString()!, out _);
+    internal bool TakeAuthenticationAnswer(JsonElement requestId) => TakeAnswer(_authenticationAnswered, requestId);
 
-    internal bool TakeConsentAnswer(JsonElement requestId) =>
-        requestId.ValueKind == JsonValueKind.String && _awaitingConsent.TryRemove(requestId.GetString()!, out _);
+    internal bool TakeConsentAnswer(JsonElement requestId) => TakeAnswer(_consentAnswered, requestId);
+
+    /// <summary>True once for a request id sent in an <c>OnConnectionRequest</c>, false otherwise.</summary>
+    private static bool TakeAnswer(ConcurrentDictionary<string, bool> answered, JsonElement requestId) =>
+        requestId.ValueKind == JsonValueKind.String && answered.TryUpdate(requestId.GetString()!, true, false);
 
     public async Task<HubCall> WaitForHubCallAsync(string method, TimeSpan timeout) =>
         await WaitAsync(() => _hubCalls.FirstOrDefault(c => c.Method == method), timeout)

@@ -59,7 +59,7 @@ public class BrokerConnectionTests
     }
 
     [Fact]
-    public async Task DirectoryListSentThroughOnFileSystemOperationReturnsAsFileSystemOperationResult()
+    public async Task DirectoryListAndMultiChunkDownloadReachTheBrokerThroughTheFileHosts()
     {
         await using var h = await Harness.StartConnectedAsync();
         var folder = Directory.CreateTempSubdirectory("sv-broker-");
@@ -77,6 +77,20 @@ public class BrokerConnectionTests
             var result = args.RootElement[2].Deserialize<FileSystemOperationResult>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
             Assert.True(result.Success, result.Error);
             Assert.Contains(result.Listing!.Entries, e => e.Name == "listed-child" && e.IsDirectory);
+
+            // A quoted path, as List accepts it; 600 KiB go as three chunks.
+            var content = new byte[600 * 1024];
+            Random.Shared.NextBytes(content);
+            var file = Path.Combine(folder.FullName, "report.bin");
+            await File.WriteAllBytesAsync(file, content);
+
+            await h.Stub.SendToAgentAsync(h.ClientId, "OnRequestDownloadFile", h.ClientId, $"\"{file}\"", "dl-1");
+
+            await h.Stub.WaitForHubCallAsync("CompleteFileTransfer", Wait);
+            var chunks = h.Stub.HubCalls.Where(c => c.Method == "SendFileTransferChunk")
+                .Select(c => JsonDocument.Parse(c.ArgsJson).RootElement[1]).ToList();
+            Assert.Equal(new[] { 0, 1, 2 }, chunks.Select(c => c.GetProperty("chunkIndex").GetInt32()));
+            Assert.Equal(content, chunks.SelectMany(c => c.GetProperty("data").GetBytesFromBase64()).ToArray());
         }
         finally
         {
@@ -159,12 +173,14 @@ public class BrokerConnectionTests
         if (accepted)
         {
             Assert.Equal("viewer-1", (await raised.Task.WaitAsync(Wait)).ViewerConnectionId);
+            // Sent again, the request is no longer awaited: the broker answers false and it ends there.
+            raised = new TaskCompletionSource<ConnectRequest>(TaskCreationOptions.RunContinuationsAsynchronously);
+            await h.Stub.SendToAgentAsync(h.ClientId, "OnConnectionRequest", request);
+            await WaitUntilAsync(() => h.Stub.HubCalls.Count(c => c.Method == "AuthenticationResultForRequest") == 2);
         }
-        else
-        {
-            await Task.Delay(300);
-            Assert.False(raised.Task.IsCompleted);
-        }
+
+        await Task.Delay(300);
+        Assert.False(raised.Task.IsCompleted);
     }
 
     [Theory]
