@@ -21,8 +21,6 @@ public class SettingsForm : Form
     private readonly TextBox _companyIdTextBox = new();
     private readonly TextBox _companyNameTextBox = new();
     private readonly TextBox _deploymentKeyTextBox = new() { UseSystemPasswordChar = true };
-    private readonly ComboBox _logLevelComboBox = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-    private readonly CheckBox _logToFileCheckBox = new() { Text = "Write log file", AutoSize = true };
     private readonly NumericUpDown _targetFpsUpDown = new() { Minimum = 5, Maximum = 60 };
     private readonly CheckBox _autoUpdateCheckBox = new() { Text = "Install updates automatically", AutoSize = true };
     private readonly TextBox _updateChannelTextBox = new();
@@ -64,14 +62,10 @@ public class SettingsForm : Form
             layout.Controls.Add(control);
         }
 
-        _logLevelComboBox.Items.AddRange(new object[] { "Trace", "Debug", "Information", "Warning", "Error", "Critical" });
-
         AddRow("Broker URL:", _brokerUrlTextBox);
         AddRow("Company ID:", _companyIdTextBox);
         AddRow("Company name:", _companyNameTextBox);
         AddRow("Deployment key:", _deploymentKeyTextBox);
-        AddRow("Log level:", _logLevelComboBox);
-        AddRow("", _logToFileCheckBox);
         AddRow("Target FPS:", _targetFpsUpDown);
         AddRow("Update channel:", _updateChannelTextBox);
         AddRow("", _autoUpdateCheckBox);
@@ -102,8 +96,6 @@ public class SettingsForm : Form
         _companyIdTextBox.Text = _config.CompanyId;
         _companyNameTextBox.Text = _config.CompanyName;
         _deploymentKeyTextBox.Text = _config.DeploymentKey;
-        _logLevelComboBox.SelectedItem = _logLevelComboBox.Items.Contains(_config.LogLevel) ? _config.LogLevel : "Information";
-        _logToFileCheckBox.Checked = _config.LogToFile;
         _targetFpsUpDown.Value = Math.Clamp(_config.TargetFps, 5, 60);
         _updateChannelTextBox.Text = _config.UpdateChannel;
         _autoUpdateCheckBox.Checked = _config.AutoUpdate;
@@ -117,8 +109,6 @@ public class SettingsForm : Form
         edited.CompanyId = _companyIdTextBox.Text.Trim();
         edited.CompanyName = _companyNameTextBox.Text.Trim();
         edited.DeploymentKey = _deploymentKeyTextBox.Text.Trim();
-        edited.LogLevel = _logLevelComboBox.SelectedItem as string ?? "Information";
-        edited.LogToFile = _logToFileCheckBox.Checked;
         edited.TargetFps = (int)_targetFpsUpDown.Value;
         edited.UpdateChannel = _updateChannelTextBox.Text.Trim();
         edited.AutoUpdate = _autoUpdateCheckBox.Checked;
@@ -143,8 +133,6 @@ public class SettingsForm : Form
             _config.CompanyId = edited.CompanyId;
             _config.CompanyName = edited.CompanyName;
             _config.DeploymentKey = edited.DeploymentKey;
-            _config.LogLevel = edited.LogLevel;
-            _config.LogToFile = edited.LogToFile;
             _config.TargetFps = edited.TargetFps;
             _config.UpdateChannel = edited.UpdateChannel;
             _config.AutoUpdate = edited.AutoUpdate;

@@ -48,9 +48,6 @@ public sealed class BrokerStub : IAsyncDisposable
 
     public void AddProvisioningKey(string key) => _provisioningKeys[key] = 0;
 
-    /// <summary>Registers a device secret as known for a client ID (a device registered earlier).</summary>
-    public void AddDeviceSecret(string deviceSecret, string clientId) => _secrets[deviceSecret] = clientId;
-
     /// <summary>
     /// Sets the JSON answered to <c>GET /api/v1/agents/{any clientId}/{endpoint}</c>; an endpoint with a
     /// query ("management-policy?type=reporting") wins over the bare path. Unset paths answer 404.

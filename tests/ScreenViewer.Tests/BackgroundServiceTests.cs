@@ -228,11 +228,9 @@ public class BackgroundServiceTests
     [InlineData("good", true)]
     [InlineData("hash", false)]
     [InlineData("size", false)]
-    [InlineData("not-msi", false)]
-    public void DownloadedPackageMustMatchTheSignedHashSizeAndBeAnMsi(string kind, bool valid)
+    public void DownloadedPackageMustMatchTheSignedHashAndSize(string kind, bool valid)
     {
-        var content = new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, 1, 2, 3, 4 };
-        if (kind == "not-msi") content[0] = (byte)'M';
+        var content = new byte[] { 1, 2, 3, 4 };
         var path = Path.Combine(Path.GetTempPath(), $"bg-update-{Guid.NewGuid():N}.msi");
         File.WriteAllBytes(path, content);
         try

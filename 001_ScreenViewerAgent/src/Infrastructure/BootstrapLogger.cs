@@ -14,8 +14,6 @@ public static class BootstrapLogger
 
     private static string? _logPath;
 
-    internal static string? LogPath => _logPath;
-
     public static void Initialize(string[] args)
     {
         // ProgramData is shared by the service and its session helpers; a process that cannot

@@ -22,7 +22,6 @@ public sealed class AutoUpdateService : BackgroundService
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     private static readonly TimeSpan InitialDelay = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(6);
-    private static readonly byte[] MsiSignature = { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 };
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly EnterpriseConfiguration _enterpriseConfig;
@@ -207,7 +206,7 @@ public sealed class AutoUpdateService : BackgroundService
             response.EnsureSuccessStatusCode();
             await using var source = await response.Content.ReadAsStreamAsync(ct);
             await using var target = storage.OpenWrite(packagePath, FileMode.CreateNew);
-            await CopyLimitedAsync(source, target, manifest.SizeBytes, ct);
+            await source.CopyToAsync(target, ct);
         }
         catch
         {
@@ -241,7 +240,7 @@ public sealed class AutoUpdateService : BackgroundService
     }
 
     /// <summary>
-    /// The downloaded package must match the signed size and SHA-256 hash and be an MSI package.
+    /// The downloaded package must match the signed size and SHA-256 hash.
     /// </summary>
     internal static bool VerifyPackage(Stream stream, UpdateManifest manifest, out string? error)
     {
@@ -251,14 +250,6 @@ public sealed class AutoUpdateService : BackgroundService
             return false;
         }
 
-        var header = new byte[MsiSignature.Length];
-        if (stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) != header.Length || !header.AsSpan().SequenceEqual(MsiSignature))
-        {
-            error = "the package is not an MSI package";
-            return false;
-        }
-
-        stream.Position = 0;
         var actual = Convert.ToHexString(SHA256.HashData(stream));
         if (!string.Equals(actual, manifest.Sha256Hash?.Trim(), StringComparison.OrdinalIgnoreCase))
         {
@@ -268,21 +259,6 @@ public sealed class AutoUpdateService : BackgroundService
 
         error = null;
         return true;
-    }
-
-    private static async Task CopyLimitedAsync(Stream source, Stream target, long expectedBytes, CancellationToken ct)
-    {
-        var buffer = new byte[81920];
-        long total = 0;
-        int read;
-        while ((read = await source.ReadAsync(buffer, ct)) > 0)
-        {
-            total += read;
-            // A download longer than the signed size is cut off rather than written in full.
-            if (expectedBytes > 0 && total > expectedBytes)
-                throw new InvalidDataException("The update download is larger than its manifest states.");
-            await target.WriteAsync(buffer.AsMemory(0, read), ct);
-        }
     }
 
     /// <summary>The agent token goes only to the broker's own origin.</summary>

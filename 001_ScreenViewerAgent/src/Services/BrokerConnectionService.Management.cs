@@ -60,7 +60,7 @@ public partial class BrokerConnectionService
         connection.On<WindowsUpdateInstallRequest>("InstallWindowsUpdates", request =>
             AcceptManagementCommandAsync(request, "InstallWindowsUpdates", ManagementExecutionLane.Installer,
                 () => SendManagementResultAsync("WindowsUpdateInstallResult", request.ClientId,
-                    () => _updateInstallCoordinator.InstallNow(() => InstallWindowsUpdates(request)),
+                    () => InstallWindowsUpdates(request),
                     ex => new WindowsUpdateInstallResponse { Success = false, ResultCode = "Failed", ErrorMessage = ex.Message })));
         connection.On<WindowsUpdateScheduleRequest>("ScheduleWindowsUpdates", request =>
             AcceptManagementCommandAsync(request, "ScheduleWindowsUpdates", ManagementExecutionLane.Mutating,

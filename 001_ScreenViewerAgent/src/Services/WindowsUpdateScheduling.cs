@@ -233,18 +233,6 @@ internal sealed class WindowsUpdateInstallationCoordinator
         if (next is null) return;
         await install(next, ct);
     }
-
-    /// <summary>
-    /// An install the broker asks for now takes the same lease, so it never overlaps a scheduled
-    /// install in this or another agent process.
-    /// </summary>
-    public WindowsUpdateInstallResponse InstallNow(Func<WindowsUpdateInstallResponse> install)
-    {
-        using var installLease = _store.TryAcquireInstallationLease();
-        return installLease is null
-            ? new WindowsUpdateInstallResponse { Success = false, ResultCode = "Failed", ErrorMessage = "Another Windows Update installation is in progress." }
-            : install();
-    }
 }
 
 /// <summary>
