@@ -377,7 +377,7 @@ public class AgentGuiForm : Form
             builder.Logging.AddConsole();
             builder.Logging.SetMinimumLevel(LogLevel.Information);
             
-            // GUI mode: load from AppData and persist any changes
+            // GUI mode: the agent services without automatic updates
             builder.Services.AddScreenViewerAgentServices(_config, interactive: true, enableAutoUpdate: false);
             
             _agentHost = builder.Build();

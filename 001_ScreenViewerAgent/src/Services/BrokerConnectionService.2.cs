@@ -128,10 +128,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
         while (true)
         {
-            int read;
-            try { read = await reader.ReadAsync(buffer, 0, buffer.Length); }
-            // A pipe closed at NativeProcessRunner's drain deadline keeps what was read so far.
-            catch (Exception ex) when (ex is ObjectDisposedException or IOException) { break; }
+            var read = await reader.ReadAsync(buffer, 0, buffer.Length);
             if (read <= 0)
                 break;
 

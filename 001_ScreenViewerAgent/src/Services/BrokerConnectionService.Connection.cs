@@ -22,6 +22,7 @@ public partial class BrokerConnectionService
     private int? manualQualityLevel;
     // JPEG quality currently asked of the capture service (35/55/70/85 for the four levels).
     private int adaptiveJpegQuality = 70;
+    private IViewerOverlayService? _overlay;
 
     private HubConnection BuildConnection(string hubUrl)
     {
@@ -403,8 +404,6 @@ public partial class BrokerConnectionService
 
     public Task SendDisplaysInfoAsync(string clientId, List<DisplayInfo> displays) =>
         InvokeAsync("DisplaysInfo", clientId, displays);
-
-    private IViewerOverlayService? _overlay;
 
     public void Dispose()
     {

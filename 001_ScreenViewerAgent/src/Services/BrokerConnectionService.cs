@@ -266,7 +266,8 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 _logger.LogInformation("Connecting to hub URL: {HubUrl}", hubUrl);
 
                 // Create new connection
-                await SafeDisposeConnectionAsync(); // a connection left from an earlier call goes first, with its file hosts
+                // A connection left from an earlier call goes first, with its file hosts
+                await SafeDisposeConnectionAsync();
                 _connection = BuildConnection(hubUrl);
 
                 // Set up event handlers for SignalR
@@ -379,7 +380,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                     _tokenProvider.Invalidate();
                     _connection = BuildConnection(primaryUrl);
                     RegisterEventHandlers();
-                    _connection.Reconnecting += onReconnecting; _connection.Reconnected += onReconnected; _connection.Closed += onClosed;
+                    _connection.Reconnecting += onReconnecting;
+                    _connection.Reconnected += onReconnected;
+                    _connection.Closed += onClosed;
                 }
 
                 bool connected = await TryStartAsync(primaryUrl);
@@ -399,7 +402,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 _tokenProvider.Invalidate();
                 _connection = BuildConnection(secondaryUrl);
                 RegisterEventHandlers();
-                _connection.Reconnecting += onReconnecting; _connection.Reconnected += onReconnected; _connection.Closed += onClosed;
+                _connection.Reconnecting += onReconnecting;
+                _connection.Reconnected += onReconnected;
+                _connection.Closed += onClosed;
                 if (await TryStartAsync(secondaryUrl))
                 {
                     _logger.LogInformation("Connected via secondary scheme fallback {SecondaryUrl}", secondaryUrl);
