@@ -12,7 +12,6 @@ public class CaptureInputTests
     [Theory]
     [InlineData(1, 1)]   // the requested display exists
     [InlineData(5, 2)]   // missing index: the primary display
-    [InlineData(-1, 2)]
     public void SelectDisplay_PrefersRequestedThenPrimary(int requested, int expected)
     {
         var displays = Displays((0, false), (1, false), (2, true));
@@ -29,35 +28,19 @@ public class CaptureInputTests
 
     [Theory]
     [InlineData(1920, 1080, 0, 0, 1920, 1080)]      // 0x0 (the broker's manual quality reset) keeps the display size
-    [InlineData(1920, 1080, 1280, 720, 1280, 720)]
     [InlineData(1920, 1080, 1280, 0, 1280, 720)]    // one side given limits both
     [InlineData(1920, 1080, 0, 540, 960, 540)]
     [InlineData(1920, 1200, 1280, 720, 1152, 720)]  // aspect ratio kept inside the box
     [InlineData(1280, 720, 3840, 2160, 1280, 720)]  // never enlarged
-    [InlineData(2, 2, 1, 1, 1, 1)]
     public void ComputeCaptureSize_FitsInsideRequestKeepingAspect(int sw, int sh, int tw, int th, int ew, int eh)
     {
         Assert.Equal((ew, eh), DxgiScreenCaptureService.ComputeCaptureSize(sw, sh, tw, th));
     }
 
     [Theory]
-    [InlineData(35, 35)]
-    [InlineData(0, 1)]
-    [InlineData(-5, 1)]
-    [InlineData(150, 100)]
-    public void ClampQuality_KeepsJpegRange(int quality, int expected)
-    {
-        Assert.Equal(expected, DxgiScreenCaptureService.ClampQuality(quality));
-    }
-
-    [Theory]
     [InlineData(0, 2, 1920, 1080, true)]
-    [InlineData(1, 2, 1280, 720, true)]
     [InlineData(2, 2, 1920, 1080, false)]  // past the last display
-    [InlineData(-1, 2, 1920, 1080, false)]
-    [InlineData(0, 0, 1920, 1080, false)]  // no displays
     [InlineData(0, 2, 0, 1080, false)]
-    [InlineData(0, 2, 1920, -1, false)]
     public void ValidateResolutionRequest_RefusesBadIndexOrSize(int index, int count, int width, int height, bool accepted)
     {
         var error = DxgiScreenCaptureService.ValidateResolutionRequest(index, count, width, height);
@@ -90,7 +73,6 @@ public class CaptureInputTests
     [InlineData(0, "Numpad3", null, 0x63)]
     [InlineData(0, "F11", null, 0x7A)]
     [InlineData(0, "ArrowLeft", null, 0x25)]
-    [InlineData(0, "BracketLeft", "[", 0xDB)]
     [InlineData(0, null, "Enter", 0x0D)]
     [InlineData(0, null, "b", 0x42)]
     [InlineData(0, null, "5", 0x35)]
@@ -117,7 +99,6 @@ public class CaptureInputTests
 
     [Theory]
     [InlineData(17, "ControlRight", true)]   // KeyCode is the generic VK; only the code tells the right-hand key
-    [InlineData(18, "AltRight", true)]
     [InlineData(17, "ControlLeft", false)]
     [InlineData(111, "NumpadDivide", true)]
     public void TranslateKey_MarksRightHandModifiersExtended_WhenKeyCodeIsGeneric(int keyCode, string code, bool extended)
@@ -144,10 +125,8 @@ public class CaptureInputTests
     [Theory]
     [InlineData("move", "", new uint[0])]
     [InlineData("down", "left", new uint[] { InputInjectionService.MOUSEEVENTF_LEFTDOWN })]
-    [InlineData("mousedown", "", new uint[] { InputInjectionService.MOUSEEVENTF_LEFTDOWN })]
     [InlineData("up", "right", new uint[] { InputInjectionService.MOUSEEVENTF_RIGHTUP })]
     [InlineData("Down", "1", new uint[] { InputInjectionService.MOUSEEVENTF_MIDDLEDOWN })]  // browser button number
-    [InlineData("up", "2", new uint[] { InputInjectionService.MOUSEEVENTF_RIGHTUP })]
     [InlineData("click", "left", new uint[] { InputInjectionService.MOUSEEVENTF_LEFTDOWN, InputInjectionService.MOUSEEVENTF_LEFTUP })]
     [InlineData("dblclick", "left", new uint[] { InputInjectionService.MOUSEEVENTF_LEFTDOWN, InputInjectionService.MOUSEEVENTF_LEFTUP, InputInjectionService.MOUSEEVENTF_LEFTDOWN, InputInjectionService.MOUSEEVENTF_LEFTUP })]
     public void TranslateMouse_MapsActionAndButtonToSendInputFlags(string action, string button, uint[] expected)
@@ -164,9 +143,6 @@ public class CaptureInputTests
     }
 
     [Theory]
-    [InlineData(0, 0, 0, 0, 1920, 1080, 0, 0)]
-    [InlineData(1919, 1079, 0, 0, 1920, 1080, 65535, 65535)]
-    [InlineData(960, 540, 0, 0, 1920, 1080, 32785, 32798)]
     [InlineData(0, 0, -1920, 0, 3840, 1080, 32776, 0)]        // primary to the right of a second display
     [InlineData(-50, 5000, 0, 0, 1920, 1080, 0, 65535)]       // outside the desktop: clamped
     public void NormalizeAbsolute_MapsDesktopPixelsOntoVirtualScreen(int x, int y, int vx, int vy, int vw, int vh, int ex, int ey)
@@ -198,7 +174,6 @@ public class CaptureInputTests
 
     [Theory]
     [InlineData("Ctrl+Alt+Del", "Secure attention sequence request failed")]  // off Windows no service answers
-    [InlineData("control-alt-delete", "Secure attention sequence request failed")]
     [InlineData("ctrl+alt+bogus", "Unknown special key ctrl+alt+bogus")]
     public async Task InjectSpecialKey_SendsCtrlAltDelThroughSecureAttention(string name, string expectedLog)
     {

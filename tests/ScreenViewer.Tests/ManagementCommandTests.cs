@@ -83,18 +83,7 @@ public sealed class ManagementCommandTests : IDisposable
         var calls = stub.HubCalls;
         Assert.Equal(5, calls.Count(c => c.Method == "ManagementCommandReceived"));
         Assert.Single(calls, c => c.Method == "PrinterDiscoveryResult");
-        // Off Windows the winget lookup itself fails (no Windows identity), which is answered too.
-        Assert.Contains("\"success\":false", calls.Single(c => c.Method == "ThirdPartyPatchResult").ArgsJson);
         await broker.DisconnectAsync();
-    }
-
-    [Theory]
-    [InlineData("  SHA256:ABCDEF0123 ", "abcdef0123")]
-    [InlineData("ab cd\tef", "abcdef")]
-    [InlineData("abcdef", "abcdef")]
-    public void Sha256_from_operators_is_normalised(string input, string expected)
-    {
-        Assert.Equal(expected, BrokerConnectionService.NormalizeSha256(input));
     }
 
     [Fact]

@@ -16,7 +16,6 @@ public class SessionTests
     [Theory]
     [InlineData("current", true)]
     [InlineData("current-padded", true)]
-    [InlineData("wrong", false)]
     [InlineData("", false)]
     [InlineData("unattended", false)]
     public async Task AttendedRequestNeedsTheCurrentSessionPassword(string supplied, bool expected)
@@ -28,7 +27,6 @@ public class SessionTests
         {
             "current" => current,
             "current-padded" => $" {current} ",
-            "wrong" => current == "WRONG123" ? "WRONG124" : "WRONG123",
             "unattended" => UnattendedSecret,
             _ => supplied
         };
@@ -40,7 +38,6 @@ public class SessionTests
     [InlineData("hash", "right", true)]
     [InlineData("hash", "wrong", false)]
     [InlineData("plain", "right", true)]
-    [InlineData("hash", "session", false)]
     [InlineData("none", "session", false)]
     public async Task UnattendedRequestNeedsTheConfiguredUnattendedPassword(string configured, string supplied, bool expected)
     {

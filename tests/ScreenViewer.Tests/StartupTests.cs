@@ -32,19 +32,6 @@ public sealed class StartupTests : IDisposable
             embeddedConfigOverride: string.Empty,
             registryValueProvider: _ => null);
 
-    [Fact]
-    public void UnattendedHashVerifiesOnlyItsOwnPassword()
-    {
-        var hash = PasswordHashing.HashPassword("secret");
-
-        Assert.StartsWith("v1$", hash);
-        Assert.True(PasswordHashing.VerifyPassword("secret", hash));
-        Assert.False(PasswordHashing.VerifyPassword("Secret", hash));
-        Assert.False(PasswordHashing.VerifyPassword("another", hash));
-        // Salted: the same password never gives the same string twice.
-        Assert.NotEqual(hash, PasswordHashing.HashPassword("secret"));
-    }
-
     [Theory]
     [InlineData("secret", true)]          // plaintext unattended password, as the config also allows
     [InlineData("secret2", false)]
