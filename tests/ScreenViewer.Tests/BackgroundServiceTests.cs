@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
-using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using ScreenViewer.Agent.Infrastructure;
@@ -30,7 +27,7 @@ public class BackgroundServiceTests
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
         stub.SetGetResponse("management-policy?type=reporting", Wrap(policyJson));
-        var env = new Env(stub);
+        using var env = await Env.StartAsync(stub);
         using var service = new ReportingScheduleService(env.Config, env.Tokens, env.Broker.Object,
             NullLogger<ReportingScheduleService>.Instance, new AgentRuntimeContext(AgentSessionRole.Service));
 
@@ -50,7 +47,7 @@ public class BackgroundServiceTests
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
         stub.SetGetResponse("management-policy",
             JsonSerializer.Serialize(new { policyId = "ring-2", policyJson = "{\"shellIdleTimeoutMinutes\":25,\"autoUpdate\":false}" }));
-        var env = new Env(stub);
+        using var env = await Env.StartAsync(stub);
         using var service = new ManagementPolicySyncService(env.Config, env.Tokens, env.Broker.Object,
             NullLogger<ManagementPolicySyncService>.Instance, new AgentRuntimeContext(AgentSessionRole.Service));
 
@@ -73,7 +70,7 @@ public class BackgroundServiceTests
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
         stub.SetGetResponse("management-policy", Wrap(policyJson));
-        var env = new Env(stub);
+        using var env = await Env.StartAsync(stub);
         using var service = new ManagementPolicySyncService(env.Config, env.Tokens, env.Broker.Object,
             NullLogger<ManagementPolicySyncService>.Instance, new AgentRuntimeContext(AgentSessionRole.Service));
 
@@ -166,7 +163,7 @@ public class BackgroundServiceTests
     public async Task DeviceResourceReportingPostsTheCollectedReport()
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
-        var env = new Env(stub);
+        using var env = await Env.StartAsync(stub);
         var collector = new FixedCollector(new DeviceResourceReport { CpuUsagePercent = 42.5, TotalMemoryBytes = 8_000 });
         using var service = new DeviceResourceReportingService(collector, new ResourceReportingSchedule(), env.Config, env.Tokens,
             env.Broker.Object, NullLogger<DeviceResourceReportingService>.Instance, new AgentRuntimeContext(AgentSessionRole.Service));
@@ -258,61 +255,32 @@ public class BackgroundServiceTests
         }
     }
 
-    private sealed class Env
+    private sealed class Env : IDisposable
     {
-        public Env(BrokerStub.BrokerStub stub)
+        private Env(BrokerStub.BrokerStub stub)
         {
-            Config = new ConfigService(new AgentConfiguration { ServerUrl = stub.BaseUrl, ClientId = ClientId });
-            Tokens = new StubTokens(stub.BaseUrl);
+            Config = new MemoryConfig(new AgentConfiguration
+            {
+                ServerUrl = stub.BaseUrl, ClientId = ClientId, ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey
+            });
+            Tokens = new AgentTokenProvider(Config, NullLogger<AgentTokenProvider>.Instance);
             Broker.Returns["get_IsConnected"] = _ => true;
         }
 
-        public ConfigService Config { get; }
-        public StubTokens Tokens { get; }
-        public Recorder<IBrokerConnectionService> Broker { get; } = Recorder<IBrokerConnectionService>.Create();
-    }
+        public MemoryConfig Config { get; }
+        public AgentTokenProvider Tokens { get; }
+        public Fake<IBrokerConnectionService> Broker { get; } = Fake<IBrokerConnectionService>.Create();
 
-    /// <summary>Holds one configuration; GetConfiguration hands out copies as the real service does.</summary>
-    private sealed class ConfigService(AgentConfiguration config) : IAgentConfigurationService
-    {
-        public ConcurrentQueue<AgentConfiguration> Saved { get; } = new();
-        public Task LoadConfigurationAsync() => Task.CompletedTask;
-        public AgentConfiguration GetConfiguration() => Copy(config);
-        public Task SaveConfigurationAsync(AgentConfiguration updated)
+        /// <summary>Enrols with the stand-in first, so the device secret it saves is not counted as a policy save.</summary>
+        public static async Task<Env> StartAsync(BrokerStub.BrokerStub stub)
         {
-            Saved.Enqueue(Copy(updated));
-            config = Copy(updated);
-            return Task.CompletedTask;
-        }
-        public Task<string> GetMachineGuidAsync() => Task.FromResult("machine");
-        public Task<string> GetTpmUniqueIdAsync() => Task.FromResult("tpm");
-        private static AgentConfiguration Copy(AgentConfiguration c) =>
-            JsonSerializer.Deserialize<AgentConfiguration>(JsonSerializer.Serialize(c))!;
-    }
-
-    /// <summary>Gets a token from the stand-in's token endpoint with its provisioning key.</summary>
-    private sealed class StubTokens(string baseUrl) : IAgentTokenProvider
-    {
-        private string? _token;
-
-        public async Task<string?> GetAccessTokenAsync(CancellationToken ct = default)
-        {
-            if (_token != null) return _token;
-            using var http = new HttpClient();
-            var body = JsonSerializer.Serialize(new
-            {
-                tenantId = "tenant",
-                provisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey,
-                deviceInfo = new { clientId = ClientId }
-            });
-            using var response = await http.PostAsync(baseUrl + "/api/v1/agents/token",
-                new StringContent(body, Encoding.UTF8, "application/json"), ct);
-            response.EnsureSuccessStatusCode();
-            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
-            return _token = doc.RootElement.GetProperty("accessToken").GetString();
+            var env = new Env(stub);
+            await env.Tokens.GetAccessTokenAsync();
+            env.Config.Saved.Clear();
+            return env;
         }
 
-        public void Invalidate() => _token = null;
+        public void Dispose() => Tokens.Dispose();
     }
 
     private sealed class FixedCollector(DeviceResourceReport report) : IDeviceResourceCollector
@@ -325,27 +293,5 @@ public class BackgroundServiceTests
         private DateTimeOffset _now = new(2026, 3, 1, 12, 0, 0, TimeSpan.Zero);
         public override DateTimeOffset GetUtcNow() => _now;
         public void Advance(TimeSpan by) => _now += by;
-    }
-
-    /// <summary>Records calls; answers from <see cref="Returns"/> or with completed defaults.</summary>
-    public class Recorder<T> : DispatchProxy where T : class
-    {
-        public ConcurrentQueue<(string Method, object?[] Args)> Calls { get; } = new();
-        public ConcurrentDictionary<string, Func<object?[], object?>> Returns { get; } = new();
-        public T Object => (T)(object)this;
-
-        public static Recorder<T> Create() => (Recorder<T>)(object)DispatchProxy.Create<T, Recorder<T>>();
-
-        public int Count(string method) => Calls.Count(c => c.Method == method);
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            var name = method!.Name;
-            Calls.Enqueue((name, args ?? []));
-            if (Returns.TryGetValue(name, out var answer)) return answer(args ?? []);
-            var type = method.ReturnType;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
-        }
     }
 }

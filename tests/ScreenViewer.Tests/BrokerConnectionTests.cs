@@ -282,7 +282,7 @@ public class BrokerConnectionTests
         Assert.False(string.IsNullOrEmpty(second));
         Assert.NotEqual(first, second);
         Assert.Equal(clientId, config.Current.ClientId);
-        Assert.Equal(1, config.Saves);
+        Assert.Single(config.Saved);
     }
 
     [Fact]
@@ -295,7 +295,7 @@ public class BrokerConnectionTests
 
         Assert.Null(await tokens.GetAccessTokenAsync());
         Assert.False(await registration.UpdateRegistrationAsync());
-        Assert.Equal(0, config.Saves);
+        Assert.Empty(config.Saved);
         Assert.Null(config.Current.ClientId);
     }
 
@@ -307,23 +307,6 @@ public class BrokerConnectionTests
             if (DateTime.UtcNow > until) throw new TimeoutException("Condition not met in time.");
             await Task.Delay(20);
         }
-    }
-
-    /// <summary>The configuration in memory; like the real service it hands out copies.</summary>
-    private sealed class MemoryConfig(AgentConfiguration initial) : IAgentConfigurationService
-    {
-        public AgentConfiguration Current { get; private set; } = initial;
-        public int Loads { get; private set; }
-        public int Saves { get; private set; }
-
-        public Task LoadConfigurationAsync() { Loads++; return Task.CompletedTask; }
-        public AgentConfiguration GetConfiguration() => Copy(Current);
-        public Task SaveConfigurationAsync(AgentConfiguration config) { Saves++; Current = Copy(config); return Task.CompletedTask; }
-        public Task<string> GetMachineGuidAsync() => Task.FromResult("test-machine");
-        public Task<string> GetTpmUniqueIdAsync() => Task.FromResult(string.Empty);
-
-        private static AgentConfiguration Copy(AgentConfiguration c) =>
-            JsonSerializer.Deserialize<AgentConfiguration>(JsonSerializer.Serialize(c))!;
     }
 
     /// <summary>Accepts one fixed session password.</summary>

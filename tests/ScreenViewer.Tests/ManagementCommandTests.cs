@@ -20,7 +20,7 @@ public sealed class ManagementCommandTests : IDisposable
 {
     private readonly List<string> _cleanup = new();
     private readonly BrokerConnectionService _service = new(
-        NullLogger<BrokerConnectionService>.Instance, new Config(), new ServiceCollection().BuildServiceProvider(),
+        NullLogger<BrokerConnectionService>.Instance, new MemoryConfig(new() { ServerUrl = "", ClientId = "c1" }), new ServiceCollection().BuildServiceProvider(),
         new Tokens(), new AgentRuntimeContext(AgentSessionRole.Unknown));
 
     public void Dispose()
@@ -30,16 +30,6 @@ public sealed class ManagementCommandTests : IDisposable
             if (Directory.Exists(path)) Directory.Delete(path, recursive: true);
             else if (File.Exists(path)) File.Delete(path);
         }
-    }
-
-    private sealed class Config(AgentConfiguration? cfg = null) : IAgentConfigurationService
-    {
-        private AgentConfiguration _cfg = cfg ?? new() { ServerUrl = "", ClientId = "c1" };
-        public Task LoadConfigurationAsync() => Task.CompletedTask;
-        public AgentConfiguration GetConfiguration() => _cfg;
-        public Task SaveConfigurationAsync(AgentConfiguration config) { _cfg = config; return Task.CompletedTask; }
-        public Task<string> GetMachineGuidAsync() => Task.FromResult("machine");
-        public Task<string> GetTpmUniqueIdAsync() => Task.FromResult("tpm");
     }
 
     private sealed class Tokens : IAgentTokenProvider
@@ -59,7 +49,7 @@ public sealed class ManagementCommandTests : IDisposable
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
         const string clientId = "mgmt-agent";
-        var config = new Config(new AgentConfiguration
+        var config = new MemoryConfig(new AgentConfiguration
         {
             ServerUrl = stub.BaseUrl, TenantId = "tenant-1", ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, ClientId = clientId
         });
