@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ScreenViewer.Agent.Infrastructure;
@@ -44,20 +45,40 @@ public sealed class ManagementCommandTests : IDisposable
 
     private static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
+    /// <summary>A BrokerConnectionService connected to the stand-in's hub under the given client ID.</summary>
+    private sealed class HubAgent : IAsyncDisposable
+    {
+        private AgentTokenProvider _tokens = null!;
+        private BrokerConnectionService _broker = null!;
+
+        public static async Task<HubAgent> ConnectAsync(BrokerStub.BrokerStub stub, string clientId)
+        {
+            var config = new MemoryConfig(new AgentConfiguration
+            {
+                ServerUrl = stub.BaseUrl, TenantId = "tenant-1", ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, ClientId = clientId
+            });
+            var agent = new HubAgent { _tokens = new AgentTokenProvider(config, NullLogger<AgentTokenProvider>.Instance) };
+            agent._broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, config,
+                new ServiceCollection().BuildServiceProvider(), agent._tokens, new AgentRuntimeContext(AgentSessionRole.Unknown));
+            await agent._broker.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            await stub.WaitForAgentAsync(clientId, TimeSpan.FromSeconds(10));
+            return agent;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await _broker.DisconnectAsync();
+            _broker.Dispose();
+            _tokens.Dispose();
+        }
+    }
+
     [Fact]
     public async Task Management_commands_from_the_hub_are_acknowledged_and_answered_once_per_command_id()
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();
         const string clientId = "mgmt-agent";
-        var config = new MemoryConfig(new AgentConfiguration
-        {
-            ServerUrl = stub.BaseUrl, TenantId = "tenant-1", ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey, ClientId = clientId
-        });
-        using var tokens = new AgentTokenProvider(config, NullLogger<AgentTokenProvider>.Instance);
-        using var broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, config,
-            new ServiceCollection().BuildServiceProvider(), tokens, new AgentRuntimeContext(AgentSessionRole.Unknown));
-        await broker.ConnectAsync().WaitAsync(TimeSpan.FromSeconds(30));
-        await stub.WaitForAgentAsync(clientId, TimeSpan.FromSeconds(10));
+        await using var agent = await HubAgent.ConnectAsync(stub, clientId);
 
         var discovery = new PrinterDiscoveryRequest { ClientId = clientId, CommandId = "disc-1" };
         await stub.SendToAgentAsync(clientId, "PrinterDiscoveryRequest", discovery);
@@ -73,7 +94,26 @@ public sealed class ManagementCommandTests : IDisposable
         var calls = stub.HubCalls;
         Assert.Equal(5, calls.Count(c => c.Method == "ManagementCommandReceived"));
         Assert.Single(calls, c => c.Method == "PrinterDiscoveryResult");
-        await broker.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task A_Windows_Update_schedule_from_the_hub_is_answered_and_listed()
+    {
+        await using var stub = await BrokerStub.BrokerStub.StartAsync();
+        await using var agent = await HubAgent.ConnectAsync(stub, "wu-agent");
+        var commandId = Guid.NewGuid().ToString("N");
+
+        await stub.SendToAgentAsync("wu-agent", "ScheduleWindowsUpdates", new WindowsUpdateScheduleRequest
+        {
+            ClientId = "wu-agent", CommandId = commandId, ScheduledUtc = DateTime.UtcNow.AddYears(50), UpdateIds = ["kb-1"]
+        });
+        var scheduled = await stub.WaitForHubCallAsync("WindowsUpdateScheduleResult", TimeSpan.FromSeconds(30));
+        await stub.SendToAgentAsync("wu-agent", "GetWindowsUpdates", new WindowsUpdateListRequest { ClientId = "wu-agent", CommandId = "list-" + commandId });
+        var listed = await stub.WaitForHubCallAsync("WindowsUpdateListResult", TimeSpan.FromSeconds(30));
+
+        using var answer = JsonDocument.Parse(scheduled.ArgsJson);
+        Assert.True(answer.RootElement[1].GetProperty("success").GetBoolean(), scheduled.ArgsJson);
+        Assert.Contains(answer.RootElement[1].GetProperty("scheduleId").GetString()!, listed.ArgsJson);
     }
 
     [Fact]
