@@ -183,6 +183,28 @@ public class BrokerConnectionTests
         Assert.False(raised.Task.IsCompleted);
     }
 
+    [Fact]
+    public async Task LocalClipboardReachesTheViewerOnlyWhileTheSessionIsActive()
+    {
+        await using var h = await Harness.StartConnectedAsync();
+        // As the session service does once the request is raised.
+        h.Session.IsActive = true;
+        await h.Stub.SendToAgentAsync(h.ClientId, "OnConnectionRequest",
+            new ConnectRequest { ClientId = h.ClientId, Password = "session-pw", ViewerConnectionId = "viewer-1", AuthenticationRequestId = "auth-c" });
+        await h.Stub.WaitForHubCallAsync("SendClipboardData", Wait);
+
+        await h.Stub.SendToAgentAsync(h.ClientId, "OnViewerSessionUpdate", new ViewerSessionUpdate { ViewerCount = 0 });
+        await WaitUntilAsync(() => h.Session.Stops == 1);
+        // A poll that starts has seen the previous change's send finish.
+        var polls = h.ClipboardPolls;
+        await WaitUntilAsync(() => h.ClipboardPolls > polls);
+        var sent = h.Stub.HubCalls.Count(c => c.Method == "SendClipboardData");
+        polls = h.ClipboardPolls;
+        await WaitUntilAsync(() => h.ClipboardPolls > polls + 1);
+
+        Assert.Equal(sent, h.Stub.HubCalls.Count(c => c.Method == "SendClipboardData"));
+    }
+
     [Theory]
     [InlineData("mouse", typeof(MouseInputEvent))]
     [InlineData("keyboard", typeof(KeyboardInputEvent))]
@@ -329,12 +351,13 @@ public class BrokerConnectionTests
     private sealed class FixedPasswordSession : ISessionService
     {
         private readonly SessionPassword _password = new() { Password = "session-pw", ExpiresAt = DateTime.UtcNow.AddHours(1) };
-        public bool IsSessionActive => false;
+        public volatile bool IsActive;
+        public bool IsSessionActive => IsActive;
         public event EventHandler<SessionPassword> SessionPasswordChanged { add { } remove { } }
         public Task StartAsync() => Task.CompletedTask;
         private int _stops;
         public int Stops => Volatile.Read(ref _stops);
-        public Task StopAsync() { Interlocked.Increment(ref _stops); return Task.CompletedTask; }
+        public Task StopAsync() { IsActive = false; Interlocked.Increment(ref _stops); return Task.CompletedTask; }
         public Task<bool> AuthenticateSessionAsync(ConnectRequest request) => Task.FromResult(request.Password == _password.Password);
         public SessionPassword GetCurrentSessionPassword() => _password;
         public void RegenerateSessionPassword() { }
@@ -346,6 +369,10 @@ public class BrokerConnectionTests
     {
         private ServiceProvider _services = null!;
         private AgentTokenProvider _tokens = null!;
+        private int _clipboardPolls;
+
+        /// <summary>The local clipboard, polled by the real monitor, changes at every poll.</summary>
+        public int ClipboardPolls => Volatile.Read(ref _clipboardPolls);
 
         public BrokerStub.BrokerStub Stub { get; private set; } = null!;
         public MemoryConfig Config { get; private set; } = null!;
@@ -370,6 +397,9 @@ public class BrokerConnectionTests
                 .AddSingleton<ISessionService>(h.Session)
                 .AddSingleton(h.Enterprise)
                 .AddSingleton(h.Schedule)
+                .AddSingleton<IClipboardService>(_ => new ClipboardService(NullLogger<ClipboardService>.Instance,
+                    () => (uint)Interlocked.Increment(ref h._clipboardPolls),
+                    () => Task.FromResult<ClipboardData?>(new ClipboardData { Type = "text", Text = $"copy {h.ClipboardPolls}" })))
                 .BuildServiceProvider();
             h.Broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, h.Config, h._services,
                 h._tokens, new AgentRuntimeContext(AgentSessionRole.Unknown));

@@ -101,6 +101,9 @@ public class SessionTests
 
         await h.Service.StopAsync();
         Assert.False(h.Service.IsSessionActive);
+        // The clipboard monitoring and the sound end with the session.
+        Assert.Equal(1, h.Clipboard.Count("StopMonitoring"));
+        Assert.Equal(1, h.Audio.Count("Stop"));
         var sent = h.Broker.Count("SendScreenFrame");
         await Task.Delay(150);
         Assert.Equal(sent, h.Broker.Count("SendScreenFrame"));
@@ -196,6 +199,7 @@ public class SessionTests
         public Fake<IInputInjectionService> Input { get; } = Fake<IInputInjectionService>.Create();
         public Fake<IClipboardService> Clipboard { get; } = Fake<IClipboardService>.Create();
         public Fake<IFileTransferService> Files { get; } = Fake<IFileTransferService>.Create();
+        public Fake<IAudioCaptureService> Audio { get; } = Fake<IAudioCaptureService>.Create();
         public AgentConfiguration Config { get; } = new() { ClientId = "client-1" };
         public bool SendSucceeds { get; init; } = true;
         public SessionService Service { get; }
@@ -215,7 +219,8 @@ public class SessionTests
                 Clipboard.Object,
                 Files.Object,
                 new AgentRuntimeContext(AgentSessionRole.Service),
-                new EnterpriseConfiguration { TargetFps = 60 });
+                new EnterpriseConfiguration { TargetFps = 60 },
+                Audio.Object);
         }
 
         public static ScreenFrame Frame() => new() { Data = new byte[FrameBytes], Width = 4, Height = 3 };
