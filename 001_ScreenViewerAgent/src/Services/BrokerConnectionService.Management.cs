@@ -285,9 +285,10 @@ public partial class BrokerConnectionService
             // Only the broker's own origin goes through the broker's certificate validation (and gets
             // the token); any other host is fetched with a plain client.
             var fromBroker = IsBrokerOrigin(uri);
+            var limit = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds));
             using var http = fromBroker
-                ? AgentTlsValidation.CreateBrokerClient(_configService, _logger, TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)))
-                : new HttpClient { Timeout = TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)) };
+                ? AgentTlsValidation.CreateBrokerClient(_configService, _logger, limit)
+                : new HttpClient { Timeout = limit };
             using var message = new HttpRequestMessage(HttpMethod.Get, uri);
             if (fromBroker)
             {
@@ -296,7 +297,7 @@ public partial class BrokerConnectionService
                     message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
 
-            timeout.CancelAfter(TimeSpan.FromSeconds(Math.Max(30, timeoutSeconds)));
+            timeout.CancelAfter(limit);
             using var response = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             if (!response.IsSuccessStatusCode)
                 return new PackageDownloadResult(false, null, $"Download failed with status {(int)response.StatusCode} {response.StatusCode}");
