@@ -426,12 +426,8 @@ public class AgentGuiForm : Form
             if (_statusLabel != null)
             {
                 _statusLabel.Text = $"Status: {e.Status}";
-                if (e.IsConnected)
-                {
-                    // The colour only turns green on connect and is never reset on disconnect; the
-                    // status text still changes.
-                    _statusLabel.ForeColor = Color.Green;
-                }
+                // Green while connected; any other status takes the default text colour again.
+                _statusLabel.ForeColor = e.IsConnected ? Color.Green : SystemColors.ControlText;
             }
             
             // Update Client ID display

@@ -187,9 +187,13 @@ public class Program
                 {
                     FileName = exePath,
                     UseShellExecute = true,
-                    Verb = "runas",
-                    Arguments = string.Join(" ", args)
+                    Verb = "runas"
                 };
+                // Each argument is quoted as it needs, so a value with spaces reaches the copy whole.
+                foreach (var arg in args)
+                {
+                    psi.ArgumentList.Add(arg);
+                }
                 Process.Start(psi);
                 return;
             }
@@ -202,7 +206,12 @@ public class Program
 
         if (runtimeMode == RuntimeMode.GUI)
         {
-            await RunGuiMode(args, config);
+            // After the awaits above Main may go on on a pool (MTA) thread, so the form loop gets
+            // an STA thread of its own.
+            var guiThread = new System.Threading.Thread(() => RunGuiMode(args, config));
+            guiThread.SetApartmentState(System.Threading.ApartmentState.STA);
+            guiThread.Start();
+            guiThread.Join();
         }
         else
         {
@@ -279,7 +288,7 @@ public class Program
     }
 
     /// <summary>
-    /// Runs the form loop on the STA main thread; it returns only after the form closes. The
+    /// Runs the form loop on the calling STA thread; it returns only after the form closes. The
     /// instance mutex is not released here.
     /// </summary>
     private static Task RunGuiMode(string[] args, EnterpriseConfiguration config)

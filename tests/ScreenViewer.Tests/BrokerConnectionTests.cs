@@ -301,6 +301,26 @@ public class BrokerConnectionTests
     }
 
     [Fact]
+    public async Task BrokerConfiguredForHttpsIsNeverReachedOverPlainHttp()
+    {
+        await using var stub = await BrokerStub.BrokerStub.StartAsync();
+        var config = new MemoryConfig(new AgentConfiguration { ServerUrl = stub.BaseUrl, ProvisioningKey = BrokerStub.BrokerStub.DefaultProvisioningKey });
+        using var realTokens = new AgentTokenProvider(config, NullLogger<AgentTokenProvider>.Instance);
+        var token = await realTokens.GetAccessTokenAsync();
+        // The token stays valid; only the TLS handshake with the broker fails.
+        var tokens = Fake<IAgentTokenProvider>.Create();
+        tokens.Returns[nameof(IAgentTokenProvider.GetAccessTokenAsync)] = _ => Task.FromResult(token);
+        config.Current.ServerUrl = stub.BaseUrl.Replace("http://", "https://");
+        using var services = new ServiceCollection().BuildServiceProvider();
+        var broker = new BrokerConnectionService(NullLogger<BrokerConnectionService>.Instance, config, services, tokens.Object, new AgentRuntimeContext(AgentSessionRole.Unknown));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => broker.ConnectAsync().WaitAsync(Wait));
+
+        Assert.False(stub.IsAgentConnected(config.Current.ClientId));
+        broker.Dispose();
+    }
+
+    [Fact]
     public async Task TokenAfterEnrolmentComesWithTheSavedDeviceSecretAndKeepsTheClientId()
     {
         await using var stub = await BrokerStub.BrokerStub.StartAsync();

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -140,7 +141,22 @@ public sealed class ManagementCommandTests : IDisposable
         Assert.NotNull(accepted.ExitCode);
     }
 
-    private static HttpListener StartServer(byte[] payload, out string url)
+    [Fact]
+    public async Task A_driver_package_from_another_host_than_the_broker_is_fetched_without_the_agent_token()
+    {
+        var authorizations = new ConcurrentQueue<string?>();
+        using var listener = StartServer(Encoding.UTF8.GetBytes("not a zip"), out var url, authorizations);
+
+        var result = await (Task<PrinterJobResponse>)Call(_service, "HandlePrinterJobAsync", new PrinterJobRequest
+        {
+            QueueName = "Office", PrinterIp = "127.0.0.1", DriverName = "Generic Driver", DriverPackageUrl = url
+        })!;
+
+        Assert.False(result.Success);
+        Assert.Null(Assert.Single(authorizations));
+    }
+
+    private static HttpListener StartServer(byte[] payload, out string url, ConcurrentQueue<string?>? authorizations = null)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -156,6 +172,7 @@ public sealed class ManagementCommandTests : IDisposable
                 try
                 {
                     var context = await listener.GetContextAsync();
+                    authorizations?.Enqueue(context.Request.Headers["Authorization"]);
                     context.Response.ContentLength64 = payload.Length;
                     await context.Response.OutputStream.WriteAsync(payload);
                     context.Response.Close();

@@ -250,6 +250,8 @@ public sealed class ConfigurationManagerTests : IDisposable
             Environment.SetEnvironmentVariable(name, null);
         // On Linux the user settings folder (ApplicationData) follows XDG_CONFIG_HOME.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
+        // The folder must exist before the path is fixed, or it resolves to an empty one.
+        Directory.CreateDirectory(_dir);
     }
 
     public void Dispose()
@@ -303,5 +305,22 @@ public sealed class ConfigurationManagerTests : IDisposable
         var config = await new ConfigurationManager().LoadConfigurationAsync();
 
         Assert.Equal(expectedBroker ?? new EnterpriseConfiguration().BrokerUrl, config.BrokerUrl);
+    }
+
+    [Fact]
+    public async Task LaterFileMergesEveryValueItSetsAndKeepsWhatItOmits()
+    {
+        await new ConfigurationManager().SaveConfigurationAsync(new EnterpriseConfiguration { RunAsService = true, TargetFps = 40 });
+        await File.WriteAllTextAsync(Path.Combine(_dir, "ScreenViewer", "settings.json"), """
+            {"BrokerUrl":"https://legacy.test","TargetFps":30,"DefaultUnattendedPasswordHash":"v1$hash","UseProxy":true,
+             "ProxyUrl":"http://proxy.test:8080","ConnectionTimeout":90,"EnableFileTransfer":false}
+            """);
+
+        var config = await new ConfigurationManager().LoadConfigurationAsync();
+
+        Assert.True(config.RunAsService);
+        Assert.Equal(30, config.TargetFps);
+        Assert.Equal(("v1$hash", true, "http://proxy.test:8080", 90, false),
+            (config.DefaultUnattendedPasswordHash, config.UseProxy, config.ProxyUrl, config.ConnectionTimeout, config.EnableFileTransfer));
     }
 }

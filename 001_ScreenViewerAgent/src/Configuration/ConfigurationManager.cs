@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Microsoft.Win32;
@@ -324,7 +325,15 @@ namespace ScreenViewer.Agent.Configuration
                     return;
                 }
 
-                var fileConfig = JsonSerializer.Deserialize<EnterpriseConfiguration>(json);
+                // Keys the file omits keep the values merged so far, so the file changes only what
+                // it sets.
+                var merged = JsonSerializer.SerializeToNode(config)!.AsObject();
+                foreach (var (key, value) in JsonNode.Parse(json)!.AsObject())
+                {
+                    merged[key] = value?.DeepClone();
+                }
+
+                var fileConfig = merged.Deserialize<EnterpriseConfiguration>();
                 if (fileConfig != null)
                 {
                     MergeConfiguration(config, fileConfig);
@@ -389,8 +398,8 @@ namespace ScreenViewer.Agent.Configuration
             if (!string.IsNullOrEmpty(source.DeploymentKey))
                 target.DeploymentKey = source.DeploymentKey;
 
-            // Bool fields are copied unconditionally so JSON files round-trip cleanly: a
-            // serialized `false` is indistinguishable from "not specified" on load.
+            // Bool fields are copied unconditionally: a key the file omits carries the value merged
+            // so far (LoadConfigFileAsync), so only a value the file sets changes them.
             target.RunAsService = source.RunAsService;
             target.AllowGuiAccess = source.AllowGuiAccess;
             target.AutoStartService = source.AutoStartService;
@@ -438,9 +447,42 @@ namespace ScreenViewer.Agent.Configuration
 
             target.LogToFile = source.LogToFile;
 
-            // Merge target FPS only when it differs from 30 and lies within 5..60
-            if (source.TargetFps != 30 && source.TargetFps >= 5 && source.TargetFps <= 60)
+            if (!string.IsNullOrWhiteSpace(source.LogPath))
+                target.LogPath = source.LogPath;
+
+            // Merge target FPS only when it lies within 5..60
+            if (source.TargetFps >= 5 && source.TargetFps <= 60)
                 target.TargetFps = source.TargetFps;
+
+            if (!string.IsNullOrWhiteSpace(source.DefaultUnattendedPasswordHash))
+                target.DefaultUnattendedPasswordHash = source.DefaultUnattendedPasswordHash;
+
+            target.EnableRemoteDesktop = source.EnableRemoteDesktop;
+            target.EnableFileTransfer = source.EnableFileTransfer;
+            target.EnableChatSupport = source.EnableChatSupport;
+            target.EnableAudioRedirection = source.EnableAudioRedirection;
+            target.EnableTelemetry = source.EnableTelemetry;
+            target.AutoFps = source.AutoFps;
+            target.ConnectionTimeout = source.ConnectionTimeout;
+            target.ReconnectInterval = source.ReconnectInterval;
+            target.MaxReconnectAttempts = source.MaxReconnectAttempts;
+            target.UseProxy = source.UseProxy;
+
+            if (!string.IsNullOrWhiteSpace(source.ProxyUrl))
+                target.ProxyUrl = source.ProxyUrl;
+
+            target.ShowTrayIcon = source.ShowTrayIcon;
+            target.CreateDesktopShortcut = source.CreateDesktopShortcut;
+            target.AllowTrayExit = source.AllowTrayExit;
+
+            if (!string.IsNullOrWhiteSpace(source.TrayIconTooltip))
+                target.TrayIconTooltip = source.TrayIconTooltip;
+
+            target.RequireDeploymentKey = source.RequireDeploymentKey;
+            target.EnableSessionRecording = source.EnableSessionRecording;
+
+            if (source.CustomProperties != null)
+                target.CustomProperties = source.CustomProperties;
         }
 
         /// <summary>

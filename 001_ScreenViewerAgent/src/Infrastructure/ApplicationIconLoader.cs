@@ -14,7 +14,7 @@ internal static class ApplicationIconLoader
 
             if (!string.IsNullOrWhiteSpace(candidate) && File.Exists(candidate))
             {
-                var icon = Icon.ExtractAssociatedIcon(candidate);
+                using var icon = Icon.ExtractAssociatedIcon(candidate);
                 if (icon != null)
                     return (Icon)icon.Clone();
             }

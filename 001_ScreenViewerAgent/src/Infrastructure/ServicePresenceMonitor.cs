@@ -108,7 +108,7 @@ internal sealed class ServicePresenceMonitor : BackgroundService
 
     private static TimeSpan GetPostResumeServiceGrace(AgentSessionRole sessionRole)
     {
-        return sessionRole is AgentSessionRole.User or AgentSessionRole.Attended
+        return sessionRole is AgentSessionRole.User or AgentSessionRole.Elevated
             ? RoleAwarePostResumeServiceGrace
             : LegacyPostResumeServiceGrace;
     }

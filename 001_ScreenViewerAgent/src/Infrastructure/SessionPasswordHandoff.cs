@@ -1,3 +1,7 @@
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 
@@ -29,6 +33,12 @@ internal static class SessionPasswordHandoff
             };
 
             var json = JsonSerializer.Serialize(payload);
+            if (OperatingSystem.IsWindows())
+            {
+                WriteProtected(path, json);
+                return true;
+            }
+
             File.WriteAllText(path, json);
             return true;
         }
@@ -106,6 +116,29 @@ internal static class SessionPasswordHandoff
         {
             logger.LogDebug(ex, "Failed to delete session password handoff file.");
         }
+    }
+
+    /// <summary>
+    /// The machine-wide folder lets every local user read what it holds, so the file is created
+    /// anew with rights for this account alone (the session's user, elevated or not), SYSTEM and
+    /// the administrators.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static void WriteProtected(string path, string json)
+    {
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+        using (var identity = WindowsIdentity.GetCurrent())
+        {
+            foreach (var sid in new[] { identity.User!, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null) })
+            {
+                security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
+            }
+        }
+
+        File.Delete(path);
+        using var stream = new FileInfo(path).Create(FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security);
+        stream.Write(Encoding.UTF8.GetBytes(json));
     }
 
     private static string GetHandoffPath()

@@ -295,8 +295,10 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
     private static string QuoteProcessArgument(string value)
     {
-        // Only embedded double quotes are escaped; backslashes are left unchanged.
-        return "\"" + value.Replace("\"", "\\\"") + "\"";
+        // Embedded double quotes are escaped, and the backslashes before a quote or before the
+        // closing quote are doubled, as the Windows argument parser reads them.
+        var escaped = Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+        return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
     }
 
     private static string AppendLine(string text, string line)

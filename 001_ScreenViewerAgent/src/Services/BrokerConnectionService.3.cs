@@ -481,7 +481,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             using var httpClient = new System.Net.Http.HttpClient();
             httpClient.Timeout = TimeSpan.FromMinutes(5);
 
-            var token = await _tokenProvider.GetAccessTokenAsync();
+            // Only the broker's own origin gets the agent token; a package on any other host is
+            // fetched without it.
+            var token = IsBrokerOrigin(new Uri(url)) ? await _tokenProvider.GetAccessTokenAsync() : null;
             if (!string.IsNullOrEmpty(token))
             {
                 httpClient.DefaultRequestHeaders.Authorization = 

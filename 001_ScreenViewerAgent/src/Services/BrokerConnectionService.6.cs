@@ -92,14 +92,15 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         };
 
     /// <summary>
-    /// Reads RebootRequired first, then falls back to InstallationBehavior.RebootBehavior, where
-    /// any non-zero value counts as requiring a reboot. If both reads throw, the result is false.
+    /// A pending reboot (RebootRequired) counts at once. Otherwise, as for an update not yet
+    /// installed, InstallationBehavior.RebootBehavior decides, where any non-zero value counts as
+    /// requiring a reboot. If both reads throw, the result is false.
     /// </summary>
     private static bool GetUpdateRebootRequired(dynamic update)
     {
         try
         {
-            return update.RebootRequired;
+            if (update.RebootRequired) return true;
         }
         catch
         {

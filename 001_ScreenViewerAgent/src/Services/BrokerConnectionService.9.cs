@@ -157,7 +157,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         return Task.CompletedTask;
     }
 
-    private Task OnQualityLevelChanged(string clientId, int level)
+    private async Task OnQualityLevelChanged(string clientId, int level)
     {
         try
         {
@@ -207,7 +207,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                         AutoFpsEnabled = _serviceProvider.GetService<EnterpriseConfiguration>()?.AutoFps,
                         CurrentTargetFps = _serviceProvider.GetService<EnterpriseConfiguration>()?.TargetFps
                     };
-                    _connection.InvokeAsync("QualityLevelApplied", ack);
+                    await _connection.InvokeAsync("QualityLevelApplied", ack);
                 }
                 catch (Exception ex) { _logger.LogWarning(ex, "Failed to send QualityLevelApplied ack"); }
             }
@@ -217,7 +217,6 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             }
         }
         catch (Exception ex) { _logger.LogError(ex, "Error applying quality level change"); }
-        return Task.CompletedTask;
     }
 
     private Task OnTargetFpsChanged(string clientId, int fps)

@@ -392,6 +392,13 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                     return;
                 }
 
+                // A configured https:// URL is never downgraded to plain http; only a configured
+                // http:// URL, tried as https first, falls back to its own scheme
+                if (primaryUrl == hubUrl)
+                {
+                    throw new InvalidOperationException("Failed to establish SignalR connection after attempts (primary + optional fallback)");
+                }
+
                 // Fallback attempt with the other scheme
                 var secondaryUrl = primaryUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
                     ? primaryUrl.Replace("https://", "http://")

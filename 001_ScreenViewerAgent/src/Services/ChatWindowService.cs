@@ -16,6 +16,7 @@ public class ChatWindowService : IChatWindowService
     private TextBox? _input;
     private Button? _sendBtn;
     private Thread? _uiThread;
+    private readonly object _uiThreadLock = new();
     private readonly ManualResetEventSlim _formReady = new(false);
     private readonly ConcurrentQueue<Action> _pendingUiActions = new();
 
@@ -95,51 +96,58 @@ public class ChatWindowService : IChatWindowService
 
     private void EnsureUiThread()
     {
-        // Only one UI thread runs at a time; a dead thread, after the form closed or crashed, is
-        // replaced.
-        if (_uiThread != null && _uiThread.IsAlive) return;
-        _formReady.Reset();
-        _uiThread = new Thread(() =>
+        // Show (tray thread) and AppendIncoming (network thread) may both get here first; one
+        // of them starts the thread and the other finds it alive.
+        lock (_uiThreadLock)
         {
-            try
+            // Only one UI thread runs at a time; a dead thread, after the form closed or crashed, is
+            // replaced.
+            if (_uiThread != null && _uiThread.IsAlive) return;
+            _formReady.Reset();
+            _uiThread = new Thread(() =>
             {
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
-                _form = BuildForm();
-                // Both events flush because actions may be queued between handle creation and
-                // first show; flushing an empty queue does nothing.
-                _form.HandleCreated += (_, __) => FlushPendingUiActions();
-                _form.Shown += (_, __) => FlushPendingUiActions();
-                // Closing ends the message loop and drops queued actions, so the next Show or
-                // AppendIncoming starts a fresh thread and a new form through EnsureUiThread.
-                _form.FormClosed += (_, __) =>
+                try
                 {
-                    _form = null;
-                    _formReady.Reset();
-                    ClearPendingUiActions();
-                    Application.ExitThread();
-                };
-                // Signalled before Application.Run, so the handle may not exist yet;
-                // SafeBeginInvoke covers that gap by queuing.
-                _formReady.Set();
-                Application.Run(_form);
-            }
-            catch (Exception ex)
+                    Application.EnableVisualStyles();
+                    // Throws once any window exists in the process (an earlier chat form, the GUI
+                    // form); the default then stands as set before.
+                    try { Application.SetCompatibleTextRenderingDefault(false); } catch (InvalidOperationException) { }
+                    _form = BuildForm();
+                    // Both events flush because actions may be queued between handle creation and
+                    // first show; flushing an empty queue does nothing.
+                    _form.HandleCreated += (_, __) => FlushPendingUiActions();
+                    _form.Shown += (_, __) => FlushPendingUiActions();
+                    // Closing ends the message loop and drops queued actions, so the next Show or
+                    // AppendIncoming starts a fresh thread and a new form through EnsureUiThread.
+                    _form.FormClosed += (_, __) =>
+                    {
+                        _form = null;
+                        _formReady.Reset();
+                        ClearPendingUiActions();
+                        Application.ExitThread();
+                    };
+                    // Signalled before Application.Run, so the handle may not exist yet;
+                    // SafeBeginInvoke covers that gap by queuing.
+                    _formReady.Set();
+                    Application.Run(_form);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Chat UI thread crashed");
+                }
+            })
             {
-                _logger.LogError(ex, "Chat UI thread crashed");
-            }
-        })
-        {
-            // A background thread does not keep the process alive after the tray exits.
-            IsBackground = true,
-            Name = "ChatUI",
-            Priority = ThreadPriority.Normal
-        };
-        // Windows Forms needs a single-threaded apartment, and it must be set before Start.
-        _uiThread.SetApartmentState(ApartmentState.STA);
-        _uiThread.Start();
-        // wait briefly for form creation to avoid race where Show runs before form exists
-        _formReady.Wait(TimeSpan.FromSeconds(3));
+                // A background thread does not keep the process alive after the tray exits.
+                IsBackground = true,
+                Name = "ChatUI",
+                Priority = ThreadPriority.Normal
+            };
+            // Windows Forms needs a single-threaded apartment, and it must be set before Start.
+            _uiThread.SetApartmentState(ApartmentState.STA);
+            _uiThread.Start();
+            // wait briefly for form creation to avoid race where Show runs before form exists
+            _formReady.Wait(TimeSpan.FromSeconds(3));
+        }
     }
 
     private void PostToUi(Action action)
@@ -318,6 +326,8 @@ public class ChatWindowService : IChatWindowService
         {
             var text = _input?.Text?.Trim();
             if (string.IsNullOrEmpty(text)) return;
+            // A send still in flight (the button is disabled) is not repeated by a second Enter.
+            if (_sendBtn is { Enabled: false }) return;
 
             var broker = _services.GetService<IBrokerConnectionService>();
             if (broker == null)
@@ -326,8 +336,8 @@ public class ChatWindowService : IChatWindowService
                 return;
             }
 
-            // Disabled while awaiting the send so a second click cannot send the same text twice;
-            // the finally block always re-enables it.
+            // Disabled while awaiting the send so a second click or Enter cannot send the same text
+            // twice; the finally block always re-enables it.
             if (_sendBtn != null)
                 _sendBtn.Enabled = false;
 

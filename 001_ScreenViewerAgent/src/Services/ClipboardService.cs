@@ -109,7 +109,7 @@ namespace ScreenViewer.Agent.Services
                     }
                     else if (Clipboard.ContainsImage())
                     {
-                        var image = Clipboard.GetImage();
+                        using var image = Clipboard.GetImage();
                         if (image != null)
                         {
                             using var stream = new MemoryStream();

@@ -153,7 +153,7 @@ public class ReportingScheduleService : BackgroundService
         var url = serverUrl.TrimEnd('/') + $"/api/v1/agents/{clientId}/management-policy?type=reporting";
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-        var response = await _httpClient.SendAsync(request, ct);
+        using var response = await _httpClient.SendAsync(request, ct);
         if (!response.IsSuccessStatusCode)
         {
             _logger.LogDebug("Reporting policy fetch failed: {Status}", response.StatusCode);

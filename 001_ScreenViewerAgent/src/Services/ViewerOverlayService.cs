@@ -77,7 +77,9 @@ namespace ScreenViewer.Agent.Services
                 {
                     Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
                     Application.EnableVisualStyles();
-                    Application.SetCompatibleTextRenderingDefault(false);
+                    // Throws once any window exists in the process (an earlier overlay, the GUI
+                    // form); the default then stands as set before.
+                    try { Application.SetCompatibleTextRenderingDefault(false); } catch (InvalidOperationException) { }
 
                     _form = new ViewerOverlayForm();
                     // Raised on the overlay UI thread; subscribers must marshal to their own

@@ -89,7 +89,7 @@ internal sealed class WindowsUpdateScheduleStore
                 result.Add(item);
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             warning = $"Cannot read legacy schedule history: {ex.Message}. Legacy schedules are not executed.";
         }

@@ -26,7 +26,6 @@ public static class LoggingBootstrap
     {
         // Not synchronized, so concurrent first calls can both configure the logger.
         if (_initialized) return _disposable ?? new DummyDisposable();
-        _initialized = true;
 
         var baseDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -64,6 +63,9 @@ public static class LoggingBootstrap
         // Disposing this flushes and closes the global logger; keep it alive for the process
         // lifetime.
         _disposable = new FlushOnDispose();
+        // Set only once logging is configured, so a first call that threw leaves the next one to
+        // try again.
+        _initialized = true;
         return _disposable;
     }
 
