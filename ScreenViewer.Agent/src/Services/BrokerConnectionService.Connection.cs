@@ -105,7 +105,7 @@ public partial class BrokerConnectionService
         var connection = _connection ?? throw new InvalidOperationException("No broker connection to register handlers on.");
         var clientId = _configService.GetConfiguration().ClientId ?? string.Empty;
 
-        // Screen, display and session commands (handlers in BrokerConnectionService.9.cs).
+        // Screen, display and session commands (handlers in BrokerConnectionService.ViewerCommands.cs).
         connection.On<string>(nameof(OnDisplaysRequest), OnDisplaysRequest);
         connection.On<string, int>(nameof(OnSetDisplay), OnSetDisplay);
         connection.On<string, int, int, int>(nameof(OnSetDisplayResolution), OnSetDisplayResolution);
