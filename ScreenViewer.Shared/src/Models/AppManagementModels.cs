@@ -1,6 +1,6 @@
 namespace ScreenViewer.Shared.Models
 {
-    // --- Deployment (Phase 2) ---
+    // --- Deployment ---
 
     public class DeployResponse
     {
@@ -49,7 +49,7 @@ namespace ScreenViewer.Shared.Models
     }
 
     /// <summary>
-    /// Multi-clause detection contract (Phase 2). <see cref="Logic"/> decides
+    /// Multi-clause detection contract. <see cref="Logic"/> decides
     /// how clauses are folded by the agent: "and" = every clause must detect;
     /// "or" = any clause detects. Default is "and" because that's the safer
     /// semantics for AI-driven idempotent installs (e.g. "if file exists AND
@@ -173,7 +173,7 @@ namespace ScreenViewer.Shared.Models
         public int ScriptTimeoutSeconds { get; set; } = 120;
 
         /// <summary>
-        /// Wave-9 follow-up: when true (default, preserves pre-Wave-9 behaviour),
+        /// When true (default, preserves the earlier behaviour),
         /// the script clause detects when its exit code is 0. When false, the
         /// clause detects when the script's exit code is NON-zero — which is
         /// the only sane shape for installers like Office Click-to-Run that
@@ -185,7 +185,7 @@ namespace ScreenViewer.Shared.Models
         public bool ScriptExitCodeZeroMeansDetected { get; set; } = true;
 
         /// <summary>
-        /// Wave-9 follow-up: substring the script's stdout must contain for
+        /// Substring the script's stdout must contain for
         /// the detection clause to fire. Used together with
         /// <see cref="ScriptExitCodeZeroMeansDetected"/>=false to detect
         /// vendor "already installed" sentinels (e.g. Click-to-Run's 0xEA in
@@ -223,7 +223,7 @@ namespace ScreenViewer.Shared.Models
 
         /// <summary>
         /// Execution user context: system, activeSession, assignedUser, allLoggedOnUsers.
-        /// Metadata is returned to the portal; install commands remain SYSTEM-scoped in this phase.
+        /// Metadata is returned to the portal; install commands remain SYSTEM-scoped.
         /// </summary>
         public string ExecutionContext { get; set; } = "system";
 
@@ -351,7 +351,7 @@ namespace ScreenViewer.Shared.Models
         public List<ThirdPartyPatchUpdate> Updates { get; set; } = new();
     }
 
-    // --- Remote management (Phase 1) ---
+    // --- Remote management ---
 
     public class RemoteCommandResponse
     {
