@@ -308,8 +308,8 @@ namespace ScreenViewer.Shared.Models
 
         /// <summary>
         /// Wire-format state (lowercase). Agent detection/install code uses PascalCase
-        /// enum names (NotInstalled/Outdated/…); callers must map via
-        /// InstalledProgram.ToWireState() before populating this field.
+        /// enum names (NotInstalled/Outdated/…); callers must map them to the
+        /// lowercase wire form (e.g. "not-installed") before populating this field.
         /// </summary>
         public string State { get; set; } = "unknown";
 

@@ -52,12 +52,11 @@ public class MonitoringAlertRule
     [ConcurrencyCheck] public int Revision { get; set; }
     public DateTime? LastEvaluatedAtUtc { get; set; }
     public DateTime? LastTriggeredAtUtc { get; set; }
-    /// <summary>JSON of devices currently matching the rule.</summary>
-    public string ActiveSignalsJson { get; set; } = "[]";
     /// <summary>
-    /// Holds a JSON array, starting as "[]"; it is compared against new matches to decide which
-    /// devices newly trigger an event.
+    /// JSON array of devices currently matching the rule, starting as "[]"; it is compared against
+    /// new matches to decide which devices newly trigger an event.
     /// </summary>
+    public string ActiveSignalsJson { get; set; } = "[]";
     public User? Owner { get; set; }
 }
 
@@ -85,16 +84,16 @@ public class ConnectResponse
     public bool ConsentGranted { get; set; } // Whether the device consented to the connection
 }
 
+/// <summary>
+/// All endpoint fields may be null; StunServers and TurnServers are empty lists rather than
+/// null when unset.
+/// </summary>
 public class ConnectionInfo
 {
     public string? DirectEndpoint { get; set; }
     public string? RelayEndpoint { get; set; }
     public List<string> StunServers { get; set; } = new();
     public List<string> TurnServers { get; set; } = new();
-    /// <summary>
-    /// All endpoint fields may be null; StunServers and TurnServers are empty lists rather than
-    /// null when unset.
-    /// </summary>
     public string? SessionKey { get; set; }
 }
 
@@ -522,7 +521,8 @@ public class AiShellResumeResponse
     public string ShellId { get; set; } = string.Empty;
     public string Challenge { get; set; } = string.Empty;
     /// <summary>
-    /// Echoes ShellId and Challenge so the caller can check that the proof answers its own request.
+    /// ShellId and Challenge are echoed beside it so the caller can check that the proof answers
+    /// its own request.
     /// </summary>
     public string Proof { get; set; } = string.Empty;
 }

@@ -4,14 +4,11 @@ using System.ComponentModel.DataAnnotations;
 namespace ScreenViewer.Shared.Models;
 
 /// <summary>
-/// GDPR-Tracking: Consent tracking for data protection compliance
+/// GDPR-Tracking: Consent tracking for data protection compliance. A revocation is recorded by
+/// clearing IsGranted and setting RevokedAt; GrantedAt keeps its original value.
 /// </summary>
 public class UserConsent
 {
-    /// <summary>
-    /// A revocation is recorded by clearing IsGranted and setting RevokedAt; GrantedAt keeps its
-    /// original value.
-    /// </summary>
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid UserId { get; set; }
     public Guid TenantId { get; set; }
@@ -70,7 +67,8 @@ public class UserConsent
 }
 
 /// <summary>
-/// GDPR: Data Subject Rights Request
+/// GDPR: Data Subject Rights Request. Status starts as "pending" and CompletedAt stays null until
+/// the request is closed.
 /// </summary>
 public class DataSubjectRequest
 {
@@ -120,8 +118,5 @@ public class DataSubjectRequest
 
     // Navigation properties
     public User? User { get; set; }
-    /// <summary>
-    /// Status starts as "pending" and CompletedAt stays null until the request is closed.
-    /// </summary>
     public Tenant? Tenant { get; set; }
 }
