@@ -96,27 +96,27 @@ public static class FolderTransferPaths
             manifest.Directories.Sum(d => (long)d.Length) +
             manifest.Files.Sum(f => (long)f.RelativePath.Length) > MaxPathCharacters)
             throw new InvalidDataException("The folder listing exceeds the transfer limit.");
-        var directories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var relative in manifest.Directories.Concat(
             manifest.Files.Select(f => f.RelativePath)))
         {
             // The temp path is only a scratch root for the escape check; the result is discarded.
             Within(Path.GetTempPath(), relative);
-            if (!directories.Add(relative.Replace('\\', '/')))
+            if (!paths.Add(relative.Replace('\\', '/')))
                 throw new InvalidDataException("The folder contains duplicate paths.");
         }
-        var folders = manifest.Files.Select(f => f.RelativePath.Replace('\\', '/'))
+        var files = manifest.Files.Select(f => f.RelativePath.Replace('\\', '/'))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Fails if any proper ancestor of a listed path is also listed as a file. For "a/b/c" it
         // checks "a/b" and then "a".
-        foreach (var file in directories)
+        foreach (var path in paths)
         {
-            var index = file.LastIndexOf('/');
+            var index = path.LastIndexOf('/');
             while (index >= 0)
             {
-                if (folders.Contains(file[..index]))
+                if (files.Contains(path[..index]))
                     throw new InvalidDataException("A file cannot also be a parent directory.");
-                index = file.LastIndexOf('/', index - 1);
+                index = path.LastIndexOf('/', index - 1);
             }
         }
         if (manifest.Files.Any(f => f.Size < 0) ||
@@ -139,8 +139,8 @@ public static class FolderTransferPaths
         {
             for (var attempt = 0; attempt < 10000; attempt++)
             {
-                var suffix = attempt == 0 ? name : $"{name} ({attempt})";
-                var destination = Path.Combine(parent, suffix);
+                var folderName = attempt == 0 ? name : $"{name} ({attempt})";
+                var destination = Path.Combine(parent, folderName);
                 // A collision moves on to "name (1)", "name (2)" and so on; any other IO error
                 // propagates.
                 try { Directory.Move(staging, destination); return destination; }
