@@ -91,7 +91,7 @@ public sealed class IncomingFileTransfer : IDisposable
     private void CheckIdleTimeout()
     {
         Action<Exception>? callback;
-        Exception? timeout = null;
+        Exception? disposeError = null;
         lock (_gate)
         {
             if (_completed || _aborted || _idleClock is null) return;
@@ -106,7 +106,7 @@ public sealed class IncomingFileTransfer : IDisposable
             }
             callback = _onIdleTimeout;
             try { Dispose(); }
-            catch (Exception ex) { timeout = ex; }
+            catch (Exception ex) { disposeError = ex; }
         }
         // The callback runs outside the lock so it cannot deadlock against Append or Dispose. Its
         // own exceptions are only traced.
@@ -114,7 +114,7 @@ public sealed class IncomingFileTransfer : IDisposable
         {
             callback?.Invoke(new TimeoutException(
                 "The file transfer timed out because no new data was received. Please retry the transfer.",
-                timeout));
+                disposeError));
         }
         catch (Exception ex)
         {
