@@ -35,7 +35,7 @@ public static class MacUpdateArchive
     {
         if (archive.Entries.Count > 50_000) throw new InvalidDataException("Too many update archive entries.");
         var entries = new List<(ZipArchiveEntry entry,string path,int mode)>();
-        var exact = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         long expanded = 0;
         foreach (var e in archive.Entries)
         {
@@ -46,7 +46,7 @@ public static class MacUpdateArchive
             if (path.Length == 0 || path.Contains('\\') || path.Contains(':') || path.Any(char.IsControl) ||
                 path.Split('/').Any(p => p is "" or "." or ".."))
                 throw new InvalidDataException("Unsafe update archive path.");
-            if (!exact.Add(path)) throw new InvalidDataException("Duplicate update archive path.");
+            if (!seenPaths.Add(path)) throw new InvalidDataException("Duplicate update archive path.");
             // The total uses declared lengths, so it stops early on declared size; ExtractAsync
             // separately enforces each entry's real decompressed length against this declared
             // value.
