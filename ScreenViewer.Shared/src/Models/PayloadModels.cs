@@ -80,7 +80,7 @@ public class ConnectResponse
     /// <summary>
     /// A short, non-technical ID the client can pass on to its partner.
     /// </summary>
-    public string? ActualClientId { get; set; } // A nicht-technische Kurz-ID, die der Client dem Partner mitteilen kann
+    public string? ActualClientId { get; set; }
     public bool ConsentGranted { get; set; } // Whether the device consented to the connection
 }
 
@@ -256,7 +256,7 @@ public class PolicySettings
     /// <summary>
     /// Whether recording is allowed under this policy.
     /// </summary>
-    [JsonPropertyName("allowRecording")]      public bool   AllowRecording           { get; set; } = false; // Ob recording in this policy erlaubt ist
+    [JsonPropertyName("allowRecording")]      public bool   AllowRecording           { get; set; } = false;
     /// <summary>Maximum clipboard payload size.</summary>
     [JsonPropertyName("clipboardMaxBytes")]   public long   ClipboardMaxBytes        { get; set; } = 8_000_000;
     [JsonPropertyName("clipboardEnabled")]    public bool   ClipboardEnabled        { get; set; } = true;
