@@ -160,7 +160,7 @@ public sealed class FileDownloadSender : IDisposable, IAsyncDisposable
             Direction = "download"
         }, cancellationToken);
 
-        var buffer = new byte[256 * 1024];
+        var buffer = new byte[FileTransferProtocol.ChunkSizeBytes];
         var index = 0;
         var remaining = fileSize;
         // Exactly the announced length is sent; a file that shrinks mid-read fails with an
