@@ -313,7 +313,7 @@ public static class RemoteFileSystemOperations
             ct.ThrowIfCancellationRequested();
             // Checked before writing, so the output never exceeds maximum; with maximum = 100 and
             // 90 copied, a 64 KiB read is rejected.
-            if ((long)read > maximum - total) throw new InvalidDataException("The archive exceeds its declared or permitted size.");
+            if (read > maximum - total) throw new InvalidDataException("The archive exceeds its declared or permitted size.");
             output.Write(buffer, 0, read);
             total += read;
         }

@@ -13,7 +13,7 @@ public sealed class ShellActivity
     {
         _clock = clock ?? TimeProvider.System;
         _gate = new();
-        _lastActivity = (clock ?? TimeProvider.System).GetTimestamp();
+        _lastActivity = _clock.GetTimestamp();
     }
 
     /// <summary>
