@@ -21,7 +21,7 @@ public class AgentStatusEventArgs : EventArgs
     public string Status { get; set; } = "";
 
     /// <summary>
-    /// Expiration timestamp or tick value.
+    /// Expiration time of the session password.
     /// </summary>
     public DateTime ExpiresAt { get; set; }
 
