@@ -139,10 +139,10 @@ public class Program
                 else
                 {
                     // Fall back to mutex state in case the process check is inconclusive.
-                    const string globalMutexPrefix = "Global\\ScreenViewer.Agent.SingleInstance";
+                    const string globalMutexName = "Global\\ScreenViewer.Agent.SingleInstance";
                     // Just probes for the service's global mutex; the handle is closed at once and
                     // never owned here.
-                    if (System.Threading.Mutex.TryOpenExisting(globalMutexPrefix, out var servicePresentMutex))
+                    if (System.Threading.Mutex.TryOpenExisting(globalMutexName, out var servicePresentMutex))
                     {
                         servicePresentMutex.Dispose();
                         isSessionMode = true;
