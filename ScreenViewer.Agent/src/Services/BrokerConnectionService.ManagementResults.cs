@@ -9,7 +9,8 @@ using System.Security.Cryptography;
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Service responsible for connecting to the broker server and maintaining connection.
+/// Management requests run with their result, or a failure result, sent back to the broker, and
+/// the receipt that acknowledges a management command.
 /// </summary>
 public partial class BrokerConnectionService : IBrokerConnectionService, IDisposable
 {

@@ -12,7 +12,8 @@ using ScreenViewer.Shared.Models;
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Provides connection initialization and status reporting functionality for the Broker Connection service.
+/// The Windows Update schedule loop, the periodic scans and inventories with their status reports
+/// to the broker, and the helpers that read Windows Update COM values.
 /// </summary>
 public partial class BrokerConnectionService : IBrokerConnectionService, IDisposable
 {

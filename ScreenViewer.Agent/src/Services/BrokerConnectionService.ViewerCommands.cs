@@ -10,7 +10,8 @@ using ScreenViewer.Shared.Models;
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Manages SignalR connection to the broker server.
+/// The display, quality, frame rate, sound, codec, chat and cursor commands a viewer sends
+/// through the broker.
 /// </summary>
 public partial class BrokerConnectionService : IBrokerConnectionService, IDisposable
 {

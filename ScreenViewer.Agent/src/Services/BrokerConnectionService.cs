@@ -30,6 +30,9 @@ using WinFormsThread = System.Threading.Thread;
 
 namespace ScreenViewer.Agent.Services;
 
+/// <summary>
+/// Service responsible for connecting to the broker server and maintaining connection.
+/// </summary>
 public partial class BrokerConnectionService : IBrokerConnectionService, IDisposable
 {
     #region Native Methods P/Invoke
