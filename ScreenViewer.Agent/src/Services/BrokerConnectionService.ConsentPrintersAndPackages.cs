@@ -473,9 +473,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             var tempBase = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ScreenViewer", "Drivers");
             System.IO.Directory.CreateDirectory(tempBase);
 
-            var zoneId = Guid.NewGuid().ToString("N");
-            var zipPath = System.IO.Path.Combine(tempBase, $"{zoneId}.zip");
-            var extractPath = System.IO.Path.Combine(tempBase, zoneId);
+            var downloadId = Guid.NewGuid().ToString("N");
+            var zipPath = System.IO.Path.Combine(tempBase, $"{downloadId}.zip");
+            var extractPath = System.IO.Path.Combine(tempBase, downloadId);
 
             // Download the zip
             using var httpClient = new System.Net.Http.HttpClient();

@@ -424,9 +424,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         _updateScheduleCommands.AttachHistory(response);
         dynamic? session = null;
         dynamic? searcher = null;
-        dynamic? searchResultDynamic = null;
+        dynamic? searchResult = null;
         dynamic? updates = null;
-        object? searchResult = null;
+        object? serviceManager = null;
 
         try
         {
@@ -435,14 +435,14 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
             if (request.SearchOnline)
             {
-                // The online search can create an extra COM object, returned through searchResult,
+                // The online search can create an extra COM object, returned through serviceManager,
                 // which is released in the finally block.
-                ConfigureOnlineSearch(session, searcher, out searchResult);
+                ConfigureOnlineSearch(session, searcher, out serviceManager);
             }
 
             var criteria = BuildUpdateSearchCriteria(request);
-            searchResultDynamic = searcher.Search(criteria);
-            updates = searchResultDynamic.Updates;
+            searchResult = searcher.Search(criteria);
+            updates = searchResult.Updates;
 
             response.SystemRebootRequired = GetSystemRebootRequired();
             // COM returns Count as a dynamic value; converting it keeps the loop bound a plain
@@ -464,9 +464,9 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             // Released in roughly the reverse order of creation. All are released whether or not
             // the search threw, and each may still be null.
             ReleaseComObject(updates);
-            ReleaseComObject(searchResultDynamic);
-            ReleaseComObject(searcher);
             ReleaseComObject(searchResult);
+            ReleaseComObject(searcher);
+            ReleaseComObject(serviceManager);
             ReleaseComObject(session);
         }
 

@@ -274,13 +274,13 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             var capture = _serviceProvider.GetService<IScreenCaptureService>();
             if (capture != null)
             {
-                var audcap = capture as DxgiScreenCaptureService;
-                if (audcap != null)
+                var dxgiCapture = capture as DxgiScreenCaptureService;
+                if (dxgiCapture != null)
                 {
                     // The integer is cast straight to VideoCodec without checking it is a defined
                     // value. Only DxgiScreenCaptureService receives the preference; other capture
                     // services just log.
-                    audcap.SetPreferredCodec((ScreenViewer.Shared.Models.VideoCodec)codec);
+                    dxgiCapture.SetPreferredCodec((ScreenViewer.Shared.Models.VideoCodec)codec);
                     _logger.LogInformation("Video codec change request received but using JPEG-only mode");
                 }
                 else

@@ -127,7 +127,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
     private const string MicrosoftUpdateServiceId = "7971f918-a847-4430-9279-4a52d1efe18d";
     private static readonly SemaphoreSlim _onlineWindowsUpdateLock = new(1, 1);
     private int _scheduleMonitorRunning;
-    private const int MaxPendingRdpOrderedFrames = 512;
+    private const int SeenManagementCommandIdsPruneThreshold = 512;
 
     public BrokerConnectionService(
         ILogger<BrokerConnectionService> logger,
@@ -495,7 +495,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
     private void PruneSeenManagementCommandIds()
     {
-        if (_seenManagementCommandIds.Count < (MaxPendingRdpOrderedFrames))
+        if (_seenManagementCommandIds.Count < SeenManagementCommandIdsPruneThreshold)
             return;
 
         var cutoff = DateTime.UtcNow.AddMinutes(-30);
