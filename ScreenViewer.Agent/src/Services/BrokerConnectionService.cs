@@ -26,7 +26,6 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
-using WinFormsThread = System.Threading.Thread;
 
 namespace ScreenViewer.Agent.Services;
 
@@ -169,8 +168,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
     private static HttpClient CreateHttpClient(AgentConfiguration cfg)
     {
-        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        return http;
+        return new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
     }
 
     private void TryInstallServerCertificate(X509Certificate2 cert, AgentConfiguration cfg)
