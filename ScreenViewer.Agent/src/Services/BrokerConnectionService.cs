@@ -26,10 +26,12 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
-using WinFormsThread = System.Threading.Thread;
 
 namespace ScreenViewer.Agent.Services;
 
+/// <summary>
+/// Service responsible for connecting to the broker server and maintaining connection.
+/// </summary>
 public partial class BrokerConnectionService : IBrokerConnectionService, IDisposable
 {
     #region Native Methods P/Invoke
@@ -124,7 +126,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
     private const string MicrosoftUpdateServiceId = "7971f918-a847-4430-9279-4a52d1efe18d";
     private static readonly SemaphoreSlim _onlineWindowsUpdateLock = new(1, 1);
     private int _scheduleMonitorRunning;
-    private const int MaxPendingRdpOrderedFrames = 512;
+    private const int SeenManagementCommandIdsPruneThreshold = 512;
 
     public BrokerConnectionService(
         ILogger<BrokerConnectionService> logger,
@@ -166,8 +168,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
     private static HttpClient CreateHttpClient(AgentConfiguration cfg)
     {
-        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
-        return http;
+        return new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
     }
 
     private void TryInstallServerCertificate(X509Certificate2 cert, AgentConfiguration cfg)
@@ -492,7 +493,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
     private void PruneSeenManagementCommandIds()
     {
-        if (_seenManagementCommandIds.Count < (MaxPendingRdpOrderedFrames))
+        if (_seenManagementCommandIds.Count < SeenManagementCommandIdsPruneThreshold)
             return;
 
         var cutoff = DateTime.UtcNow.AddMinutes(-30);
