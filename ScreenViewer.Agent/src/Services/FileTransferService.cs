@@ -13,12 +13,12 @@ public class FileTransferService : FileUploadReceiver
         : base(
             logger,
             ResolveDestinationFolder,
-            (method, info) => ReportWindowsBrokerAsync(serviceProvider, method, info),
+            (method, info) => ReportToBrokerAsync(serviceProvider, method, info),
             transferClock)
     {
     }
 
-    private static async Task ReportWindowsBrokerAsync(IServiceProvider services, string method, object info)
+    private static async Task ReportToBrokerAsync(IServiceProvider services, string method, object info)
     {
         var connection = services.GetService<IBrokerConnectionService>();
         var deviceId = services.GetService<IAgentConfigurationService>()?.GetConfiguration().ClientId;
