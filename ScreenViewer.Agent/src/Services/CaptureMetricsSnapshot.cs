@@ -1,8 +1,8 @@
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Positional members define value equality and ToString output; AverageEncodeMilliseconds is set
-/// separately.
+/// Counters of a screen capture service at one moment; AverageEncodeMilliseconds is set separately,
+/// through an initializer.
 /// </summary>
 public readonly record struct CaptureMetricsSnapshot(
     long KeyFrames,

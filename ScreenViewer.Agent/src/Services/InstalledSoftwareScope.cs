@@ -6,7 +6,7 @@ namespace ScreenViewer.Agent.Services
     internal enum InstalledSoftwareScope
     {
         /// <summary>
-        /// Each value selects one set of registry entries for a scan.
+        /// Only the machine-wide entries under HKEY_LOCAL_MACHINE.
         /// </summary>
         Machine,
         CurrentUser,
