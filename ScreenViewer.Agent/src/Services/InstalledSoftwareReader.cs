@@ -15,10 +15,10 @@ internal static class InstalledSoftwareReader
     /// Order and dedup come from ReadEntries; this call only strips each entry down to its program.
     /// </summary>
     public static List<InstalledProgram> Read(InstalledSoftwareScope scope) =>
-        // Public projection deliberately hides family-private source metadata.
+        // Public projection deliberately hides the internal source metadata.
         ReadEntries(scope).Select(entry => entry.Program).ToList();
 
-    // Family-private metadata that we deliberately do not project into the
+    // Internal metadata that we deliberately do not project into the
     // generic app contract.
     internal static List<Entry> ReadEntries(InstalledSoftwareScope scope)
     {
