@@ -432,7 +432,7 @@ public class ReportingScheduleService : BackgroundService
 
 /// <summary>
 /// Rate governor for resource reports: 30 s while a viewer watches the device,
-/// 60 min otherwise. Viewer criticality is reported for a bounded lease and
+/// 5 min otherwise. Viewer criticality is reported for a bounded lease and
 /// expires automatically; a reliable broker-control message signals changes.
 /// </summary>
 public sealed class ResourceReportingSchedule
