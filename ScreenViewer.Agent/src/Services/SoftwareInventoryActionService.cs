@@ -205,7 +205,7 @@ internal static class SoftwareInventoryActionService
             var architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
             // Folder names have the form name_version_arch__publisherId, so the third part is the
             // architecture and the second part is the version.
-            var packages = Directory.EnumerateDirectories(windowsApps,
+            var packagedWinget = Directory.EnumerateDirectories(windowsApps,
                     "Microsoft.DesktopAppInstaller_*__8wekyb3d8bbwe")
                 .Where(path => string.Equals(Path.GetFileName(path).Split('_').ElementAtOrDefault(2), architecture,
                     StringComparison.OrdinalIgnoreCase))
@@ -214,7 +214,7 @@ internal static class SoftwareInventoryActionService
                 .OrderByDescending(item => Version.TryParse(item.Version, out var version) ? version : new Version())
                 .Select(item => item.Path)
                 .FirstOrDefault();
-            if (packages is not null) return packages;
+            if (packagedWinget is not null) return packagedWinget;
         }
         catch (IOException) { }
         catch (UnauthorizedAccessException) { }
