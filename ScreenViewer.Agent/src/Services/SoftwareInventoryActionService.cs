@@ -151,7 +151,7 @@ internal static class SoftwareInventoryActionService
             if (string.IsNullOrWhiteSpace(winget))
                 throw new InvalidOperationException("WinGet is unavailable in this installation context. A managed application update package is required.");
             // Never pass a raw command string or registered uninstall string to a shell.
-            var update = new ProcessStartInfo(winget!);
+            var update = new ProcessStartInfo(winget);
             // Each argument is added separately, so a program name containing spaces or quotes
             // stays one argument to WinGet.
             foreach (var argument in new[] { "upgrade", "--name", entry.Program.Name, "--exact", "--scope",
