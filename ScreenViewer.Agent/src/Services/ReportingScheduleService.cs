@@ -16,15 +16,11 @@ namespace ScreenViewer.Agent.Services;
 /// interval settings. Re-checks every minute (a ~1-minute jitter window is
 /// acceptable for daily/weekly intervals) and fetches the policy every 5 minutes.
 /// Tracks last-run UTC timestamps per operation; when the interval has elapsed,
-/// invokes the existing periodic collection methods on IBrokerConnectionService.
+/// invokes the existing periodic collection methods on IBrokerConnectionService. It only does so
+/// while the broker connection is up.
 /// </summary>
 public class ReportingScheduleService : BackgroundService
 {
-    /// <summary>
-    /// ReportingScheduleService checks every minute whether each reporting operation is due. It
-    /// only does so while the broker connection is up, and it re-reads the reporting policy every
-    /// few minutes.
-    /// </summary>
     private readonly IAgentConfigurationService _configService;
     private readonly IAgentTokenProvider _tokenProvider;
     private readonly IBrokerConnectionService _brokerConnection;
