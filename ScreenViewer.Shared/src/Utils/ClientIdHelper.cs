@@ -26,8 +26,8 @@ public static class ClientIdHelper
         // digits; for example 42 becomes "000-000-042". Different ids can collide.
         var hash = sha256.ComputeHash(Encoding.UTF8.GetBytes(core));
         var num = BitConverter.ToUInt32(hash, 0) % 1_000_000_000;
-        var display9 = num.ToString("D9");
-        return $"{display9[..3]}-{display9[3..6]}-{display9[6..]}";
+        var digits = num.ToString("D9");
+        return $"{digits[..3]}-{digits[3..6]}-{digits[6..]}";
     }
 
     public static string ToInternalFormat(string clientId) => clientId;
