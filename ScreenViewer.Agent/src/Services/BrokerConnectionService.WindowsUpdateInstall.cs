@@ -58,7 +58,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         dynamic? downloader = null;
         dynamic? installer = null;
         dynamic? installResult = null;
-        object? onlineSearch = null;
+        object? serviceManager = null;
 
         try
         {
@@ -67,7 +67,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
 
             if (request.SearchOnline)
             {
-                ConfigureOnlineSearch(session, searcher, out onlineSearch);
+                ConfigureOnlineSearch(session, searcher, out serviceManager);
             }
 
             // Search criteria come from a default list request, so the candidates are whatever
@@ -207,7 +207,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             ReleaseComObject(updates);
             ReleaseComObject(searchResult);
             ReleaseComObject(searcher);
-            ReleaseComObject(onlineSearch);
+            ReleaseComObject(serviceManager);
             ReleaseComObject(session);
         }
 
