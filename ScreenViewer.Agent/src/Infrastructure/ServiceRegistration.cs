@@ -54,14 +54,13 @@ public static class ServiceRegistration
                 var cfgService = sp.GetRequiredService<IAgentConfigurationService>();
                 var logger = sp.GetService<ILogger<AutoUpdateService>>();
 
-                var handler = new HttpClientHandler
+                return new HttpClientHandler
                 {
                     ServerCertificateCustomValidationCallback = delegate (HttpRequestMessage message, X509Certificate2? cert, X509Chain? chain, SslPolicyErrors errors)
                     {
                         return AgentTlsValidation.Validate(message, cert, chain, errors, cfgService, logger);
                     }
                 };
-                return handler;
             });
 
             services.AddHostedService<AutoUpdateService>();
