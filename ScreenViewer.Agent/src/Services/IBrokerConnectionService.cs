@@ -7,8 +7,8 @@ using ScreenViewer.Shared.Models;
 namespace ScreenViewer.Agent.Services
 {
     /// <summary>
-    /// Transport to the broker; the Send* methods report success as a bool, so callers must check
-    /// it rather than expect an exception.
+    /// Transport to the broker; the frame, audio and chat Send methods report success as a bool, so
+    /// callers must check it rather than expect an exception.
     /// </summary>
     public interface IBrokerConnectionService : IDisposable
     {
@@ -35,7 +35,8 @@ namespace ScreenViewer.Agent.Services
         event Func<ClipboardData, Task>? OnClipboardSync;
 
         /// <summary>
-        /// When searchOnline is false, the scan is expected to use only local data.
+        /// The scan always uses the configured update source; a true searchOnline is logged and
+        /// ignored.
         /// </summary>
         Task PerformPeriodicWindowsUpdateScanAsync(bool searchOnline = false);
         Task RunWindowsUpdateScheduleAsync(System.Threading.CancellationToken cancellationToken);
