@@ -5,7 +5,7 @@ using ScreenViewer.Shared.Models;
 namespace ScreenViewer.Agent.Services
 {
     /// <summary>
-    /// Carries Windows Update scan results from the agent to the broker.
+    /// Carries Windows Update scan results and install outcomes from the agent to the broker.
     /// </summary>
     public interface IWindowsUpdateStatusReporter
     {

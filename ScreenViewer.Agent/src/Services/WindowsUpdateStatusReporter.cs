@@ -8,8 +8,8 @@ using ScreenViewer.Shared.Models;
 namespace ScreenViewer.Agent.Services;
 
 /// <summary>
-/// Posts one schedule outcome to the management server. It returns false instead of throwing for
-/// any failure except caller cancellation.
+/// Posts one Windows Update status report (a scan result or an install outcome) to the management
+/// server. It returns false instead of throwing for any failure except caller cancellation.
 /// </summary>
 public class WindowsUpdateStatusReporter : IWindowsUpdateStatusReporter, IDisposable
 {
