@@ -8,7 +8,8 @@ namespace ScreenViewer.Agent.Services
         AgentConfiguration GetConfiguration();
         Task SaveConfigurationAsync(AgentConfiguration config);
         /// <summary>
-        /// Both calls return hardware-based identifiers for this machine as strings.
+        /// GetMachineGuidAsync returns the Windows MachineGuid, or a generated fallback when it
+        /// cannot be read; GetTpmUniqueIdAsync reads no TPM id and returns null.
         /// </summary>
         Task<string> GetMachineGuidAsync();
         Task<string> GetTpmUniqueIdAsync();
