@@ -6,7 +6,7 @@ namespace ScreenViewer.Agent.Core.Models;
 
 /// <summary>
 /// Deserializes LogLevel from either the enum name string ("Debug") or its
-/// numeric value (0).
+/// numeric value (1).
 /// </summary>
 public class FlexibleLogLevelConverter : JsonConverter<LogLevel>
 {
