@@ -206,7 +206,7 @@ namespace ScreenViewer.Agent.Core.Services
 
             var dnsNames = GetDnsNamesFromSan(cert);
             // According to RFC 2818 and modern practice, DNS 'Subject Alternative Names' are authoritative.
-            // If any SAN entries exist, we do NOT fall back to the subject common name (CN).
+            // If any DNS SAN entries exist, we do NOT fall back to the subject common name (CN).
             if (dnsNames.Count > 0)
             {
                 foreach (var name in dnsNames)
