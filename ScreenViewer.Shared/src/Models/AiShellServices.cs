@@ -23,7 +23,7 @@ namespace ScreenViewer.Shared.Models
         public int MaxOutputBytes { get; set; } = 1048576;
         public bool StrictFailureMode { get; set; }
         /// <summary>
-        /// Defaults to true, so the command is not echoed unless the caller turns echo off.
+        /// Defaults to true, so the command is not echoed unless the caller sets this to false.
         /// </summary>
         public bool SuppressCommandEcho { get; set; } = true;
         /// <summary>

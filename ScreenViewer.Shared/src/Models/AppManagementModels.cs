@@ -227,7 +227,7 @@ namespace ScreenViewer.Shared.Models
         /// </summary>
         public string ExecutionContext { get; set; } = "system";
 
-        /// <summary>Kept for older payloads; detection limitations are inferred from ExecutionContext.</summary>
+        /// <summary>Seconds detection keeps re-checking after the installer exits; the agent caps it at 600.</summary>
         public int DetectionTimeoutSeconds { get; set; } = 30;
 
         /// <summary>
