@@ -94,7 +94,7 @@ public static class MacUpdateArchive
         if (entries.Any(e => e.path.Equals(root + "/Contents/Resources/embedded-config.json", StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("Publish a generic Agent bundle, not a provisioned Quick Support bundle.");
         var plist = entries.SingleOrDefault(e => e.path == root + "/Contents/Info.plist");
-        var executable = entries.SingleOrDefault(e => e.path == root + "/Contents/MacOS/ScreenViewer.Agent.Mac");
+        var executable = entries.SingleOrDefault(e => e.path == root + "/Contents/MacOS/" + ExecutableName);
         // Both required files must be regular entries, and the plist is capped at 1,000,000 bytes
         // because ReadSmallEntry loads it whole.
         if (plist.entry == null || executable.entry == null || plist.mode is 0x4000 or 0xA000 ||
