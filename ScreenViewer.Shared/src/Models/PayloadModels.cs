@@ -167,13 +167,13 @@ public class AgentRegistrationRequest
     /// Device-owned secret for reconnects; it keeps another party from taking over an existing
     /// registration.
     /// </summary>
-    public string? DeviceSecret { get; set; } // Own secret for device reconnect (prevents hijacking)
+    public string? DeviceSecret { get; set; }
     public DeviceInfo DeviceInfo { get; set; } = new();
     public Dictionary<string, string> Tags { get; set; } = new();
     /// <summary>
     /// A slash-separated group path such as "/customer-x/office-1".
     /// </summary>
-    public string? GroupPath { get; set; } // Gruppen-Pfad (z.B. "/customer-x/office-1")
+    public string? GroupPath { get; set; }
 }
 
 public class DeviceInfo : INotifyPropertyChanged
@@ -268,7 +268,7 @@ public class PolicySettings
     /// <summary>
     /// When null, images are not resized; 1920 is the default pixel limit.
     /// </summary>
-    [JsonPropertyName("clipboardResizeMaxPixels")] public int? ClipboardResizeMaxPixels { get; set; } = 1920;         // null = kein Resize
+    [JsonPropertyName("clipboardResizeMaxPixels")] public int? ClipboardResizeMaxPixels { get; set; } = 1920;
     [JsonPropertyName("fileTransfer")]        public string FileTransfer            { get; set; } = "allow";
     [JsonPropertyName("minViewerVersion")]    public string MinViewerVersion        { get; set; } = "1.0.0";
     [JsonPropertyName("rateLimits")]          public RateLimits RateLimits          { get; set; } = new();
