@@ -26,7 +26,7 @@ namespace ScreenViewer.Agent.Services
         public bool AutoUpdate { get; set; } = true;
         public bool ShowTrayUI { get; set; } = true;
         /// <summary>
-        /// Minutes of no keyboard/mouse input on the host before an interactive viewer session may be revoked.
+        /// Minutes without activity before an interactive shell opened for a viewer is closed.
         /// Set to 0 to disable idle revocation.
         /// </summary>
         public int ShellIdleTimeoutMinutes { get; set; } = 10;
