@@ -24,7 +24,7 @@ public class FileTransferService : FileUploadReceiver
         var deviceId = services.GetService<IAgentConfigurationService>()?.GetConfiguration().ClientId;
         if (connection is not null && connection.IsConnected && !string.IsNullOrWhiteSpace(deviceId))
         {
-            await connection.InvokeAsync(method, deviceId!, info).ConfigureAwait(false);
+            await connection.InvokeAsync(method, deviceId, info).ConfigureAwait(false);
         }
     }
 
