@@ -91,7 +91,7 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
             }
         }
         catch (Exception ex) { _logger.LogError(ex, "Error setting display index"); DebugFile("OnSetDisplay exception: " + ex.Message); }
-        // Each handler runs synchronously and returns a completed task. The hub calls it starts
+        // This handler runs synchronously and returns a completed task. The hub calls it starts
         // are not awaited.
         return Task.CompletedTask;
     }
@@ -115,8 +115,8 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
                 };
             result.ClientId = clientId;
 
-            // Every method here discards the InvokeAsync task, so send failures never reach the
-            // catch blocks. They only surface as unobserved faulted tasks.
+            // This method discards its InvokeAsync tasks, so send failures never reach the
+            // catch block. They only surface as unobserved faulted tasks.
             _ = _connection.InvokeAsync("DisplayResolutionChanged", result);
 
             if (capture != null)
