@@ -12,7 +12,7 @@ namespace ScreenViewer.Agent.Services;
 
 /// <summary>
 /// Management commands from the broker: hub wiring, software deploy and package install helpers,
-/// third-party patching dispatch, system info, AI-shell uploads and the Windows Update commands.
+/// third-party patching dispatch, system info and AI-shell uploads.
 /// </summary>
 public partial class BrokerConnectionService
 {
