@@ -173,10 +173,10 @@ public partial class BrokerConnectionService : IBrokerConnectionService, IDispos
         if (string.IsNullOrWhiteSpace(path))
             throw new InvalidOperationException("Path is required.");
 
-        var normalized = path!.Trim();
+        var normalized = path.Trim();
         // Any leading or trailing whitespace is rejected rather than silently trimmed, so the path
         // used is exactly the one sent.
-        if (normalized.Length != path!.Length)
+        if (normalized.Length != path.Length)
             throw new InvalidOperationException("Path must not start or end with whitespace.");
         if (normalized.Contains('"') || normalized.Contains('\r') || normalized.Contains('\n'))
             throw new InvalidOperationException("Path contains unsupported characters.");
