@@ -372,7 +372,7 @@ public class AgentGuiForm : Form
             
             var builder = Host.CreateApplicationBuilder();
             
-            // Configure services - GUI mode should persist config to file
+            // Configure logging and services
             builder.Logging.ClearProviders();
             builder.Logging.AddConsole();
             builder.Logging.SetMinimumLevel(LogLevel.Information);
